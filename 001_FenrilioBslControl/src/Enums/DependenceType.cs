@@ -1,0 +1,8 @@
+namespace Fenrilio.Bsl.Control.Enums
+{
+    public enum DependenceType
+    {
+        Executable,
+        Library
+    }
+}

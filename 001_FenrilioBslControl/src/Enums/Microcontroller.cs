@@ -1,0 +1,9 @@
+namespace Fenrilio.Bsl.Control.Enums
+{
+    public enum Microcontroller
+    {
+        SERIE26XX,
+        SERIE54XXJTAG,
+        SERIE54XXUSB
+    }
+}

@@ -1,0 +1,8 @@
+namespace Fenrilio.Bsl.Control.Enums
+{
+    public enum ToolType
+    {
+        BSLDEMO2,
+        MSP430Flasher,
+    }
+}

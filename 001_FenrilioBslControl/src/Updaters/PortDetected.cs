@@ -1,0 +1,8 @@
+namespace Fenrilio.Bsl.Control.Updaters
+{
+    public class PortDetected
+    {
+        public string Name { get; set; }
+        public bool UpdateRequired { get; set; }
+    }
+}

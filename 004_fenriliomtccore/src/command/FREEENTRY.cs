@@ -1,0 +1,64 @@
+using fenrilio.mtc.core.command.enums;
+using fenrilio.mtc.core.command.model;
+using fenrilio.mtc.core.log;
+using System;
+using System.Linq;
+
+namespace fenrilio.mtc.core.command
+{
+    public class FREEENTRY : Command
+    {
+        #region Public members
+
+        public RespState State { get; private set; }
+
+        #endregion
+
+        public FREEENTRY() : base()
+        {
+            Name = Utils.GetEnumDescription(CommandName.FreeEntry);
+        }
+        #region Command methods
+
+        protected override Boolean PerformWrite(Int32 address, params Object[] args)
+        {
+            if (ComPort != null)
+            {
+                this.address = address;
+                arguments = args;
+
+                String data = String.Format("{0},{1}", Name, address);
+                data = data + String.Format("*{0}{1}", Utils.AsciiChecksum(data), CRLF);
+
+                WritePort(data);
+                return true;
+            }
+            return false;
+        }
+
+        protected override RespState PerformResponseState(String data)
+        {
+            try
+            {
+                return data.Split('*')[0].Contains("NOK") ? RespState.NOK : RespState.OK;
+            }
+            catch
+            {
+                return RespState.NOK;
+            }
+        }
+
+        protected override void PerformResponse(Response response)
+        {
+            try
+            {
+                State = response.State;
+            }
+            catch (Exception ex)
+            {
+                Log.WriteIfExists("Error: PerformResponse. ( " + Name + " )", ex);
+            }
+        }
+        #endregion
+    }
+}

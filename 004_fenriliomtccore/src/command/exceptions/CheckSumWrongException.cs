@@ -1,0 +1,12 @@
+ /*
+  * Exception that only forwards its message to System.Exception and adds no fields.
+  */
+ using System;
+
+namespace fenrilio.mtc.core.command.exceptions
+{
+    public class CheckSumWrongException : Exception
+    {
+        public CheckSumWrongException(String messge): base(messge) { } 
+    }
+}

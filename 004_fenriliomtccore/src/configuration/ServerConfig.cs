@@ -1,0 +1,15 @@
+using System;
+using System.Xml.Serialization;
+
+namespace fenrilio.mtc.core.configuration
+{
+    [Serializable()]
+    public class ServerConfig
+    {
+        public String Host { get; set; }
+        public int TcpPort { get; set; }
+        public int MaxConn { get; set; }
+        public int RequestTimeOut { get; set; }
+        public int InactiveTimeOut { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Fenrilio.Virtual.TORMENEX.enums
+{
+    public enum MasterConnection
+    {
+        Tcp,
+        Serial
+    }
+}

@@ -1,0 +1,9 @@
+namespace Fenrilio.Virtual.TORMENEX.enums
+{
+    public enum TrafficState
+    {
+        OK,
+        TIMEOUT,
+        UNKNOWN
+    }
+}
