@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Fenrilio.Bsl.Control.Enums;
-using Fenrilio.Bsl.Control.Functions;
 using Fenrilio.Bsl.Control.Updaters.Tools;
 
 namespace Fenrilio.Bsl.Control.Updaters
