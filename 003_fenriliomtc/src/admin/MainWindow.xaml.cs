@@ -51,7 +51,7 @@ namespace fenrilio.mtc.admin
             Configuration configuration = Configuration.Read();
             serviceMode = (ConnectionMode)configuration.ServiceMode;
 
-            if (serviceMode.Equals(ConnectionMode.remote))
+            if (serviceMode.Equals(ConnectionMode.Client))
             {
                 //DISABLE CONFIG DEVICE IF CONNECTION_MODE == REMOTE
                 mnu_config_device.IsEnabled = false;
@@ -60,7 +60,7 @@ namespace fenrilio.mtc.admin
                 //DISABLE CONFIG USER IF CONNECTION_MODE == REMOTE
                 mnu_config_user.IsEnabled = false;
             }
-            if (serviceMode.Equals(ConnectionMode.local))
+            if (serviceMode.Equals(ConnectionMode.ServerHub))
             {
                 //HIDE CONTROLS IDLD DEVICE IF CONNECTION_MODE == LOCAL
                 SetControlVisibility(LocDevPortStateIconDisconnected, Visibility.Hidden);
@@ -70,15 +70,15 @@ namespace fenrilio.mtc.admin
             }
 
             //INICIALIZE TERMINAL
-            if (serviceMode.Equals(ConnectionMode.remote))
+            if (serviceMode.Equals(ConnectionMode.Client))
             {
                 terminal = new RemoteTerminal();
-                setLocalServiceStatus(LocServSt.unknown);
+                setLocalServiceStatus(LocServSt.disconnected);
             }
             else
             {
                 terminal = new LocalTerminal();
-                setLocalServiceStatus(LocServSt.running);
+                setLocalServiceStatus(LocServSt.connected);
             }
 
             //SET TERMINAL EVENTS
@@ -127,18 +127,18 @@ namespace fenrilio.mtc.admin
                     EtensionMethods.Refresh(LocalServiceStateIconDisconnected);
                     EtensionMethods.Refresh(LocalServiceStateText);
                     break;
-                case LocServSt.running:
+                case LocServSt.connected:
                     SetControlVisibility(LocalServiceStateIconDisconnected, Visibility.Hidden);
                     SetControlVisibility(LocalServiceStateIconConnected, Visibility.Visible);
-                    SetTextBlock(LocalServiceStateText, LocServSt.running.GetEnumDescription());
+                    SetTextBlock(LocalServiceStateText, LocServSt.connected.GetEnumDescription());
 
                     EtensionMethods.Refresh(LocalServiceStateIconConnected);
                     EtensionMethods.Refresh(LocalServiceStateText);
                     break;
-                case LocServSt.unknown:
+                case LocServSt.disconnected:
                     SetControlVisibility(LocalServiceStateIconConnected, Visibility.Hidden);
                     SetControlVisibility(LocalServiceStateIconDisconnected, Visibility.Visible);
-                    SetTextBlock(LocalServiceStateText, LocServSt.unknown.GetEnumDescription());
+                    SetTextBlock(LocalServiceStateText, LocServSt.disconnected.GetEnumDescription());
 
                     EtensionMethods.Refresh(LocalServiceStateIconDisconnected);
                     EtensionMethods.Refresh(LocalServiceStateText);
@@ -168,11 +168,11 @@ namespace fenrilio.mtc.admin
                     EtensionMethods.Refresh(LocDevPortStateIconTransmitting);
                     EtensionMethods.Refresh(LocDevPortStateText);
                     break;
-                case LocDevPortSt.notTransmitting:
+                case LocDevPortSt.withoutTransmitting:
                     SetControlVisibility(LocDevPortStateIconDisconnected, Visibility.Hidden);
                     SetControlVisibility(LocDevPortStateIconTransmitting, Visibility.Hidden);
                     SetControlVisibility(LocDevPortStateIconNotTransmitting, Visibility.Visible);
-                    SetTextBlock(LocDevPortStateText, LocDevPortSt.notTransmitting.GetEnumDescription());
+                    SetTextBlock(LocDevPortStateText, LocDevPortSt.withoutTransmitting.GetEnumDescription());
 
                     EtensionMethods.Refresh(LocDevPortStateIconNotTransmitting);
                     EtensionMethods.Refresh(LocDevPortStateText);
@@ -197,7 +197,7 @@ namespace fenrilio.mtc.admin
         private void MenuItem_Click_Statistics(object sender, RoutedEventArgs e)
         {
             terminal.TerminalBusy = true;
-            if (serviceMode.Equals(ConnectionMode.local))
+            if (serviceMode.Equals(ConnectionMode.ServerHub))
             {
                 Statistic statistic = new Statistic();
                 statistic.ShowDialog();
@@ -213,9 +213,9 @@ namespace fenrilio.mtc.admin
         private void MenuItem_Click_Reports(object sender, RoutedEventArgs e)
         {
             terminal.TerminalBusy = true;
-            if (serviceMode.Equals(ConnectionMode.local))
+            if (serviceMode.Equals(ConnectionMode.ServerHub))
             {
-                Report report = new Report(report: ReportType.Report);
+                Report report = new Report(reportType: ReportType.WithCard);
                 report.ShowDialog();
             }
             else
@@ -229,14 +229,14 @@ namespace fenrilio.mtc.admin
         private void MenuItem_Click_Reports_No_Card(object sender, RoutedEventArgs e)
         {
             terminal.TerminalBusy = true;
-            if (serviceMode.Equals(ConnectionMode.local))
+            if (serviceMode.Equals(ConnectionMode.ServerHub))
             {
-                Report report = new Report(report: ReportType.ReportNoCard);
+                Report report = new Report(reportType: ReportType.WithoutCard);
                 report.ShowDialog();
             }
             else
             {
-                Report report = new Report(terminal.ClientController, report: ReportType.ReportNoCard);
+                Report report = new Report(terminal.ClientController, reportType: ReportType.WithoutCard);
                 report.ShowDialog();
             }
             terminal.TerminalBusy = false;
@@ -324,7 +324,7 @@ namespace fenrilio.mtc.admin
         private void Terminal_LocalStatusChange(LocServSt locServSt, LocDevPortSt locDevPortSt)
         {
             setLocalServiceStatus(locServSt);
-            if (serviceMode != ConnectionMode.local)
+            if (serviceMode != ConnectionMode.ServerHub)
             {
                 setLocDevPortStatus(locDevPortSt);
             }

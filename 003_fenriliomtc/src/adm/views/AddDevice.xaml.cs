@@ -100,7 +100,7 @@ namespace fenrilio.mtc.adm.views
                 int serialNumber = ((Device)DataGrid.Items[DataGrid.SelectedIndex]).SerialNumber;
                 string description = ((Device)DataGrid.Items[DataGrid.SelectedIndex]).Description;
 
-                if (MtcMessageBox.Show($"El dispositivo {description} ({serialNumber}) se eliminará del sistema, desea continuar?", MsgType.Question) == MessageBoxResult.None)
+                if (MtcMessageBox.Show($"El dispositivo {description} ({serialNumber}) se eliminará del sistema, desea continuar?", MsgType.Question) == MsgRes.Ok)
                 {
                     if (dataController.DeleteDevice(serialNumber))
                     {

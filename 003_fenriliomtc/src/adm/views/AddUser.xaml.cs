@@ -101,7 +101,7 @@ namespace fenrilio.mtc.adm.views
                 long rfid = ((PersonInfo)DataGrid.Items[DataGrid.SelectedIndex]).Id;
                 string name = ((PersonInfo)DataGrid.Items[DataGrid.SelectedIndex]).Name;
 
-                if (MtcMessageBox.Show($"El usuario {name} ({rfid}) se eliminará del sistema, desea continuar?", MsgType.Question) == MessageBoxResult.None)
+                if (MtcMessageBox.Show($"El usuario {name} ({rfid}) se eliminará del sistema, desea continuar?", MsgType.Question) == MsgRes.Ok)
                 {
                     if (dataController.DeleteUser(rfid))
                     {
@@ -121,7 +121,7 @@ namespace fenrilio.mtc.adm.views
         {
             try
             {
-                if (MtcMessageBox.Show("El proceso eliminará todos los usuarios del sistema, desea continuar?", MsgType.Question) == MessageBoxResult.None)
+                if (MtcMessageBox.Show("El proceso eliminará todos los usuarios del sistema, desea continuar?", MsgType.Question) == MsgRes.Ok)
                 {
                     DataController data = new DataController();
                     bool success = data.ExecuteQuery("delete from Person");

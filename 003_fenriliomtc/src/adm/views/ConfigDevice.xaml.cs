@@ -94,7 +94,7 @@ namespace fenrilio.mtc.adm.views
             {
                 if (validate())// validar
                 {
-                    string fullFilename = Path.Combine(Utils.ConfigurationPath, "configuration.xml");
+                    string fullFilename = Path.Combine(fenrilio.mtc.core.Utils.ConfigurationPath, "configuration.xml");
                     Configuration c = Configuration.Read();
                     // obtener datos
                     string newDevicePort = cboPorts.Text;

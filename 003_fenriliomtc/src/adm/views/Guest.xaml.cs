@@ -103,7 +103,7 @@ namespace fenrilio.mtc.adm.views
         {
             try
             {
-                string fullFilename = Path.Combine(Utils.ConfigurationPath, "configuration.xml");
+                string fullFilename = Path.Combine(fenrilio.mtc.core.Utils.ConfigurationPath, "configuration.xml");
                 string selected = cboDevices.Text;
                 if (!string.IsNullOrEmpty(selected))
                 {
@@ -181,11 +181,11 @@ namespace fenrilio.mtc.adm.views
                             Name = txtName.Text,
                             Document = txtDoc.Text,
                             VisitReason = txtMot.Text,
-                            RegType = RegisterType.Internal_Request,
+                            RegType = RegisterType.NoCard,
                         };
                         TermRequestParametrized<QuickPassInfo> request = new TermRequestParametrized<QuickPassInfo>
                         {
-                            RequestType = RequestType.OPEN_DEVICE_QUICK_PASS,
+                            RequestType = RequestType.QuickPass,
                             Argument = info
                         };
                         clientController?.SendRequest(request);
@@ -193,11 +193,13 @@ namespace fenrilio.mtc.adm.views
                     else
                     {
                         MtcMessageBox.Show("Debe seleccionar un dispositivo válido.", MsgType.Error);
+                        return;
                     }
                 }
                 else
                 {
                     MtcMessageBox.Show("Debe seleccionar un dispositivo.", MsgType.Error);
+                    return;
                 }
                 resetProgress();
                 btnOk.IsEnabled = false;

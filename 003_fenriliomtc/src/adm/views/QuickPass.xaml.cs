@@ -100,7 +100,7 @@ namespace fenrilio.mtc.adm.views
         {
             try
             {
-                string path = System.IO.Path.Combine(Utils.ConfigurationPath, "configuration.xml");
+                string path = System.IO.Path.Combine(fenrilio.mtc.core.Utils.ConfigurationPath, "configuration.xml");
 
                 //capturar ultimo seleccionado
                 string selected = cboDevices.Text;
@@ -205,12 +205,12 @@ namespace fenrilio.mtc.adm.views
                         {
                             Device = device,
                             Document = txtDoc.Text,
-                            RegType = RegisterType.Entrance,
+                            RegType = RegisterType.NoCard,
                         };
 
                         TermRequestParametrized<QuickPassInfo> requestParam = new TermRequestParametrized<QuickPassInfo>()
                         {
-                            RequestType = fenrilio.mtc.core.controllers.tcp.enums.RequestType.QuickPassChange,
+                            RequestType = fenrilio.mtc.core.controllers.tcp.enums.RequestType.QuickPass,
                             Argument = qpInfo,
                         };
 

@@ -2,7 +2,6 @@ using fenrilio.mtc.admin;
 using fenrilio.mtc.adm.views.custom;
 using fenrilio.mtc.core.controllers.data;
 using fenrilio.mtc.core.controllers.terminal;
-using fenrilio.mtc.core.controllers.tcp.client.model;
 using fenrilio.mtc.core.controllers.tcp.enums;
 using fenrilio.mtc.core.log;
 using System;
@@ -104,7 +103,7 @@ namespace fenrilio.mtc.adm.views
             info.Device = updatedDevice;
 
             TermRequestParametrized<ThresholdInfo> req = new TermRequestParametrized<ThresholdInfo>();
-            req.RequestType = RequestType.TermThresholdChange;
+            req.RequestType = RequestType.TempThresHoldSync;
             req.Argument = info;
             clientController?.SendRequest<ThresholdInfo>(req);
 

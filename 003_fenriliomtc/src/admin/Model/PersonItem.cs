@@ -16,13 +16,13 @@ namespace fenrilio.mtc.admin.Model
                 ImageSource src = null;
                 switch (condition)
                 {
-                    case TempCondition.Normal:
+                    case TempCondition.normal:
                         src = Utils.LoadBitmapFromResource("Resources/tempflow_green.png");
                         break;
-                    case TempCondition.High:
+                    case TempCondition.elevated:
                         src = Utils.LoadBitmapFromResource("Resources/tempflow_orange.png");
                         break;
-                    case TempCondition.VeryHigh:
+                    case TempCondition.critical:
                         src = Utils.LoadBitmapFromResource("Resources/tempflow_red.png");
                         break;
 

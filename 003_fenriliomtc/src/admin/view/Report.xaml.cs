@@ -27,7 +27,7 @@ namespace fenrilio.mtc.admin.view
         private static string reportPath = path + "\\Reports\\Report.rdlc";
         private static string reportPathNoCard = path + "\\Reports\\NoCardReport.rdlc";
         public ReportType ReportType { get; private set; }
-        public Report(TerminalController terminalController = null, ReportType reportType = ReportType.Ingresos)
+        public Report(TerminalController terminalController = null, ReportType reportType = ReportType.WithCard)
         {
             InitializeComponent();
             dataController = new DataController();
@@ -52,6 +52,8 @@ namespace fenrilio.mtc.admin.view
 
         private void MenuItem_Click_Exit(object sender, RoutedEventArgs e)
         {
+            if (clientController != null)
+                clientController.ReportRegisterListArrived -= ClientController_RegisterListArrived;
             this.Close();
         }
 
@@ -81,7 +83,7 @@ namespace fenrilio.mtc.admin.view
             {
                 TermRequest request = new TermRequest
                 {
-                    RequestType = RequestType.RegisterList,
+                    RequestType = RequestType.ReportRegisterList,
                     Arguments = new object[] 
                     { 
                         dateFrom.ToString("dd/MM/yyyy HH:mm"), 
@@ -104,7 +106,7 @@ namespace fenrilio.mtc.admin.view
             try
             {
                 string report = "";
-                if (ReportType == ReportType.SinTarjeta)
+                if (ReportType == ReportType.WithoutCard)
                 {
                     people = people.Where(p => p.RegType == 2).ToList();
                     report = reportPathNoCard;

@@ -9,6 +9,7 @@ namespace fenrilio.mtc.adm.views.custom
 
         public static MsgRes Show(string message, MsgType type = MsgType.None)
         {
+            curResp = MsgRes.Cancel;
             m = new Message(type, message);
             m.Response += Message_Response;       
             m.ShowDialog();
