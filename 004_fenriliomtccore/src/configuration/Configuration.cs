@@ -43,7 +43,8 @@ namespace fenrilio.mtc.core.configuration
                     TcpPort = 5154,
                     MaxConn = 50,
                     RequestTimeOut = 3,
-                    InactiveTimeOut = 1
+                    InactiveTimeOut = 1,
+                    SqlServerConnection = "server = 127.0.0.1; uid = <user>; pwd = <password>; database = IntranetPortal"
                 };
                 config.TerminalConfig = new TerminalConfig()
                 {

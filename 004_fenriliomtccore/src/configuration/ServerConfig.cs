@@ -11,5 +11,9 @@ namespace fenrilio.mtc.core.configuration
         public int MaxConn { get; set; }
         public int RequestTimeOut { get; set; }
         public int InactiveTimeOut { get; set; }
+        /// <summary>
+        /// Connection string of the SQL Server attendance database that the hub writes to.
+        /// </summary>
+        public String SqlServerConnection { get; set; }
     }
 }

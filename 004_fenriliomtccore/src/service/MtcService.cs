@@ -1,5 +1,6 @@
 using fenrilio.mtc.core.enums;
 using fenrilio.mtc.core.interfaces;
+using fenrilio.mtc.core.service.enums;
 using fenrilio.mtc.core.service.hub;
 
 namespace fenrilio.mtc.core.service
@@ -33,11 +34,11 @@ namespace fenrilio.mtc.core.service
         {
             switch (this.configuration.ServiceMode)
             {
-                case (int)ServiceMode.Hub:
+                case (int)ConnectionMode.ServerHub:
                     Initialized = InitServerHub();
                     break;
-                case (int)ServiceMode.Network:
-                case (int)ServiceMode.Mobile:
+                case (int)ConnectionMode.Client:
+                case (int)ConnectionMode.Standalone:
                     Initialized = InitClientService();
                     break;
                 default:
@@ -51,11 +52,11 @@ namespace fenrilio.mtc.core.service
             {
                 switch (this.configuration.ServiceMode)
                 {
-                    case (int)ServiceMode.Hub:
+                    case (int)ConnectionMode.ServerHub:
                         MtcHub.Stop();
                         break;
-                    case (int)ServiceMode.Network:
-                    case (int)ServiceMode.Mobile:
+                    case (int)ConnectionMode.Client:
+                    case (int)ConnectionMode.Standalone:
                         MtcClient.Stop();
                         break;
                     default:

@@ -19,7 +19,7 @@ namespace fenrilio.mtc.core.tcp
         Socket server;
         int serverPort;
         int port = 0;
-        enums.ServiceState state;
+        core.enums.ServiceState state;
         bool lookForConnections;
         Thread AcceptConnectionTh;
         Thread thProcessConnections;
@@ -28,7 +28,7 @@ namespace fenrilio.mtc.core.tcp
         Queue<Socket> buffer;
         Mutex otro = new Mutex();
 
-        public event Action<enums.ServiceState> StateChanged;
+        public event Action<core.enums.ServiceState> StateChanged;
         public event Action<string> ServerError;
         public event Action<Client> ClientConnected;
         public event Action<Client> ClientDisconnected;
@@ -37,7 +37,7 @@ namespace fenrilio.mtc.core.tcp
         public event Action<Client, byte[]> ClientDataReceived;
         public event Action<Client, byte[]> ClientDataSent;
 
-        public enums.ServiceState State
+        public core.enums.ServiceState State
         {
             get { return state; }
         }
@@ -45,7 +45,7 @@ namespace fenrilio.mtc.core.tcp
         public Server(AddressFamily addressFamily = AddressFamily.InterNetwork, int maxConnections = DEFAULT_MAX_CONNECTIONS)
         {
             this.clientList = new List<Client>();
-            this.state = enums.ServiceState.Stopped;
+            this.state = core.enums.ServiceState.Stopped;
             this.mutex = new Mutex();
             this.buffer = new Queue<Socket>();
             this.lookForConnections = true;
@@ -57,7 +57,7 @@ namespace fenrilio.mtc.core.tcp
 
         public void Start(int port, int clientRequestTimeOut, int clientInactiveTimeOut)
         {
-            if (this.state == enums.ServiceState.Started)
+            if (this.state == core.enums.ServiceState.Started)
                 return;
 
             this.clientList.Clear();
@@ -70,7 +70,7 @@ namespace fenrilio.mtc.core.tcp
 
                 this.server = newSocket;
                 this.serverPort = port;
-                this.state = enums.ServiceState.Started;
+                this.state = core.enums.ServiceState.Started;
                 this.lookForConnections = true;
                 this.inactiveTimeOut = clientInactiveTimeOut;
                 this.requestTimeOut = clientRequestTimeOut;
@@ -94,14 +94,14 @@ namespace fenrilio.mtc.core.tcp
 
         public void Stop()
         {
-            if (this.state == enums.ServiceState.Stopped)
+            if (this.state == core.enums.ServiceState.Stopped)
                 return;
 
             Thread th = new Thread(new ThreadStart(this.OnServerStopTh));
             th.Start();
             th.Join();
 
-            this.state = enums.ServiceState.Stopped;
+            this.state = core.enums.ServiceState.Stopped;
             this.AcceptConnectionTh.Join();
 
             StateChanged?.Invoke(this.state);
@@ -123,7 +123,7 @@ namespace fenrilio.mtc.core.tcp
         {
             try
             {
-                while (state == enums.ServiceState.Started)
+                while (state == core.enums.ServiceState.Started)
                 {
                     if (lookForConnections)
                     {
@@ -181,7 +181,7 @@ namespace fenrilio.mtc.core.tcp
                         Thread.Sleep(DEFAULT_MAX_CONNECTIONS);
                     }
                     Thread.Sleep(1);
-                } while (state == enums.ServiceState.Started);
+                } while (state == core.enums.ServiceState.Started);
             }
             catch (Exception ex)
             {

@@ -11,6 +11,7 @@
 using System;
 using System.Data.SqlClient;
 using System.Linq;
+using fenrilio.mtc.core.configuration;
 using fenrilio.mtc.core.controllers.data.model;
 using fenrilio.mtc.core.enums;
 using fenrilio.mtc.core.log;
@@ -27,11 +28,6 @@ namespace fenrilio.mtc.core.controllers.data
         /// </summary>
         private SqlConnection connection;
         private string connectionString = "";
-
-        public DataBase()
-        {
-            connectionString = "server = 10.0.0.15; uid = <user>; pwd = <password>; database = IntranetPortal";
-        }
 
         /// <summary>
         /// Closes any previous connection, ignoring errors from that step, then opens a new one. On
@@ -53,6 +49,8 @@ namespace fenrilio.mtc.core.controllers.data
             // SystemException because it derives from it.
             try
             {
+                // The connection string is the SqlServerConnection setting of configuration.xml.
+                connectionString = Configuration.Read().ServerConfig.SqlServerConnection;
                 connection = new SqlConnection(connectionString);
                 connection.Open();
             }

@@ -93,8 +93,8 @@ namespace fenrilio.mtc.core.controllers.terminal
             // Reloaded here so that configuration changes made after Initialize take effect on
             // each Start.
             Configuration = Configuration.Read();
-            Client = ClientController?.Connect(Host: Configuration.ServerConfig.Host, 
-                                               Port: Configuration.TerminalConfig.TcpPort);
+            Client = ClientController?.Connect(host: Configuration.ServerConfig.Host, 
+                                               port: Configuration.TerminalConfig.TcpPort);
             // Connected reflects only whether Connect returned a client. If ClientController is
             // null, Client and Connected end up null and false, yet State still becomes Started.
             Connected = Client != null;
@@ -119,8 +119,8 @@ namespace fenrilio.mtc.core.controllers.terminal
         /// </summary>
         public void Connect()
         {
-            Client = ClientController?.Connect(Host: Configuration.ServerConfig.Host, 
-                                               Port: Configuration.TerminalConfig.TcpPort);
+            Client = ClientController?.Connect(host: Configuration.ServerConfig.Host, 
+                                               port: Configuration.TerminalConfig.TcpPort);
             Connected = Client != null;
             State = ServiceState.Started;
         }

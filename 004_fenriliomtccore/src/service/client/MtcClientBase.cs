@@ -20,6 +20,7 @@ using fenrilio.mtc.core.controllers.tcp.server.model;
 using fenrilio.mtc.core.enums;
 using fenrilio.mtc.core.log;
 using fenrilio.mtc.core.service.client.model;
+using fenrilio.mtc.core.service.enums;
 using fenrilio.mtc.core.tcp;
 using Timer = System.Timers.Timer;
 
@@ -189,7 +190,7 @@ namespace fenrilio.mtc.core.service.client
                             foreach (Device device in RegDevices)
                             {
                                 Thread.Sleep(RequestInterval);
-                                if (Configuration.ServiceMode.Equals((int)ServiceMode.Server))
+                                if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
                                 {
                                     if (clientConnected)
                                     {
@@ -236,7 +237,7 @@ namespace fenrilio.mtc.core.service.client
                             foreach (Device device in localDevices)
                             {
                                 Thread.Sleep(RequestInterval);
-                                if (Configuration.ServiceMode.Equals((int)ServiceMode.Server))
+                                if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
                                 {
                                     if (clientConnected)
                                     {
@@ -605,7 +606,7 @@ namespace fenrilio.mtc.core.service.client
                                     }
                                     TempThresHoldChange?.Invoke(toChange.SerialNumber, match);
 
-                                    if (Configuration.ServiceMode.Equals((int)ServiceMode.Server))
+                                    if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
                                     {
                                         if (match)
                                         {
@@ -646,7 +647,7 @@ namespace fenrilio.mtc.core.service.client
                                 else
                                 {
                                     ConsoleWrite("Temperature Threshold change process time out.", ConsoleColor.Red);
-                                    if (Configuration.ServiceMode.Equals((int)ServiceMode.Server))
+                                    if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
                                     {
                                         if (client != null)
                                         {
@@ -673,7 +674,7 @@ namespace fenrilio.mtc.core.service.client
                             else
                             {
                                 ConsoleWrite("Temperature Threshold change process time out.", ConsoleColor.Red);
-                                if (Configuration.ServiceMode.Equals((int)ServiceMode.Server))
+                                if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
                                 {
                                     if (client != null)
                                     {
@@ -734,7 +735,7 @@ namespace fenrilio.mtc.core.service.client
                             {
                                 try
                                 {
-                                    if (Configuration.ServiceMode.Equals((int)ServiceMode.Server))
+                                    if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
                                     {
                                         if (client != null)
                                         {
@@ -779,7 +780,7 @@ namespace fenrilio.mtc.core.service.client
                                                 Id = cardTagId,
                                                 Name = string.IsNullOrEmpty(receivedInfo.Name) ? "-" : receivedInfo.Name,
                                                 Date = Convert.ToDateTime(receivedInfo.Date),
-                                                RegType = (int)RegisterType.QuickPass,
+                                                RegType = (int)RegisterType.NoCard,
                                                 Temperature = receivedTemp,
                                                 EnvTemperature = envTemperature,
                                                 CondType = (int)condType,
@@ -818,7 +819,7 @@ namespace fenrilio.mtc.core.service.client
                             {
                                 info.TimeOut = true;
                                 ConsoleWrite("Quick Pass process time out.", ConsoleColor.Red);
-                                if (Configuration.ServiceMode.Equals((int)ServiceMode.Server))
+                                if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
                                 {
                                     if (client != null)
                                     {
@@ -911,7 +912,7 @@ namespace fenrilio.mtc.core.service.client
                 try
                 {
                     LocalDeviceTransmitting();
-                    if (Configuration.ServiceMode.Equals((int)ServiceMode.Server))
+                    if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
                     {
                         var dataSent = false;
                         
@@ -1219,7 +1220,7 @@ namespace fenrilio.mtc.core.service.client
                                 Id = cardTagId,
                                 Name = string.IsNullOrEmpty(info.Name) ? "-" : info.Name,
                                 Date = Convert.ToDateTime(info.Date),
-                                RegType = (int)RegisterType.QuickPass,
+                                RegType = (int)RegisterType.NoCard,
                                 Temperature = receivedTemp,
                                 EnvTemperature = envTemperature,
                                 CondType = (int)condType,
@@ -1558,7 +1559,7 @@ namespace fenrilio.mtc.core.service.client
                     {
                         var lastDate = resultList.Max(p => p.Date);
                         regType = resultList.FirstOrDefault(p => p.Date.Equals(lastDate)).RegType.Equals(0)
-                            ? RegisterType.Departure
+                            ? RegisterType.Outgoing
                             : RegisterType.Incoming;
                     }
                 }

@@ -6,23 +6,15 @@
  * shuts both down. State only becomes Started in Start, so Initialize must run once before Start.
  */
 using fenrilio.mtc.core.configuration;
-using fenrilio.mtc.core.dto;
 using fenrilio.mtc.core.enums;
-using fenrilio.mtc.core.extensions;
-using fenrilio.mtc.core.flx_api;
 using fenrilio.mtc.core.controllers.data;
 using fenrilio.mtc.core.controllers.data.model.enums;
-using fenrilio.mtc.core.controllers.http;
-using fenrilio.mtc.core.controllers.http.client;
 using fenrilio.mtc.core.controllers.tcp;
 using fenrilio.mtc.core.controllers.tcp.client;
 using fenrilio.mtc.core.controllers.tcp.enums;
 using fenrilio.mtc.core.controllers.tcp.server;
-using fenrilio.mtc.core.helpers;
 using fenrilio.mtc.core.interfaces;
 using fenrilio.mtc.core.log;
-using fenrilio.mtc.core.main;
-using fenrilio.mtc.core.parser;
 using fenrilio.mtc.core.tcp;
 using System;
 using System.Collections.Generic;

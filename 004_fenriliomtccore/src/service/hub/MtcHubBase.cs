@@ -86,7 +86,7 @@ namespace fenrilio.mtc.core.service.hub
             {
                 string json = Utils.BytesToString(data);
                 HubSerialized hubData = Utils.JSONToObject<HubSerialized>(json);
-                if (hubData.RequestType == RequestType.AccessControl)
+                if (hubData.RequestType == RequestType.Command)
                 {
                     Response response = Utils.JSONToObject<Response>(json);
                     ConsoleWrite(string.Format("Data received from device client ({0})", client.ID), ConsoleColor.Green);
@@ -306,7 +306,7 @@ namespace fenrilio.mtc.core.service.hub
                         Id = personId,
                         Name = (string.IsNullOrEmpty(info.Name)) ? "-": info.Name,
                         Date = Convert.ToDateTime(info.Date),
-                        RegType = (int)RegisterType.QuickPass,
+                        RegType = (int)RegisterType.NoCard,
                         Temperature = personTemp,
                         EnvTemperature = personEnvTemp,
                         CondType = (int)condType,
@@ -576,7 +576,7 @@ namespace fenrilio.mtc.core.service.hub
 
                                 int time = Convert.ToInt32(assDate.ToString("HHmm"));
                                 succeed = dataController.UpdateOutgoingAssistance(
-                                    assistance.Id,
+                                    dataController.GetAssistance(empId.Value).Id,
                                     AssistanceState.Presented,
                                     RegisterMode.RfidCard,
                                     time

@@ -13,6 +13,7 @@ using System.Net.Sockets;
 using fenrilio.mtc.core.configuration;
 using fenrilio.mtc.core.controllers.interfaces;
 using fenrilio.mtc.core.log;
+using fenrilio.mtc.core.service.enums;
 using fenrilio.mtc.core.tcp;
 
 namespace fenrilio.mtc.core.controllers.tcp.client
@@ -72,7 +73,7 @@ namespace fenrilio.mtc.core.controllers.tcp.client
                 // If reading fails, the exception is logged and initialized stays false, so later
                 // Connect calls return null without touching the network.
                 this.configuration = Configuration.Read();
-                if (this.configuration.ServiceMode.Equals(Constants.Configuration.ServiceModeEnum.Agent))
+                if (this.configuration.ServiceMode == (int)ConnectionMode.Client)
                 {
                     this.WaitTimeForMoreData = 500;
                 }
@@ -119,7 +120,7 @@ namespace fenrilio.mtc.core.controllers.tcp.client
             }
             catch (Exception ex)
             {
-                Log.WriteIfExists("Error: ClientController. Connect", ex.Message);
+                Log.WriteIfExists("Error: ClientController. Connect", ex);
             }
             return null;
         }
@@ -156,7 +157,7 @@ namespace fenrilio.mtc.core.controllers.tcp.client
             }
             catch (Exception ex)
             {
-                Log.WriteIfExists("Error: ClientController. Connect", ex.Message);
+                Log.WriteIfExists("Error: ClientController. Connect", ex);
             }
             return null;
         }
