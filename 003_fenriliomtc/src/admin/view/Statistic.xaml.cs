@@ -111,7 +111,12 @@ namespace fenrilio.mtc.admin.view
                     ValueY = conditions[c] == TempCondition.normal ? t.Normal : conditions[c] == TempCondition.elevated ? t.Elevated : t.Critical,
                     Color = colors[c]
                 }).ToList();
-                MtcChart.Series[requestType.ToString() + c].Points.DataBind(items, "ValueX", "ValueY", "Color=Color");
+                DataPointCollection points = MtcChart.Series[requestType.ToString() + c].Points;
+                points.Clear();
+                foreach (ConItem item in items)
+                {
+                    points[points.AddXY(item.ValueX, item.ValueY)].Color = item.Color;
+                }
             }
         }
 
