@@ -94,7 +94,7 @@ namespace fenrilio.mtc.core.command
         /// Parses the reply line read for the command written to the given address and hands the
         /// Response on.
         /// </summary>
-        protected void PerformReply(string line, int address)
+        private void PerformReply(string line, int address)
         {
             int star = line.LastIndexOf('*');
             string body = star < 0 ? line : line.Substring(0, star);
