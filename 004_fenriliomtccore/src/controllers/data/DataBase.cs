@@ -161,9 +161,8 @@ namespace fenrilio.mtc.core.controllers.data
                         using (var sqlDataReader = cmd.ExecuteReader())
                         {
                             // When several rows match, each overwrites the previous one, so the
-                            // last row read wins. Null text columns become empty strings, but a
-                            // database NULL in a numeric column makes Convert throw; the method
-                            // then returns whichever row, if any, was read before.
+                            // last row read wins. Null text columns become empty strings, and a
+                            // mode still NULL (the exit of an entry-only row) reads as Unknown.
                             while (sqlDataReader.Read())
                             {
                                 assistance = new Assistance
@@ -176,8 +175,8 @@ namespace fenrilio.mtc.core.controllers.data
                                     EntryHour = Convert.ToString(sqlDataReader["HoraEntrada"]),
                                     ExitHour = Convert.ToString(sqlDataReader["HoraSalida"]),
                                     Observation = Convert.ToString(sqlDataReader["Observacion"]),
-                                    EntryMode = (RegisterMode)Convert.ToInt32(sqlDataReader["ModoEntrada"]),
-                                    ExitMode = (RegisterMode)Convert.ToInt32(sqlDataReader["ModoSalida"])
+                                    EntryMode = sqlDataReader["ModoEntrada"] is DBNull ? RegisterMode.Unknown : (RegisterMode)Convert.ToInt32(sqlDataReader["ModoEntrada"]),
+                                    ExitMode = sqlDataReader["ModoSalida"] is DBNull ? RegisterMode.Unknown : (RegisterMode)Convert.ToInt32(sqlDataReader["ModoSalida"])
                                 };
                             }
 
