@@ -1,6 +1,7 @@
 /*
  * Lets subclasses run SQL against a SQLite file under the configuration folder, opening a fresh
- * connection for each statement and closing it afterwards. Initialize empties the
+ * connection for each statement and closing it afterwards. A missing file is made from the
+ * schema shipped in the assembly (virtualrgi.sql). Initialize empties the
  * HistoricConnection table. The connection and its connection string are static, so every instance
  * and subclass shares them.
  */
@@ -22,13 +23,37 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
         /// <summary>
         /// Each new instance rewrites the shared connection string. The file is expected at
-        /// Data\virtualrgi.db under ConfigurationPath.
+        /// Data\virtualrgi.db under ConfigurationPath, and is made there when missing.
         /// </summary>
         public DataBase()
         {
             string path = Util.ConfigurationPath;
-            path = Path.Combine(path, @"Data\virtualrgi.db");
+            // The native SQLite library takes the path as it is, so it gets this system's separators.
+            path = Path.Combine(path, @"Data\virtualrgi.db").Replace('\\', Path.DirectorySeparatorChar);
             connectionString = string.Format("Data Source = {0}; Version = 3; New = False; Compress = True;", path);
+
+            if (!File.Exists(path))
+            {
+                CreateDataBase(path);
+            }
+        }
+
+        private static void CreateDataBase(string path)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (var reader = new StreamReader(typeof(DataBase).Assembly.GetManifestResourceStream("virtualrgi.sql")))
+                using (var newConnection = new SQLiteConnection(connectionString))
+                {
+                    newConnection.Open();
+                    using (SQLiteCommand command = new SQLiteCommand(reader.ReadToEnd(), newConnection))
+                    {
+                        command.ExecuteNonQuery();
+                    }
+                }
+            }
+            catch (Exception) { }
         }
         public void Initialize()
         {
