@@ -1,0 +1,162 @@
+using Fenrilio.Virtual.TORMENEX;
+using Fenrilio.Virtual.TORMENEX.controllers.data;
+using Fenrilio.Virtual.TORMENEX.controllers.data.model;
+using Fenrilio.Virtual.TORMENEX.enums;
+using Fenrilio.Virtual.TORMENEX.tcp.enums;
+using Fenrilio.Virtual.TORMENEX.util;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace Fenrilio.Tests
+{
+    public class TormenexTests
+    {
+        private static readonly string DbFile = Path.Combine(Util.ConfigurationPath, @"Data\virtualrgi.db").Replace('\\', Path.DirectorySeparatorChar);
+
+        /// <summary>A database fresh from the shipped schema, configured on free local ports.</summary>
+        private static (int master, int slave) FreshDataBase()
+        {
+            if (File.Exists(DbFile))
+                File.Delete(DbFile);
+            var config = new ServiceConfig();
+            config.MasterConfig = new MasterConfig { TcpPort = FreePort(), ComPortName = "COMM", MasterConnection = "Tcp", InactiveTimeOut = 5 };
+            config.SlaveConfig = new SlaveConfig { TcpPort = FreePort(), ResponseTimeOut = 500, InactiveTimeOut = 5, MaxConn = 10 };
+            Assert.True(new DataController().AddServiceConfig(config));
+            return (config.MasterConfig.TcpPort, config.SlaveConfig.TcpPort);
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 5000)
+                Thread.Sleep(20);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void SlaveListenerCountsSlavesAndKeepsTheirHistory()
+        {
+            var ports = FreshDataBase();
+            var data = new DataController();
+            Assert.True(data.AddSlave(7, "Slave seven", true));
+            var service = new TORMENEXService();
+            service.Start();
+            try
+            {
+                Assert.Equal(ServerState.Started, service.State);
+                using (var first = new TcpClient("127.0.0.1", ports.slave))
+                using (var second = new TcpClient("127.0.0.1", ports.slave))
+                {
+                    WaitFor(() => service.SlaveActiveConnections == 2);
+
+                    // The first byte of a slave's frame is its number.
+                    first.GetStream().Write(new byte[] { 7, 0x41, 0x42 }, 0, 3);
+                    WaitFor(() => data.GetSlaveConnections().Count == 1);
+                    SlaveConnection row = data.GetSlaveConnections()[0];
+                    Assert.Equal(7, row.SlaveId);
+                    Assert.Equal("Slave seven", row.Description);
+                    Assert.Equal("127.0.0.1", row.IpAddress);
+                    Assert.Equal(1, service.SlaveTransmitConnections);
+
+                    first.Close();
+                    WaitFor(() => service.SlaveActiveConnections == 1);
+                    WaitFor(() => data.GetSlaveConnections().Count == 0);
+                    Assert.Equal(0, service.SlaveTransmitConnections);
+                }
+            }
+            finally
+            {
+                service.Stop();
+            }
+            Assert.Equal(ServerState.Stopped, service.State);
+        }
+
+        [Fact]
+        public void MadeUpKeyIsRefusedAndNotStored()
+        {
+            FreshDataBase();
+            var service = new TORMENEXService();
+
+            Assert.Matches(@"^\S{4}(-\S{4}){5}$", service.ActivationCode);
+            Assert.Equal(service.ActivationCode.ToUpper(), service.ActivationCode);
+            Assert.False(service.Activated);
+
+            Assert.False(service.Activate(service.ActivationCode, new string('a', 64)));
+            Assert.False(service.Activated);
+            Assert.Equal("", new DataController().GetProductKey());
+        }
+
+        [Fact]
+        public void MasterListenerStaysShutWithoutActivation()
+        {
+            var ports = FreshDataBase();
+            var service = new TORMENEXService();
+            service.Start();
+            try
+            {
+                Assert.False(service.Activated);
+                Assert.Equal(ports.master, service.MasterTcpPort);
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", ports.master).Close());
+                new TcpClient("127.0.0.1", ports.slave).Close();
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        [Fact]
+        public void DataControllerKeepsSlaveUserAndHistoryRows()
+        {
+            FreshDataBase();
+            var data = new DataController();
+
+            Assert.Equal(UserRole.Administrator, data.GetUsers().Single().Role);
+            Assert.True(data.AddUser("ana", "secret", UserRole.Operator));
+            Assert.False(data.AddUser("ana", "other", UserRole.Operator));
+            Assert.True(data.UpdateUser("ana", "secret2", UserRole.Administrator));
+            Assert.Equal("secret2", data.GetUser("ana").Password);
+            Assert.Equal(UserRole.Administrator, data.GetUser("ana").Role);
+            Assert.True(data.DeleteUser("ana"));
+            Assert.False(data.DeleteUser("ana"));
+
+            Assert.True(data.AddSlave(3, "three", true));
+            Assert.True(data.AddSlave(1, "one", false));
+            Assert.False(data.AddSlave(3, "again", true));
+            Assert.Equal(new[] { 1, 3 }, data.GetSlaves().Select(s => s.Number));
+            Assert.True(data.UpdateSlave(1, "uno", true));
+            Assert.Equal("uno", data.GetSlave(1).Description);
+            Assert.True(data.GetSlave(1).Active);
+
+            // Only a registered, active slave gets a history row.
+            Guid active = Guid.NewGuid(), unknown = Guid.NewGuid();
+            Assert.True(data.AddSlaveConnection(active, 3, "10.0.0.3", "01-01-2026 10:00:00", ""));
+            Assert.True(data.AddSlaveConnection(unknown, 9, "10.0.0.9", "01-01-2026 10:00:00", ""));
+            Assert.Single(data.GetSlaveConnections());
+            Assert.True(data.UpdateSlaveConnection(3, "10.0.0.4", "01-01-2026 11:00:00", "late"));
+            SlaveConnection row = data.GetSlaveConnections(active).Single();
+            Assert.Equal(("three", "10.0.0.4", "01-01-2026 10:00:00", "01-01-2026 11:00:00", "late"),
+                         (row.Description, row.IpAddress, row.ConnectionDate, row.LastConnectionDate, row.Comment));
+            Assert.True(data.DeleteSlaveConnection(active));
+            Assert.Empty(data.GetSlaveConnections());
+
+            Assert.True(data.DeleteSlave(3));
+            Assert.Equal(new[] { 1 }, data.GetSlaves().Select(s => s.Number));
+        }
+    }
+}
