@@ -2,8 +2,8 @@
  * Lets subclasses run SQL against a SQLite file under the configuration folder, opening a fresh
  * connection for each statement and closing it afterwards. A missing file is made from the
  * schema shipped in the assembly (virtualrgi.sql). Initialize empties the
- * HistoricConnection table. The connection and its connection string are static, so every instance
- * and subclass shares them.
+ * HistoricConnection table. The connection string is static, so every instance and subclass shares
+ * it, and each thread has its own connection.
  */
 using System;
 using System.Data.SQLite;
@@ -16,8 +16,10 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
     {
         /// <summary>
         /// Replaced on every GetConnection call, and set to null when opening fails, which
-        /// ExecuteQuery checks.
+        /// ExecuteQuery checks. One per thread, so that the relay's threads and the web API's
+        /// don't close each other's connection.
         /// </summary>
+        [ThreadStatic]
         protected static SQLiteConnection connection;
         private static string connectionString = "";
 
