@@ -15,9 +15,15 @@ using Xunit;
 
 namespace Fenrilio.Tests
 {
-    public class TormenexTests
+    public class TormenexTests : IDisposable
     {
         private static readonly string DbFile = Path.Combine(Util.ConfigurationPath, @"Data\virtualrgi.db").Replace('\\', Path.DirectorySeparatorChar);
+
+        /// <summary>The next run of the service starts from the shipped schema and its defaults.</summary>
+        public void Dispose()
+        {
+            File.Delete(DbFile);
+        }
 
         /// <summary>A database fresh from the shipped schema, configured on free local ports.</summary>
         private static (int master, int slave) FreshDataBase()
