@@ -1,8 +1,9 @@
 /*
  * Lets subclasses run SQL against a SQLite file under the configuration folder, opening a fresh
- * connection for each statement and closing it afterwards. Initialize empties the
- * HistoricConnection table. The connection and its connection string are static, so every instance
- * and subclass shares them.
+ * connection for each statement and closing it afterwards. A missing file is made from the
+ * schema shipped in the assembly (virtualrgi.sql). Initialize empties the
+ * HistoricConnection table. The connection string is static, so every instance and subclass shares
+ * it, and each thread has its own connection.
  */
 using System;
 using System.Data.SQLite;
@@ -15,20 +16,46 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
     {
         /// <summary>
         /// Replaced on every GetConnection call, and set to null when opening fails, which
-        /// ExecuteQuery checks.
+        /// ExecuteQuery checks. One per thread, so that the relay's threads and the web API's
+        /// don't close each other's connection.
         /// </summary>
+        [ThreadStatic]
         protected static SQLiteConnection connection;
         private static string connectionString = "";
 
         /// <summary>
         /// Each new instance rewrites the shared connection string. The file is expected at
-        /// Data\virtualrgi.db under ConfigurationPath.
+        /// Data\virtualrgi.db under ConfigurationPath, and is made there when missing.
         /// </summary>
         public DataBase()
         {
             string path = Util.ConfigurationPath;
-            path = Path.Combine(path, @"Data\virtualrgi.db");
+            // The native SQLite library takes the path as it is, so it gets this system's separators.
+            path = Path.Combine(path, @"Data\virtualrgi.db").Replace('\\', Path.DirectorySeparatorChar);
             connectionString = string.Format("Data Source = {0}; Version = 3; New = False; Compress = True;", path);
+
+            if (!File.Exists(path))
+            {
+                CreateDataBase(path);
+            }
+        }
+
+        private static void CreateDataBase(string path)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (var reader = new StreamReader(typeof(DataBase).Assembly.GetManifestResourceStream("virtualrgi.sql")))
+                using (var newConnection = new SQLiteConnection(connectionString))
+                {
+                    newConnection.Open();
+                    using (SQLiteCommand command = new SQLiteCommand(reader.ReadToEnd(), newConnection))
+                    {
+                        command.ExecuteNonQuery();
+                    }
+                }
+            }
+            catch (Exception) { }
         }
         public void Initialize()
         {
