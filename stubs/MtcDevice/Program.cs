@@ -186,8 +186,8 @@ namespace MtcDevice
                     else
                         d.Reads.Enqueue(f);
                     Monitor.PulseAll(sync);
+                    Console.WriteLine("device {0}: {1}", address, d.Passed == f ? "quick pass" : "card " + f[1] + " read");
                 }
-                Console.WriteLine("device {0}: {1}", address, d.PassOpen ? "quick pass" : "card " + f[1] + " read");
             }
         }
     }
