@@ -731,6 +731,10 @@ namespace fenrilio.mtc.core.service.client
 
                             FreePass.Info = receivedInfo;
                             FreePass.Write(ComPort, address);
+                            while (!QuickPassProcessExecuted)
+                            {
+                                Thread.Sleep(100);
+                            }
                             if (!QuickPassProcessTimeOut)
                             {
                                 try
