@@ -17,6 +17,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using fenrilio.mtc.core.configuration;
+using fenrilio.mtc.core.controllers.data.model;
+using fenrilio.mtc.core.controllers.tcp.enums;
+using fenrilio.mtc.core.controllers.tcp.server.model;
 using fenrilio.mtc.core.controllers.terminal;
 using Xunit;
 
@@ -27,6 +30,7 @@ namespace Fenrilio.Tests
         public static readonly string Root = FindRoot();
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "mtc-" + Guid.NewGuid().ToString("N"));
         public readonly int TerminalPort = FreePort();
+        public readonly int HubPort;
         public readonly StringBuilder DeviceLog = new StringBuilder();
         public readonly StringBuilder ServiceLog = new StringBuilder();
         private readonly List<Process> processes = new List<Process>();
@@ -36,16 +40,24 @@ namespace Fenrilio.Tests
         public string DataBase => Path.Combine(Folder, "Configuration", "Data", "mtc.db");
         public string LogFile => Path.Combine(Folder, "Configuration", "fenrilio.mtc.core.log");
 
-        /// <summary>Writes the configuration; with device addresses, starts the serial line and the stand-in.</summary>
+        /// <summary>
+        /// Writes the configuration (a hub listens on a free port, a client connects to hubPort);
+        /// with device addresses, starts the serial line and the stand-in.
+        /// </summary>
         public MtcServiceRig(int serviceMode, string deviceAddresses, int hubPort = 0)
         {
+            HubPort = hubPort == 0 ? FreePort() : hubPort;
             Directory.CreateDirectory(Path.Combine(Folder, "Configuration"));
             File.WriteAllText(LogFile, "");
             Configuration.Generate(Path.Combine(Folder, "Configuration", "configuration.xml"), new Configuration
             {
                 ServiceMode = serviceMode,
                 DeviceConfig = new DeviceConfig { DevicePort = Path.Combine(Folder, "x"), RequestInterval = 600 },
-                ServerConfig = new ServerConfig { Host = "127.0.0.1", TcpPort = hubPort, MaxConn = 10, RequestTimeOut = 3, InactiveTimeOut = 1 },
+                ServerConfig = new ServerConfig
+                {
+                    Host = "127.0.0.1", TcpPort = HubPort, MaxConn = 10, RequestTimeOut = 3, InactiveTimeOut = 1,
+                    SqlServerConnection = "server=127.0.0.1; uid=mtc; pwd=mtc; database=IntranetPortal; Connect Timeout=3"
+                },
                 TerminalConfig = new TerminalConfig { TcpPort = TerminalPort, MaxConn = 10, RequestInterval = 5 }
             });
             if (deviceAddresses != null)
@@ -59,10 +71,13 @@ namespace Fenrilio.Tests
         /// <summary>Starts the service and waits until it has built its database.</summary>
         public MtcServiceRig StartService()
         {
+            lock (ServiceLog) ServiceLog.Clear();
             service = Start("bash", $"{Root}/004_fenriliomtccore/service/mtc-service.sh {Folder}", ServiceLog);
             WaitFor(() => File.Exists(DataBase), 30, "the service's database");
             return this;
         }
+
+        public void WaitForTerminalServer() => WaitFor(() => Service.Contains($"(Port:{TerminalPort}) Listen..."), 20, "the terminal server");
 
         public void StopService()
         {
@@ -159,6 +174,47 @@ namespace Fenrilio.Tests
             }
         }
 
+        public List<Person> Today()
+        {
+            var terminal = TerminalController.Instance;
+            return Reply<List<Person>>(h => terminal.RegisterListArrived += h, h => terminal.RegisterListArrived -= h,
+                () => terminal.SendRequest(new TermRequest { RequestType = RequestType.RegisterTodayList }));
+        }
+
+        /// <summary>Today's registers of a card, asked of the terminal server until there are count of them.</summary>
+        public List<Person> WaitForRegisters(string card, int count)
+        {
+            List<Person> registers = null;
+            WaitFor(() => (registers = Today().Where(p => p.Id == card).ToList()).Count >= count, 20, $"{count} register(s) of card {card}");
+            return registers;
+        }
+
+        /// <summary>A quick pass on device 1 for a visitor; once the device is open, the line is typed to it (none: nobody passes).</summary>
+        public bool QuickPass(string visitor, string line, int seconds = 25)
+        {
+            var terminal = TerminalController.Instance;
+            var info = new QuickPassInfo { Device = new Device { SerialNumber = 1, TempMax = "37.50" }, Name = visitor, Document = "30111222", VisitReason = "Meeting" };
+            int opened = Count(Device, "open for a quick pass");
+            return Reply<bool>(h => terminal.QuickPassResultArrived += h, h => terminal.QuickPassResultArrived -= h, () =>
+            {
+                terminal.SendRequest(new TermRequestParametrized<QuickPassInfo> { RequestType = RequestType.QuickPass, Argument = info });
+                WaitFor(() => Count(Device, "open for a quick pass") > opened, 10, "FREEPASS");
+                if (line != null)
+                    Read(line);
+            }, seconds);
+        }
+
+        public bool ThresholdChange(string min, string max)
+        {
+            var terminal = TerminalController.Instance;
+            return Reply<bool>(h => terminal.ThresHoldChangeResultArrived += h, h => terminal.ThresHoldChangeResultArrived -= h,
+                () => terminal.SendRequest(new TermRequestParametrized<ThresholdInfo>
+                {
+                    RequestType = RequestType.TempThresHoldSync,
+                    Argument = new ThresholdInfo { Device = new Device { SerialNumber = 1, TempMin = min, TempMax = max } }
+                }), 15);
+        }
+
         public void Dispose()
         {
             TerminalController.Instance.Stop();
@@ -203,6 +259,8 @@ namespace Fenrilio.Tests
         {
             lock (log) return log.ToString();
         }
+
+        public static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
 
         private static string Tail(string text) => text.Length > 3000 ? text.Substring(text.Length - 3000) : text;
 

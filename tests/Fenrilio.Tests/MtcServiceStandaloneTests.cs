@@ -25,7 +25,7 @@ namespace Fenrilio.Tests
             Rig.Execute("insert into Device (SerialNum, Description, TempMin, TempMax) values (@p0, @p1, @p2, @p3)", 1, "Door", "28.00", "37.50");
             foreach (var card in Cards)
                 Rig.Execute("insert into Person (Rfid, Name) values (@p0, @p1)", card, "Person " + card);
-            Rig.WaitFor(() => Rig.Service.Contains("Listen..."), 20, "the terminal server");
+            Rig.WaitForTerminalServer();
             // The device added after the start is polled once a terminal asks for a DeviceSync.
             Terminal = Rig.Terminal();
             Terminal.SendRequest(new TermRequest { RequestType = RequestType.DeviceSync });
@@ -46,28 +46,18 @@ namespace Fenrilio.Tests
             terminal = fixture.Terminal;
         }
 
-        private List<Person> Today() => rig.Reply<List<Person>>(h => terminal.RegisterListArrived += h, h => terminal.RegisterListArrived -= h,
-            () => terminal.SendRequest(new TermRequest { RequestType = RequestType.RegisterTodayList }));
-
-        private List<Person> WaitForRegisters(string card, int count)
-        {
-            List<Person> registers = null;
-            rig.WaitFor(() => (registers = Today().Where(p => p.Id == card).OrderBy(p => p.RegId).ToList()).Count >= count, 20, $"{count} register(s) of card {card}");
-            return registers;
-        }
-
         [Fact]
         public void CardReadBecomesRegisterAfterFreeEntry_AlternatingIncomingAndOutgoing()
         {
             rig.Read("1,12345,36.5,24.0");
-            var first = WaitForRegisters("12345", 1)[0];
+            var first = rig.WaitForRegisters("12345", 1)[0];
             Assert.Equal("Person 12345", first.Name);
             Assert.Equal(0, first.RegType);   // Incoming
             Assert.Equal(0, first.CondType);  // normal
             Assert.Contains("entry freed for card 12345", rig.Device);
 
             rig.Read("1,12345,37.2,24.0");
-            var second = WaitForRegisters("12345", 2)[1];
+            var second = rig.WaitForRegisters("12345", 2)[1];
             Assert.Equal(1, second.RegType);  // Outgoing
             Assert.Equal(1, second.CondType); // elevated: 37.1 or more, under the device's TempMax
             Assert.Equal(2, rig.Query("select count(*) from Register where PersonId = @p0", 12345L)[0][0] is long n ? n : -1);
@@ -77,7 +67,7 @@ namespace Fenrilio.Tests
         public void TerminalServerAnswersEveryRequest()
         {
             rig.Read("1,12346,36.1,22.0");
-            WaitForRegisters("12346", 1);
+            rig.WaitForRegisters("12346", 1);
             var from = DateTime.Today.ToString("dd/MM/yyyy HH:mm");
             var to = DateTime.Today.AddDays(1).ToString("dd/MM/yyyy HH:mm");
 
@@ -118,31 +108,17 @@ namespace Fenrilio.Tests
         [Fact]
         public void QuickPassOpensTheDeviceAndStoresANoCardRegister()
         {
-            var info = new QuickPassInfo { Device = new Device { SerialNumber = 1, TempMax = "37.50" }, Name = "Visitor", Document = "30111222", VisitReason = "Meeting" };
-            var result = rig.Reply<bool>(h => terminal.QuickPassResultArrived += h, h => terminal.QuickPassResultArrived -= h, () =>
-            {
-                terminal.SendRequest(new TermRequestParametrized<QuickPassInfo> { RequestType = RequestType.QuickPass, Argument = info });
-                rig.WaitFor(() => rig.Device.Contains("open for a quick pass"), 10, "FREEPASS");
-                rig.Read("1,0,36.4,23.5");
-            }, 25);
-            Assert.True(result);
-            var register = Today().Single(p => p.Name == "Visitor");
+            Assert.True(rig.QuickPass("Visitor", "1,0,36.4,23.5"));
+            var register = rig.Today().Single(p => p.Name == "Visitor");
             Assert.Equal("0", register.Id);
             Assert.Equal(2, register.RegType); // NoCard
             Assert.Equal("30111222", register.Document);
         }
 
-        private bool ThresholdChange(string min, string max) => rig.Reply<bool>(h => terminal.ThresHoldChangeResultArrived += h, h => terminal.ThresHoldChangeResultArrived -= h,
-            () => terminal.SendRequest(new TermRequestParametrized<ThresholdInfo>
-            {
-                RequestType = RequestType.TempThresHoldSync,
-                Argument = new ThresholdInfo { Device = new Device { SerialNumber = 1, TempMin = min, TempMax = max } }
-            }), 15);
-
         [Fact]
         public void TempThresHoldSyncWritesTheLimitsAndUpdatesTheDevice()
         {
-            Assert.True(ThresholdChange("30.00", "38.00"));
+            Assert.True(rig.ThresholdChange("30.00", "38.00"));
             Assert.Contains("-> TEMPLIMITS1RD,30.00,38.00", rig.Device);
             var row = rig.Query("select TempMin, TempMax from Device where SerialNum = 1")[0];
             Assert.Equal(new object[] { "30.00", "38.00" }, row);
@@ -152,7 +128,7 @@ namespace Fenrilio.Tests
         public void TempThresHoldSyncAnswersFalseOnANokReply()
         {
             var before = rig.Query("select TempMin, TempMax from Device where SerialNum = 1")[0];
-            Assert.False(ThresholdChange("39.00", "38.00")); // the device refuses a minimum over the maximum
+            Assert.False(rig.ThresholdChange("39.00", "38.00")); // the device refuses a minimum over the maximum
             Assert.Contains("-> TEMPLIMITS1WR,NOK", rig.Device);
             Assert.Equal(before, rig.Query("select TempMin, TempMax from Device where SerialNum = 1")[0]);
         }
@@ -174,7 +150,7 @@ namespace Fenrilio.Tests
                 rig.StartService();
                 // Device 5 is in the database but not on the bus.
                 rig.Execute("insert into Device (SerialNum, Description, TempMin, TempMax) values (@p0, @p1, @p2, @p3)", 5, "Gone", "28.00", "37.50");
-                rig.WaitFor(() => rig.Service.Contains("Listen..."), 20, "the terminal server");
+                rig.WaitForTerminalServer();
                 rig.Terminal().SendRequest(new TermRequest { RequestType = RequestType.DeviceSync });
                 rig.WaitFor(() => rig.Query("select LocDevPortSt from LocalStatus").Any(r => (long)r[0] == 3), 20, "LocDevPortSt withoutTransmitting");
                 Assert.DoesNotContain("-> ENTRYGET", rig.Device);
