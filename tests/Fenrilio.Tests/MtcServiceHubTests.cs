@@ -5,6 +5,7 @@
  */
 using System;
 using System.Linq;
+using System.Threading;
 using fenrilio.mtc.core.controllers.tcp.enums;
 using fenrilio.mtc.core.controllers.tcp.server.model;
 using fenrilio.mtc.core.controllers.terminal;
@@ -115,6 +116,46 @@ namespace Fenrilio.Tests
             Assert.True(hub.ThresholdChange("30.00", "38.00"));
             Assert.Contains("-> TEMPLIMITS1RD,30.00,38.00", client.Device);
             Assert.Equal(new object[] { "30.00", "38.00" }, hub.Query("select TempMin, TempMax from Device where SerialNum = 1")[0]);
+        }
+    }
+
+    public class MtcServiceHubAwayTests
+    {
+        [Fact]
+        public void WhileTheHubIsAwayReadsWaitAndBufferedResponsesAreSentOnReconnect_ThenTheHubPushesTheClockInAnEvenHour()
+        {
+            using (var hub = new MtcServiceRig(1, null).StartService())
+            {
+                MtcHubFixture.Seed(hub);
+                using (var client = new MtcServiceRig(2, "1", hub.HubPort).StartService())
+                {
+                    client.WaitFor(() => client.Device.Contains("<- ENTRYGET,1*"), 30, "the client to poll device 1");
+                    hub.StopService();
+                    client.WaitFor(() => client.Service.Contains("Device client disconnected."), 20, "the client to see the hub go");
+
+                    // The client stops polling, so a read waits on the device; a response whose
+                    // sending failed waits in the client's Buffer table.
+                    client.Read("1,12347,36.5,24.0");
+                    var body = DateTime.Now.ToString("'ENTRYGET,'HH:mm:ss,dd/MM/yyyy',12348,36.6,24.0,0'");
+                    var crc = fenrilio.mtc.core.Utils.AsciiChecksum(body);
+                    client.Execute("insert into Buffer (RequestType, Name, Address, State, Body, CRC, StateCrc, Frame) values (0, 'ENTRYGET', 1, 0, @p0, @p1, 0, @p2)", body, crc, body + "*" + crc);
+                    int clockWrites = MtcServiceRig.Count(client.Device, "<- RTCWR,1,");
+
+                    hub.StartService();
+                    hub.WaitForTerminalServer();
+                    hub.Terminal();
+                    hub.WaitForRegisters("12348", 1);
+                    hub.WaitForRegisters("12347", 1);
+                    client.WaitFor(() => client.Query("select count(*) from Buffer")[0][0] is long n && n == 0, 10, "an empty Buffer");
+                    if (DateTime.Now.Hour % 2 == 0)
+                        client.WaitFor(() => MtcServiceRig.Count(client.Device, "<- RTCWR,1,") > clockWrites, 10, "the hub's clock push");
+                    else
+                    {
+                        Thread.Sleep(3000);
+                        Assert.Equal(clockWrites, MtcServiceRig.Count(client.Device, "<- RTCWR,1,"));
+                    }
+                }
+            }
         }
     }
 }
