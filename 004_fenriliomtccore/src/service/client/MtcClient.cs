@@ -131,6 +131,11 @@ namespace fenrilio.mtc.core.service.client
             if (Configuration.ServiceMode.Equals(2))
             {
                 client = ClientController?.Connect();
+                // No hub yet: keep trying, as after a lost connection.
+                if (client == null)
+                {
+                    ClientController_Disconnected(null);
+                }
             }
             else
             {
