@@ -122,16 +122,21 @@ namespace Fenrilio.Tests
     public class MtcServiceHubAwayTests
     {
         [Fact]
-        public void WhileTheHubIsAwayReadsWaitAndBufferedResponsesAreSentOnReconnect_ThenTheHubPushesTheClockInAnEvenHour()
+        public void AClientStartedBeforeTheHubConnects_ReadsWaitWhileTheHubIsAway_BufferedResponsesAreSentOnReconnect_TheHubPushesTheClockInAnEvenHour()
         {
-            using (var hub = new MtcServiceRig(1, null).StartService())
+            using (var hub = new MtcServiceRig(1, null))
             {
-                MtcHubFixture.Seed(hub);
                 using (var client = new MtcServiceRig(2, "1", hub.HubPort).StartService())
                 {
+                    hub.StartService();
+                    MtcHubFixture.Seed(hub);
+                    client.WaitFor(() => client.Service.Contains("Device client data received."), 20, "the client to connect and get the hub's device list");
+                    hub.WaitForTerminalServer();
+                    hub.Terminal().SendRequest(new TermRequest { RequestType = RequestType.DeviceSync });
                     client.WaitFor(() => client.Device.Contains("<- ENTRYGET,1*"), 30, "the client to poll device 1");
+                    int disconnections = MtcServiceRig.Count(client.Service, "Device client disconnected.");
                     hub.StopService();
-                    client.WaitFor(() => client.Service.Contains("Device client disconnected."), 20, "the client to see the hub go");
+                    client.WaitFor(() => MtcServiceRig.Count(client.Service, "Device client disconnected.") > disconnections, 20, "the client to see the hub go");
 
                     // The client stops polling, so a read waits on the device; a response whose
                     // sending failed waits in the client's Buffer table.
