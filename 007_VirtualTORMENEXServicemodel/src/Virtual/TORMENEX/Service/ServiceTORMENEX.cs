@@ -253,14 +253,14 @@ namespace Virtual.TORMENEX.Service
       //Consultas el usuario en la base de datos
       Fenrilio.Virtual.TORMENEX.controllers.data.model.UserInfo userInfo = datacontroller.GetUser(user.Name);
       
-      UserRole userRole = UserRole.NOT_DEFINED;
+      UserRole userRole = UserRole.None;
       switch (user.Role)
       {
         case "Administrator":
-          userRole = UserRole.ADMINISTRATOR;
+          userRole = UserRole.Administrator;
           break;
         case "Operator":
-          userRole = UserRole.OPERATOR;
+          userRole = UserRole.Operator;
           break;
       }
 
@@ -354,14 +354,14 @@ namespace Virtual.TORMENEX.Service
     {
       TORMENEXService tormenexService = TORMENEXService.Instance;
 
-      TrafficFormat trafficFormat = TrafficFormat.ASCII;
+      TrafficFormat trafficFormat = TrafficFormat.Ascii;
       switch (format)
       {
         case "A":
-          trafficFormat = TrafficFormat.ASCII;
+          trafficFormat = TrafficFormat.Ascii;
           break;
         case "H":
-          trafficFormat = TrafficFormat.HEXADECIMAL;
+          trafficFormat = TrafficFormat.Hexa;
           break;
       }
       List<Traffic> list = tormenexService.GetLastTrafficList(trafficFormat);
@@ -416,6 +416,8 @@ namespace Virtual.TORMENEX.Service
       TORMENEXService tormenexService = TORMENEXService.Instance;
       if (tormenexService.State == ServerState.Stopped)
       {
+        // Stop detached the controllers' handlers: set the service up again, as Activate does.
+        tormenexService.Initialize();
         tormenexService.Start();
       }
 
@@ -487,10 +489,10 @@ namespace Virtual.TORMENEX.Service
         string masterCommInfo = "";
         switch (service.MasterConnectionType)
         {
-          case MasterConnection.LAN:
+          case MasterConnection.Tcp:
             masterCommInfo = traffic.MasterIP;
             break;
-          case MasterConnection.SERIALPORT:
+          case MasterConnection.Serial:
             masterCommInfo = service.MasterSerialCom;
             break;
         }
