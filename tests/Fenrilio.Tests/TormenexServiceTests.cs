@@ -27,14 +27,14 @@ namespace Fenrilio.Tests
             public void End() { OnStop(); }
         }
 
+        private static readonly string DbFile = Path.Combine(Util.ConfigurationPath, @"Data\virtualrgi.db").Replace('\\', Path.DirectorySeparatorChar);
         private readonly HostedProgram program = new HostedProgram();
         public readonly int SlavePort = FreePort(), MasterPort = FreePort();
 
         public TormenexServiceHost()
         {
-            string db = Path.Combine(Util.ConfigurationPath, @"Data\virtualrgi.db").Replace('\\', Path.DirectorySeparatorChar);
-            if (File.Exists(db))
-                File.Delete(db);
+            if (File.Exists(DbFile))
+                File.Delete(DbFile);
             Assert.True(new DataController().AddServiceConfig(new ServiceConfig
             {
                 MasterConfig = new MasterConfig { TcpPort = MasterPort, ComPortName = "COMM", MasterConnection = "Tcp", InactiveTimeOut = 5 },
@@ -43,9 +43,11 @@ namespace Fenrilio.Tests
             program.Begin();
         }
 
+        /// <summary>Stops the program and removes the database, so later runs start from the shipped schema.</summary>
         public void Dispose()
         {
             program.End();
+            File.Delete(DbFile);
         }
 
         private static int FreePort()
