@@ -282,8 +282,6 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             }
             catch
             {
-                // EndAccept fails on a socket closed by Stop: free the mutex, or a later start accepts no more connections.
-                PrivateMutex.ReleaseMutex();
                 Trace("Enqueue connection fail!");
                 Console.WriteLine("Enqueue connection fail!");
             }
