@@ -1,9 +1,10 @@
 /*
  * One connected TCP peer, in the design of the relay service's socket client. Initialize starts two
- * threads: one reads the incoming bytes and raises DataReceived once per burst, the other counts
- * down a request timer and an inactivity timer in 10 ms steps. SendData arms the request timer; a
- * received byte disarms it and refills the inactivity timer. An inactivity timeout or a peer close
- * leads to Disconnect, which closes the socket once and raises Disconnected.
+ * threads: one reads the incoming bytes and raises DataReceived once per message of each burst,
+ * the other counts down a request timer and an inactivity timer in 10 ms steps. SendData arms the
+ * request timer; a received byte disarms it and refills the inactivity timer. An inactivity
+ * timeout or a peer close leads to Disconnect, which closes the socket once and raises
+ * Disconnected.
  */
 using System;
 using System.Collections.Generic;
@@ -119,7 +120,7 @@ namespace fenrilio.mtc.core.tcp
 
         /// <summary>
         /// Reads all that is available, waiting once WaitTimeForMoreData ms when the socket runs
-        /// dry, then raises DataReceived with the whole burst.
+        /// dry, then raises DataReceived with each message of the burst.
         /// </summary>
         private void ReadBurst()
         {
@@ -144,8 +145,44 @@ namespace fenrilio.mtc.core.tcp
                     moreData = true;
                 }
             }
-            if (buffer.Count > 0)
-                DataReceived?.Invoke(this, buffer.ToArray());
+            foreach (byte[] message in Messages(buffer.ToArray()))
+                DataReceived?.Invoke(this, message);
+        }
+
+        /// <summary>
+        /// Every message is one JSON object, and two sent at once may arrive in one burst: the
+        /// burst is cut after each object that closes at the top level.
+        /// </summary>
+        private static IEnumerable<byte[]> Messages(byte[] burst)
+        {
+            int depth = 0, start = 0;
+            bool inString = false, escaped = false;
+            for (int i = 0; i < burst.Length; i++)
+            {
+                char c = (char)burst[i];
+                if (inString)
+                {
+                    if (escaped) escaped = false;
+                    else if (c == '\\') escaped = true;
+                    else if (c == '"') inString = false;
+                }
+                else if (c == '"') inString = true;
+                else if (c == '{') depth++;
+                else if (c == '}' && --depth == 0)
+                {
+                    yield return Part(burst, start, i + 1);
+                    start = i + 1;
+                }
+            }
+            if (start < burst.Length)
+                yield return Part(burst, start, burst.Length);
+        }
+
+        private static byte[] Part(byte[] burst, int from, int to)
+        {
+            byte[] part = new byte[to - from];
+            Array.Copy(burst, from, part, 0, part.Length);
+            return part;
         }
 
         private void TimeOutController()

@@ -1,14 +1,17 @@
 /*
  * SQLite base of DataController: a fresh connection per call to Data/mtc.db under
  * Utils.ConfigurationPath, closed by the caller and kept afterwards (LocalStatusMonitor checks
- * that it is closed). A machine without the file gets it on first use, built from the schema.sql
- * shipped in this assembly. The SQL Server attendance methods come from DataBase.
+ * that it is closed). One DataController serves several threads (timer, serial port, terminal
+ * server), so each thread keeps its own: no call opens, uses or closes another thread's. A
+ * machine without the file gets it on first use, built from the schema.sql shipped in this
+ * assembly. The SQL Server attendance methods come from DataBase.
  */
 using fenrilio.mtc.core.interfaces;
 using fenrilio.mtc.core.log;
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Threading;
 
 namespace fenrilio.mtc.core.controllers.data
 {
@@ -16,7 +19,14 @@ namespace fenrilio.mtc.core.controllers.data
     {
         private static readonly object sync = new object();
 
-        protected SQLiteConnection connection;
+        private readonly ThreadLocal<SQLiteConnection> connections =
+            new ThreadLocal<SQLiteConnection>(() => new SQLiteConnection(ConnectionString(DataBasePath)));
+
+        protected SQLiteConnection connection
+        {
+            get { return connections.Value; }
+            set { connections.Value = value; }
+        }
 
         public SQLiteConnection Connection
         {
