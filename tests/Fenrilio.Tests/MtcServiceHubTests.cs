@@ -134,6 +134,8 @@ namespace Fenrilio.Tests
                     hub.WaitForTerminalServer();
                     hub.Terminal().SendRequest(new TermRequest { RequestType = RequestType.DeviceSync });
                     client.WaitFor(() => client.Device.Contains("<- ENTRYGET,1*"), 30, "the client to poll device 1");
+                    // The client's own clock write, once after its first poll, may still be to come.
+                    client.WaitFor(() => client.Device.Contains("<- RTCWR,1,"), 20, "the client's first clock write");
                     int disconnections = MtcServiceRig.Count(client.Service, "Device client disconnected.");
                     hub.StopService();
                     client.WaitFor(() => MtcServiceRig.Count(client.Service, "Device client disconnected.") > disconnections, 20, "the client to see the hub go");
