@@ -5,14 +5,12 @@
  * connection counts as a duplicated slave, and no answer within the slave response timeout counts
  * as a request timeout. The slave's number is the first byte of its answer. Each exchange is
  * recorded as a Traffic, and each slave connection that sends data gets a HistoricConnection row.
- * The licence (activation code from the hardware, product key) is worked out as MasterController
- * does it.
+ * The licence (activation code from the hardware, product key) is MasterController's.
  */
 using Fenrilio.Virtual.TORMENEX.controllers;
 using Fenrilio.Virtual.TORMENEX.controllers.data;
 using Fenrilio.Virtual.TORMENEX.controllers.data.model;
 using Fenrilio.Virtual.TORMENEX.enums;
-using Fenrilio.Virtual.TORMENEX.lic;
 using Fenrilio.Virtual.TORMENEX.log;
 using Fenrilio.Virtual.TORMENEX.models.data.service;
 using Fenrilio.Virtual.TORMENEX.monitor;
@@ -20,7 +18,6 @@ using Fenrilio.Virtual.TORMENEX.tcp.enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Timers;
 
 namespace Fenrilio.Virtual.TORMENEX
@@ -48,8 +45,8 @@ namespace Fenrilio.Virtual.TORMENEX
 
         #region Properties
         public MasterConnection MasterConnectionType { get; protected set; }
-        public bool Activated { get; protected set; }
-        public string ActivationCode { get; protected set; }
+        public bool Activated => masterController?.Activated ?? false;
+        public string ActivationCode => masterController?.ActivationCode;
         public ServerState State => slaveController?.State ?? ServerState.Stopped;
         public string MasterSerialCom => configuration?.MasterConfig.ComPortName;
         public int MasterTcpPort => configuration?.MasterConfig.TcpPort ?? 0;
@@ -117,27 +114,17 @@ namespace Fenrilio.Virtual.TORMENEX
             }
         }
 
+        /// <summary>
+        /// The master controller works out the activation code and checks the stored product key.
+        /// </summary>
         protected void ManageLic()
         {
             try
             {
-                string processorId = "BFEBFBFF000306C3";
-
-                try
-                {
-                    processorId = HwInfo.GetProcessorId();
-                }
-                catch { }
-                string hddSerialNo = HwInfo.GetHDDSerialNo();
-                string macAddress = HwInfo.GetMACAddress();
-
-                string code = $"{processorId.Substring(0, 4)}-{hddSerialNo.Substring(hddSerialNo.Length - 4, 4)}-{macAddress.Substring(macAddress.Length - 4, 4)}-{processorId.Substring(processorId.Length - 4, 4)}-{hddSerialNo.Substring(0, 4)}-{macAddress.Substring(0, 4)}";
-                ActivationCode = code.ToUpper();
-                GenerateProductKey(ActivationCode);
+                masterController.Initialize();
             }
             catch (Exception ex)
             {
-                Activated = false;
                 Log.WriteIfExists("TORMENEXBase -> ManageLic failed.", ex);
             }
         }
@@ -149,16 +136,10 @@ namespace Fenrilio.Virtual.TORMENEX
         {
             try
             {
-                string productKey;
-                using (SHA256 sha256 = SHA256.Create())
-                {
-                    productKey = HashGen.GetHash(sha256, CryptoGen.EncryptToBase64String(code));
-                }
-                Activated = dataController.GetProductKey().Equals(productKey);
+                masterController.GenerateProductKey(code);
             }
             catch (Exception ex)
             {
-                Activated = false;
                 Log.WriteIfExists("TORMENEXBase -> GenerateProductKey failed.", ex);
             }
         }
