@@ -22,6 +22,7 @@ using fenrilio.mtc.core.controllers.tcp.enums;
 using fenrilio.mtc.core.controllers.tcp.server.model;
 using fenrilio.mtc.core.controllers.terminal;
 using Xunit;
+using static Fenrilio.Tests.TestHelpers;
 
 namespace Fenrilio.Tests
 {
@@ -263,15 +264,6 @@ namespace Fenrilio.Tests
         public static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
 
         private static string Tail(string text) => text.Length > 3000 ? text.Substring(text.Length - 3000) : text;
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private static string FindRoot()
         {

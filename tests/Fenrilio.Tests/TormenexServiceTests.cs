@@ -11,6 +11,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using static Fenrilio.Tests.TestHelpers;
 
 namespace Fenrilio.Tests
 {
@@ -50,14 +51,6 @@ namespace Fenrilio.Tests
             File.Delete(DbFile);
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 
     public class TormenexServiceTests : IClassFixture<TormenexServiceHost>
@@ -86,13 +79,6 @@ namespace Fenrilio.Tests
             }
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 5000)
-                Thread.Sleep(50);
-            Assert.True(condition());
-        }
 
         [Fact]
         public void MadeUpKeyIsRefusedAndConfigurationStaysAsItWas()

@@ -12,6 +12,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
+using static Fenrilio.Tests.TestHelpers;
 
 namespace Fenrilio.Tests
 {
@@ -37,22 +38,6 @@ namespace Fenrilio.Tests
             return (config.MasterConfig.TcpPort, config.SlaveConfig.TcpPort);
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 5000)
-                Thread.Sleep(20);
-            Assert.True(condition());
-        }
 
         [Fact]
         public void SlaveListenerCountsSlavesAndKeepsTheirHistory()
