@@ -54,8 +54,8 @@ namespace fenrilio.mtc.adm.views
         {
             if (Validate())
             {
-                bool modify = People.FirstOrDefault(p => p.Id.Equals((long)Int32.Parse(txtRfid.Text))) != null;
-                int rfid = Convert.ToInt32(txtRfid.Text);
+                bool modify = People.FirstOrDefault(p => p.Id.Equals(Int64.Parse(txtRfid.Text))) != null;
+                long rfid = Convert.ToInt64(txtRfid.Text);
                 string name = txtName.Text;
 
                 bool success = false;
@@ -123,19 +123,20 @@ namespace fenrilio.mtc.adm.views
             {
                 if (MtcMessageBox.Show("El proceso eliminará todos los usuarios del sistema, desea continuar?", MsgType.Question) == MsgRes.Ok)
                 {
+                    OpenFileDialog load = new OpenFileDialog();
+                    load.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    load.Filter = "Archivo CSV | *.csv";
+                    DialogResult res = load.ShowDialog();
+
                     DataController data = new DataController();
-                    bool success = data.ExecuteQuery("delete from Person");
+                    bool success = res != System.Windows.Forms.DialogResult.OK || data.ExecuteQuery("delete from Person");
                     if (success)
                     {
-                        OpenFileDialog load = new OpenFileDialog();
-                        load.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                        load.Filter = "Archivo CSV | *.csv";
-                        DialogResult res = load.ShowDialog();
-
                         List<PersonInfo> list = new List<PersonInfo>();
 
                         if (res == System.Windows.Forms.DialogResult.OK)
                         {
+                            hasChanged = true;
                             success = true;
                             using (StreamReader streamReader = new StreamReader(load.FileName))
                             {
@@ -150,7 +151,7 @@ namespace fenrilio.mtc.adm.views
                                             var lineItems = strRead.Split(';');
                                             if (lineItems.Length.Equals(2))
                                             {
-                                                int iRfid = Int32.Parse(lineItems[0].Trim());
+                                                long iRfid = Int64.Parse(lineItems[0].Trim());
                                                 string sName = lineItems[1].TrimEnd();
                                                 sName = sName.TrimStart();
                                                 PersonInfo person = new PersonInfo { Id = iRfid, Name = sName };
@@ -168,12 +169,11 @@ namespace fenrilio.mtc.adm.views
 
                             foreach (var person in list)
                             {
-                                success = success && data.AddUser(person.Id, person.Name);
+                                success = data.AddUser(person.Id, person.Name) && success;
                             }
 
                             if (success)
                             {
-                                hasChanged = true;
                                 MtcMessageBox.Show("El proceso finalizó con éxito", MsgType.Info);
                             }
                             else
@@ -219,7 +219,7 @@ namespace fenrilio.mtc.adm.views
 
         private bool Validate()
         {
-            bool success = Regex.IsMatch(txtRfid.Text, @"^\d+$");
+            bool success = Regex.IsMatch(txtRfid.Text, @"^\d+$") && long.TryParse(txtRfid.Text, out _);
 
             if (!success)
                 MtcMessageBox.Show("Debe ingresar un número de tarjeta válido", MsgType.Error);
