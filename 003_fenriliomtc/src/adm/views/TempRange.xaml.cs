@@ -77,8 +77,13 @@ namespace fenrilio.mtc.adm.views
         //Menu salir
         private void MenuItem_Click_Exit(object sender, RoutedEventArgs e)
         {
-            this.clientController.ThresHoldChangeResultArrived -= ClientController_ThresHoldChangeResultArrived;
             this.Close();
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            MtcProgressTimeOutTimer.Enabled = false;
+            this.clientController.ThresHoldChangeResultArrived -= ClientController_ThresHoldChangeResultArrived;
         }
 
         //Guardar temp
@@ -241,7 +246,7 @@ namespace fenrilio.mtc.adm.views
                 MtcMessageBox.Show("El límite máximo de temperatura no es válido (admisible 37,5 ºC a 39 ºC)", MsgType.Error);
                 result = false;
             }
-            if(valid)
+            if(valid && result)
             {
                 //puede ser su valor en rango, verificar que sea superior a la temp min.
                 string tmin = $"{txtTempMin.Text},{txtTempMinDec.Text}";
