@@ -312,6 +312,11 @@ namespace fenrilio.mtc.admin
 
         private void Terminal_LoadRegisterList(List<Person> list)
         {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.Invoke(new Action<List<Person>>(Terminal_LoadRegisterList), list);
+                return;
+            }
             People.Clear();
             foreach (Person person in list)
             {
@@ -332,6 +337,11 @@ namespace fenrilio.mtc.admin
 
         private void Terminal_AddLastRegister(Person person)
         {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.Invoke(new Action<Person>(Terminal_AddLastRegister), person);
+                return;
+            }
             PersonItem pp = People.FirstOrDefault(p => p.Id.Equals(person.TagId) && p.Date.Equals(person.Date));
 
             if (pp == null)
@@ -344,6 +354,11 @@ namespace fenrilio.mtc.admin
 
         private void Terminal_ClearRegister()
         {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.Invoke(new Action(Terminal_ClearRegister));
+                return;
+            }
             People.Clear();
             SetDataGrid(DataGrid, People);
         }
