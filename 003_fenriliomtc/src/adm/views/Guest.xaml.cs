@@ -94,9 +94,13 @@ namespace fenrilio.mtc.adm.views
         private void MenuItem_Click_Exit(object sender, RoutedEventArgs e)
         {
             setLastDeviceselected();
+            Close();
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
             MtcProgressTimeOutTimer.Enabled = false;
             clientController.QuickPassResultArrived -= ClientController_QuickPassResultArrived;
-            Close();
         }
 
         private void setLastDeviceselected()

@@ -89,8 +89,13 @@ namespace fenrilio.mtc.adm.views
         {
             setLastDeviceselected();
 
-            clientController.QuickPassResultArrived -= ClientController_QuickPassResultArrived;
             this.Close();
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            MtcProgressTimeOutTimer.Enabled = false;
+            clientController.QuickPassResultArrived -= ClientController_QuickPassResultArrived;
         }
 
         /// <summary>

@@ -52,9 +52,13 @@ namespace fenrilio.mtc.admin.view
 
         private void MenuItem_Click_Exit(object sender, RoutedEventArgs e)
         {
+            this.Close();
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
             if (clientController != null)
                 clientController.ReportRegisterListArrived -= ClientController_RegisterListArrived;
-            this.Close();
         }
 
         private void MenuItem_Click_Search(object sender, RoutedEventArgs e)
