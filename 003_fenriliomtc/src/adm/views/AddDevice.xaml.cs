@@ -143,7 +143,7 @@ namespace fenrilio.mtc.adm.views
 
         private bool Validate()
         {
-            bool success = Regex.IsMatch(txtSerialNum.Text, @"^\d+$");
+            bool success = Regex.IsMatch(txtSerialNum.Text, @"^\d+$") && int.TryParse(txtSerialNum.Text, out _);
 
             if (!success)
                 MtcMessageBox.Show("Debe ingresar un número de serie válido (0-9999)", MsgType.Error);

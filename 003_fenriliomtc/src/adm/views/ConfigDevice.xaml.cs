@@ -169,7 +169,7 @@ namespace fenrilio.mtc.adm.views
             if (c.ServiceMode == 3)
             {
                 int ports_1 = c.ServerConfig.TcpPort;
-                int ports_2 = Convert.ToInt32(txtTermPortLocal.Text);
+                int.TryParse(txtTermPortLocal.Text, out int ports_2);
                 if (!Regex.IsMatch(txtTermPortLocal.Text, pattern) || (Convert.ToInt32(txtTermPortLocal.Text) < 1024 || Convert.ToInt32(txtTermPortLocal.Text) > 49151))
                 {
                     MtcMessageBox.Show("El puerto ingresado no es válido (1024 a 49151)", MsgType.Error);

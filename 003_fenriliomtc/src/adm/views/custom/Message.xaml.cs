@@ -27,13 +27,13 @@ namespace fenrilio.mtc.adm.views.custom
                     MsgError.Content = message;
                     Error.Visibility = Visibility.Visible;
                     RespOk.Visibility = Visibility.Visible;
-                    System.Media.SystemSounds.Asterisk.Play();
+                    System.Media.SystemSounds.Hand.Play();
                     break;
                 case MsgType.Info:
                     MsgInfo.Content = message;
                     Info.Visibility = Visibility.Visible;
                     RespOk.Visibility = Visibility.Visible;
-                    System.Media.SystemSounds.Hand.Play();
+                    System.Media.SystemSounds.Asterisk.Play();
                     break;
                 case MsgType.Question:
                     MsgQuestion.Content = message;
