@@ -187,7 +187,7 @@ namespace fenrilio.mtc.adm.views
                     MtcMessageBox.Show("El puerto ingresado no es válido (1024 a 49151)", MsgType.Error);
                     res = false;
                 }
-                else if (Convert.ToInt32(txtTermPort.Text) == Convert.ToInt32(txtServerPort.Text))
+                else if (Regex.IsMatch(txtServerPort.Text, pattern) && Convert.ToInt32(txtTermPort.Text) == Convert.ToInt32(txtServerPort.Text))
                 {
                     MtcMessageBox.Show("Los puertos ingresados no pueden ser iguales", MsgType.Error);
                     res = false;
