@@ -5,6 +5,7 @@ using Fenrilio.Bsl.Control.interfaces;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 
 namespace Fenrilio.Bsl.Control
 {
@@ -62,6 +63,12 @@ namespace Fenrilio.Bsl.Control
         {
             if (UpdateTool != null)
             {
+                // Cada ejecución borra la herramienta al terminar (DeleteTemporary): la siguiente la vuelve a exportar
+                if (!File.Exists(UpdateTool.ToolPath))
+                {
+                    UpdateTool.Export();
+                }
+
                 string strArgument = "";
                 
                 foreach (ToolArgument t in arguments)

@@ -14,11 +14,11 @@ namespace Fenrilio.Tests
     {
         private const string TiTxt = "@C000\n31 40 00 04 B2 40 80 5A 20 01\n@FFFE\n00 C0\nq\n";
 
-        private static string Firmware(string content)
+        private static string Firmware(string content, string name = "firmware.txt")
         {
             string folder = Path.Combine(Path.GetTempPath(), "BslControlTests");
             Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, "firmware.txt");
+            string path = Path.Combine(folder, name);
             File.WriteAllText(path, content);
             return path;
         }
@@ -81,6 +81,28 @@ namespace Fenrilio.Tests
 
             Assert.True(result.Success, result.OutPutString);
             Assert.Equal(StatusError.NotError, result.Status);
+        }
+
+        [Fact]
+        public void Msp430UpdaterFlashesAFileWhosePathHasASpace()
+        {
+            Ports("COM3");
+
+            TaskResult result = new MSP430Updater(Microcontroller.SERIE54XXJTAG).Execute("COM3", Firmware(TiTxt, "firmware 2.txt"));
+
+            Assert.True(result.Success, result.OutPutString);
+        }
+
+        [Fact]
+        public void Msp430UpdaterFlashesAfterListingThePorts()
+        {
+            Ports("COM3");
+            var updater = new MSP430Updater(Microcontroller.SERIE54XXJTAG);
+
+            Assert.Single(updater.GetPortList());
+            TaskResult result = updater.Execute("COM3", Firmware(TiTxt));
+
+            Assert.True(result.Success, result.OutPutString);
         }
 
         [Theory]

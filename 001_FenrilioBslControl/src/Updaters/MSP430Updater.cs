@@ -3,7 +3,7 @@
  * GetPortList scans that output for ports, and Execute flashes, verifies and resets the board,
  * then turns the output into a result. Both parsers first remove every space and newline, so each
  * marker they look for is written without spaces. A flash counts as successful only when the
- * driver-closed marker appears and no known error pattern matches.
+ * driver-closed marker appears, no known error pattern matches and no Exit:59 appears.
  */
 using System;
 using System.Collections.Generic;
@@ -68,11 +68,11 @@ namespace Fenrilio.Bsl.Control.Updaters
         public TaskResult Execute(string com, string firmwarePath)
         {
             // Each name carries its own spacing, so the base Execute can join the names and values
-            // directly into one command line.
+            // directly into one command line; the firmware path is quoted, so a space in it does not split it.
             var args = new List<ToolArgument>() 
                    { new ToolArgument() { Name = " -i ", Value = com },  // COM
                     new ToolArgument() { Name = " -j ", Value = "fast" },    // Interface
-                    new ToolArgument() { Name = " -w ", Value = firmwarePath }, 
+                    new ToolArgument() { Name = " -w ", Value = "\"" + firmwarePath + "\"" }, 
                     new ToolArgument() { Name = " -v ", Value = "" }, 
                     new ToolArgument() { Name = " -s ", Value = "" }, 
                     new ToolArgument() { Name = " -z",  Value = "[RESET]"}};
@@ -86,11 +86,11 @@ namespace Fenrilio.Bsl.Control.Updaters
                 string str = ret.OutPutString.Replace(" ", "");
                 str = str.Replace(Environment.NewLine, "");
                 // This marker means a normal close, not an error; success needs it together with
-                // an Unknown status.
+                // an Unknown status and no Exit:59, which stays Unknown for a message not recognized.
                 bool driverErr = str.Contains("Driver:closed(Noerror)");
                 StatusError se = this.GetStatusError(str);
 
-                if (driverErr && se == StatusError.Unknown)
+                if (driverErr && se == StatusError.Unknown && !str.Contains("Exit:59"))
                 {
                     ret = new TaskResult()
                     {
