@@ -92,6 +92,11 @@ namespace Fenrilio.Compression
                 using (Process myProcess = Process.Start(processInfo))
                 {
                     myProcess.WaitForExit();
+
+                    if (myProcess.ExitCode != 0)
+                    {
+                        throw new IOException(string.Format("7-Zip failed with exit code {0}.", myProcess.ExitCode));
+                    }
                 }
             }
             catch

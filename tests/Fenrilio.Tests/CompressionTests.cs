@@ -59,6 +59,17 @@ namespace Fenrilio.Tests
         }
 
         [Fact]
+        public void DecompressThrowsOnAWrongPassword()
+        {
+            string package = Folder("wrong"), zip = Path.Combine(Folder("wrongzip"), "a.zip");
+            File.WriteAllText(Path.Combine(package, "a.txt"), "a");
+            ZipManager.Compress(package, zip, "right");
+
+            var e = Assert.Throws<IOException>(() => ZipManager.Decompress(zip, Folder("wrongout"), "wrong"));
+            Assert.Equal("7-Zip failed with exit code 2.", e.Message);
+        }
+
+        [Fact]
         public void CompressRefusesAPasswordWithAQuotationMark()
         {
             string package = Folder("quoted");
