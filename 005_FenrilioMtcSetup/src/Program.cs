@@ -56,9 +56,9 @@ namespace Fenrilio.Mtc.Setup
 
         private static void Install(string path)
         {
-            GrantAccess(Path.Combine(path));
-            GrantAccess(Path.Combine(path, "service"));
-            GrantAccess(ConfigurationPath());
+            GrantAccess(Path.Combine(path), FileSystemRights.ReadAndExecute);
+            GrantAccess(Path.Combine(path, "service"), FileSystemRights.ReadAndExecute);
+            GrantAccess(ConfigurationPath(), FileSystemRights.Modify);
 
             InstallService(path);
         }
@@ -75,10 +75,10 @@ namespace Fenrilio.Mtc.Setup
                 throw new Exception($"Error al instalar el servicio.\nDetalle: {ex.Message}.");
             }
 
-            // Agregar SID de Everyone:
+            // SYSTEM y Administradores con los permisos por defecto; Everyone consulta, inicia y detiene (la app de administración lo reinicia):
             try
             {
-                RunProcess("sc", args: "sdset \"Fenrilio Mtc Service\" D:(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;WD)S:(AU;FA;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;WD)");
+                RunProcess("sc", args: "sdset \"Fenrilio Mtc Service\" D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPWPLOCRRC;;;WD)S:(AU;FA;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;WD)");
             }
             catch (Exception ex)
             {
@@ -122,6 +122,11 @@ namespace Fenrilio.Mtc.Setup
             if (waitForExit)
             {
                 process.WaitForExit();
+
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception($"{filename} {args} terminó con el código {process.ExitCode}");
+                }
             }
         }
 
@@ -130,7 +135,7 @@ namespace Fenrilio.Mtc.Setup
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "FenrilioMtc\\Configuration\\");
         }
 
-        private static void GrantAccess(string file)
+        private static void GrantAccess(string file, FileSystemRights rights)
         {
             var info = new DirectoryInfo(file);
             var access = info.GetAccessControl();
@@ -140,7 +145,7 @@ namespace Fenrilio.Mtc.Setup
                     new SecurityIdentifier(
                         WellKnownSidType.WorldSid,
                         null),
-                    FileSystemRights.FullControl,
+                    rights,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.InheritOnly,
                     AccessControlType.Allow)

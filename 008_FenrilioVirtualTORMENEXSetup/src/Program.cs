@@ -160,10 +160,17 @@ namespace Fenrilio.Virtual.TORMENEX.Setup
         public static void RunProcess(string filename, bool waitForExit = true, string args = "")
         {
             var psi = new ProcessStartInfo { FileName = filename, Arguments = args, CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true };
-            var process = new Process() { StartInfo = psi };
-            process.Start();
+            using (var process = new Process() { StartInfo = psi })
+            {
+                process.Start();
 
-            if (waitForExit) process.WaitForExit();
+                if (waitForExit)
+                {
+                    process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    if (process.ExitCode != 0) throw new Exception(filename + " " + args + " terminó con el código " + process.ExitCode);
+                }
+            }
         }
     }
 }

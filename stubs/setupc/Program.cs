@@ -1,6 +1,6 @@
 // Stand-in for com0com's setupc.exe, which 008's installer runs from DIR\virtualPort to install the virtual serial port
 // pair. No driver is installed here: it says which step it was asked for and, for install, which port names.
-// It writes to stderr, because the installer redirects stdout and never reads it.
+// It writes to stderr, because the installer redirects stdout and shows none of it.
 using System;
 using System.Linq;
 
