@@ -11,6 +11,8 @@ using System.Threading.Tasks;
 using fenrilio.mtc.core.command;
 using fenrilio.mtc.core.command.enums;
 using fenrilio.mtc.core.command.model;
+using fenrilio.mtc.core.controllers.data.model;
+using fenrilio.mtc.core.controllers.staff;
 using Xunit;
 
 namespace Fenrilio.Tests
@@ -141,6 +143,63 @@ namespace Fenrilio.Tests
             Assert.Equal("12345", entryGet.Id);
             Assert.Equal("36.5", entryGet.Temperature);
             Assert.Equal(DeviceState.OperOK, entryGet.DevState);
+        }
+
+        [Fact]
+        public async Task UnreadableReplyIsNokAndFreesNoStaleEntry()
+        {
+            var entryGet = new ENTRYGET();
+            Response card = null;
+            entryGet.ResponseReceived += r => card = r;
+            var frames = Device("ENTRYGET,12:30:05,18/12/2026,12345,36.5,24.0*10", "FREEENTRY,OK*68");
+            Assert.True(entryGet.Write(port, 3));
+            await frames;
+
+            card = null;
+            frames = Device("ENTRYGET,12:31:00,18/12/2026*0F");
+            Assert.True(entryGet.Write(port, 3));
+            Assert.Equal("ENTRYGET,3*1D", Assert.Single(await frames));
+            Assert.NotNull(card);
+            Assert.Equal(RespState.NOK, card.State);
+            Assert.Equal("0", entryGet.Id);
+            Assert.Null(entryGet.Temperature);
+
+            var limitsRd = new TEMPLIMITS1RD();
+            Response limits = null;
+            limitsRd.ResponseReceived += r => limits = r;
+            frames = Device("TEMPLIMITS1RD,NOK*4B");
+            Assert.True(limitsRd.Write(port, 3));
+            Assert.Equal("TEMPLIMITS1RD,3*32", Assert.Single(await frames));
+            Assert.Equal(RespState.NOK, limits.State);
+        }
+
+        [Fact]
+        public async Task NegativeAcknowledgementIsNotOk()
+        {
+            var prodRst = new PRODRST();
+            var frames = Device("PRODRST,NOK*3A");
+            Assert.True(prodRst.Write(port, 6));
+            Assert.Equal("PRODRST,6*46", Assert.Single(await frames));
+            Assert.Equal(RespState.NOK, prodRst.State);
+
+            var rtcWr = new RTCWR();
+            frames = Device("RTCWR,NOK*26", "RTCWR,OK*68");
+            Assert.True(rtcWr.Write(port, 6, "12:30:05", "18/12/2026"));
+            Assert.Equal(RespState.NOK, rtcWr.State);
+            Assert.True(rtcWr.Write(port, 6, "12:30:05", "18/12/2026"));
+            Assert.Equal(RespState.OK, rtcWr.State);
+            Assert.Equal(new[] { "RTCWR,6,12:30:05,18/12/2026*53", "RTCWR,6,12:30:05,18/12/2026*53" }, await frames);
+
+            // A refused staff clear loads no cards: the run ends on its timeout.
+            var staff = new StaffController();
+            bool timedOut = false;
+            staff.StaffSyncTimeOut += () => timedOut = true;
+            frames = Device("STAFFCLR,NOK*7D");
+            staff.Execute(new StaffSyncArg { ComPort = port, Device = new Device { SerialNumber = 6 }, Cards = new List<long> { 12345 } });
+            Assert.Equal("STAFFCLR,6,1*1C", Assert.Single(await frames));
+            Assert.True(timedOut);
+            device.ReadTimeout = 500;
+            Assert.Throws<TimeoutException>(() => device.ReadLine());
         }
 
         [Fact]

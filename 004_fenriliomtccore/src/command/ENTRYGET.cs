@@ -87,6 +87,12 @@ namespace fenrilio.mtc.core.command
             }
             catch (Exception)
             {
+                // A reply that cannot be read is NOK and leaves no card, date or temperatures of
+                // the previous reply, so no entry is freed for it.
+                Id = "0";
+                Date = default(DateTime);
+                Temperature = EnvTemperature = null;
+                response.State = RespState.NOK;
             }
         }
 

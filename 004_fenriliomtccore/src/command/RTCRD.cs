@@ -59,6 +59,7 @@ namespace fenrilio.mtc.core.command
             catch (Exception ex)
             {
                 Log.WriteIfExists("Error: PerformResponse. ( " + Name + " )", ex);
+                response.State = RespState.NOK;
             }
         }
         #endregion

@@ -42,7 +42,7 @@ namespace fenrilio.mtc.core.command
         {
             try
             {
-                return data.Split('*')[0].Contains("OK") ? RespState.OK : RespState.NOK;
+                return data.Split('*')[0].Split(',').Contains("OK") ? RespState.OK : RespState.NOK;
             }
             catch
             {

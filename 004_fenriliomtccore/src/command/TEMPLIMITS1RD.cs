@@ -51,7 +51,7 @@ namespace fenrilio.mtc.core.command
             try
             {
                 // Field 0 is skipped. A body with fewer than three fields throws, and the
-                // exception is caught and logged, leaving the previous limits in place.
+                // exception is caught and logged: the previous limits stay and the reply is NOK.
                 String[] parameters = response.Body.Split(',');
                 this.TempMin = parameters[1];
                 this.TempMax = parameters[2];
@@ -59,6 +59,7 @@ namespace fenrilio.mtc.core.command
             catch (Exception ex)
             {
                 Log.WriteIfExists("Error: PerformResponse. ( " + Name + " )", ex);
+                response.State = RespState.NOK;
             }
         }
     }

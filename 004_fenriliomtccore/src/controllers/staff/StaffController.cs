@@ -164,16 +164,16 @@ namespace fenrilio.mtc.core.controllers.staff
         }
 
         /// <summary>
-        /// Reads StaffClear.Data directly two seconds after the clear. Only text containing OK
-        /// starts the first batch; otherwise nothing more is sent, and the sync timer started here
-        /// ends the run with StaffSyncTimeOut.
+        /// Reads StaffClear.Data directly two seconds after the clear. Only a reply with an OK field
+        /// before its checksum starts the first batch; otherwise (NOK or no reply) nothing more is
+        /// sent, and the sync timer started here ends the run with StaffSyncTimeOut.
         /// </summary>
         private void MtcStaffClearTimeOut_Elapsed(object sender, ElapsedEventArgs e)
         {
             MtcStaffClearTimeOut.Enabled = false;
             ConsoleWrite($"Staff clear time out elapsed. State: {StaffClear.Data}", ConsoleColor.Green);
             MtcStaffSyncTimeOut.Start();
-            if (StaffClear.Data.Contains("OK"))
+            if (StaffClear.Data.Split('*')[0].Split(',').Contains("OK"))
             {
                 totalSended = 0;
                 totalToSend = Cards.Count;
@@ -239,7 +239,7 @@ namespace fenrilio.mtc.core.controllers.staff
         /// <summary>
         /// Takes the second comma-separated field of the body as the number of cards the device
         /// holds; with 20 cards sent and 20 reported, StaffChange gets true. A body without that
-        /// field or with non-numeric text throws here, leaving executed false until the timeout.
+        /// field or with non-numeric text is a NOK reply, leaving executed false until the timeout.
         /// StaffChange needs a subscriber, because it is invoked without a null check.
         /// </summary>
         private void GetInc_ResponseReceived(Response response)
