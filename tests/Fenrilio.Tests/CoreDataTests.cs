@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using fenrilio.mtc.core;
 using fenrilio.mtc.core.command.enums;
 using fenrilio.mtc.core.configuration;
@@ -72,6 +74,23 @@ namespace Fenrilio.Tests
             Assert.Null(data.GetLastIncoming(1002));
             Assert.Equal(3, data.GetRegisterList().Count);
             Assert.Single(data.GetRegisterList(now.AddDays(-2), now.AddDays(-1)));
+        }
+
+        [Fact]
+        public void TodaysIncomingIsFoundOnAMonthFirstThread()
+        {
+            DateTime now = DateTime.Today.AddHours(8);
+            Assert.True(data.AddRegister(Register(1001, now, RegisterType.Incoming, TempCondition.normal)));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                Assert.Equal(now, data.GetLastIncoming(1001)?.Date);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

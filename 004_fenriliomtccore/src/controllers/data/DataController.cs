@@ -569,7 +569,7 @@ namespace fenrilio.mtc.core.controllers.data
                         }
 #pragma warning restore CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
                     }
-
+                    connection.Close();
                 }
                 return empId;
             }
@@ -1053,7 +1053,7 @@ namespace fenrilio.mtc.core.controllers.data
                         {
                             while (reader.Read())
                             {
-                                DateTime date = Convert.ToDateTime(reader.GetString(2));
+                                DateTime date = Convert.ToDateTime(reader.GetString(2), new CultureInfo("es-AR"));
                                 if (DateTime.Today.ToString("ddMMyyyy").Equals(date.ToString("ddMMyyyy")))
                                 {
                                     Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
