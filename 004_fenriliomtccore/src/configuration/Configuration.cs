@@ -52,7 +52,10 @@ namespace fenrilio.mtc.core.configuration
                     TcpPort = 9095,
                     RequestInterval = 5
                 };
-                Generate(filePath, config);
+                if (Generate(filePath, config).Length == 0)
+                {
+                    throw new IOException("The default configuration could not be written to " + filePath);
+                }
             }
         }
         public static String Generate(String fullPath)

@@ -90,6 +90,7 @@ namespace fenrilio.mtc.core.controllers.usb {
 		/// <returns><c>true</c> if is enabled; otherwise, <c>false</c>.</returns>
 		public Boolean IsEnable() {
 			if (this.isAdmin) {
+				this.Regkey?.Close();
 				this.Regkey = Registry.LocalMachine.OpenSubKey(this.Regpath, true);
 				return Convert.ToInt32(this.Regkey.GetValue("Start")) == 3;
 			} else {
@@ -114,13 +115,16 @@ namespace fenrilio.mtc.core.controllers.usb {
 
 		private void SetValues() {
 			if (this.isAdmin) {
+				this.Regkey?.Close();
 				this.Regkey = Registry.LocalMachine.OpenSubKey(this.Regpath, true);
 				this.Regkey.SetValue("Start", this.rValue);
+				this.RegKey2?.Close();
 				this.RegKey2 = Registry.LocalMachine.OpenSubKey(this.ReadAndWriteRegPath2, true);
 				// Creating StorageDevicePolicies first makes sure the OpenSubKey below finds it,
 				// since OpenSubKey returns null for a missing key.
-				this.RegKey2.CreateSubKey("StorageDevicePolicies");
+				this.RegKey2.CreateSubKey("StorageDevicePolicies").Close();
 
+				this.RegKey2.Close();
 				this.RegKey2 = Registry.LocalMachine.OpenSubKey(this.ReadAndWriteRegPath, true);
 				this.RegKey2.SetValue("WriteProtect", this.rsvalue);
 			}

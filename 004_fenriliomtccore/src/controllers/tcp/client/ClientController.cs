@@ -5,7 +5,7 @@
  * socket in a Client carrying the configured request and inactivity timeouts, and passes that
  * client's sent, received and disconnected events on through this controller's own events.
  * SendData and Disconnect act only on the most recently connected client, and IsConnected follows
- * the connect and disconnect events.
+ * its connect and disconnect events.
  */
 using System;
 using System.Net;
@@ -26,8 +26,8 @@ namespace fenrilio.mtc.core.controllers.tcp.client
         /// </summary>
         private static ClientController instance;
         /// <summary>
-        /// Holds only the latest connection; each successful Connect replaces it, so SendData and
-        /// Disconnect always target the newest client.
+        /// Holds only the latest connection; each successful Connect replaces it and closes the
+        /// one it replaces, so SendData and Disconnect always target the newest client.
         /// </summary>
         private fenrilio.mtc.core.tcp.Client client;
         private Configuration configuration;
@@ -100,7 +100,9 @@ namespace fenrilio.mtc.core.controllers.tcp.client
                     var socket = ConnectSocket(server, port);
                     if (socket != null)
                     {
+                        var oldClient = this.client;
                         this.client = new Client(socket, requestTimeOut, inactiveTimeOut);
+                        oldClient?.Disconnect();
                         this.client.WaitTimeForMoreData = this.WaitTimeForMoreData;
                         // Removing each handler before adding it keeps a handler from being
                         // attached twice to the same client.
@@ -141,7 +143,9 @@ namespace fenrilio.mtc.core.controllers.tcp.client
                     var socket = ConnectSocket(server, port);
                     if (socket != null)
                     {
+                        var oldClient = this.client;
                         this.client = new Client(socket, requestTimeOut, inactiveTimeOut);
+                        oldClient?.Disconnect();
                         this.client.WaitTimeForMoreData = this.WaitTimeForMoreData;
                         this.client.DataReceived -= Client_DataReceived;
                         this.client.DataReceived += Client_DataReceived;
@@ -198,7 +202,7 @@ namespace fenrilio.mtc.core.controllers.tcp.client
         /// <summary>
         /// Tries every address the host resolves to, for example both an IPv4 and an IPv6 address,
         /// creating a socket of the matching address family for each. The first one that connects
-        /// is returned, and failed attempts are skipped.
+        /// is returned, and the sockets of failed attempts are closed.
         /// </summary>
         private Socket ConnectSocket(string server, int port)
         {
@@ -217,6 +221,7 @@ namespace fenrilio.mtc.core.controllers.tcp.client
                 }
                 catch
                 {
+                    tempSocket.Close();
                     continue;
                 }
 
@@ -227,6 +232,7 @@ namespace fenrilio.mtc.core.controllers.tcp.client
                 }
                 else
                 {
+                    tempSocket.Close();
                     continue;
                 }
             }
@@ -245,10 +251,13 @@ namespace fenrilio.mtc.core.controllers.tcp.client
 
         /// <summary>
         /// Clears IsConnected before forwarding the event, so subscribers already see the
-        /// disconnected state.
+        /// disconnected state. A client that a later Connect replaced is no longer this
+        /// controller's connection, and its end is not passed on.
         /// </summary>
         private void Client_Disconnected(fenrilio.mtc.core.tcp.Client client)
         {
+            if (client != this.client)
+                return;
             IsConnected = false;
             Disconnected?.Invoke(client);
         }

@@ -33,7 +33,12 @@ namespace fenrilio.mtc.core.controllers.tcp.server
         public event Action<RequestType, object> ParamatrizedLocalRequestSent;
         SerialPort ComPort = null;
         public ServiceState State { get; private set; }
+        /// <summary>
+        /// Replaced, never changed in place, on each connect and disconnect, so a thread that is
+        /// going through the clients to answer one is not disturbed by another coming or going.
+        /// </summary>
         public List<Tcp.Client> Clients { get; private set; }
+        private readonly object clientsLock = new object();
         public TerminalServerController()
         {
 
@@ -95,7 +100,10 @@ namespace fenrilio.mtc.core.controllers.tcp.server
 
         private void Server_ClientConnected(Tcp.Client client)
         {
-            Clients.Add(client);
+            lock (clientsLock)
+            {
+                Clients = new List<Tcp.Client>(Clients) { client };
+            }
             ConsoleWrite(string.Format("MTC Terminal client ({0}) connected.", client.ID));
             ConsoleWrite("Total: " + Clients.Count.ToString());
             ClientConnected?.Invoke(client.ID, Clients.Count);
@@ -104,8 +112,10 @@ namespace fenrilio.mtc.core.controllers.tcp.server
         private void Server_ClientDisconnected(Tcp.Client client)
         {
             ConsoleWrite(string.Format("MTC Terminal client ({0}) disconnected.", client.ID));
-            Tcp.Client cl = Clients.Find(c => c.ID.Equals(client.ID));
-            Clients.Remove(cl);
+            lock (clientsLock)
+            {
+                Clients = Clients.Where(c => !c.ID.Equals(client.ID)).ToList();
+            }
             ConsoleWrite("Total: " + Clients.Count.ToString());
             ClientDisconnected?.Invoke(client.ID, Clients.Count);
         }
@@ -536,8 +546,10 @@ namespace fenrilio.mtc.core.controllers.tcp.server
         private void Server_ClientInactive(Tcp.Client client)
         {
             ConsoleWrite(string.Format("MTC Terminal client ({0}) inactive time out.", client.ID));
-            Tcp.Client cl = Clients.Find(c => c.ID.Equals(client.ID));
-            Clients.Remove(cl);
+            lock (clientsLock)
+            {
+                Clients = Clients.Where(c => !c.ID.Equals(client.ID)).ToList();
+            }
             ConsoleWrite("Total: " + Clients.Count.ToString());
             ClientDisconnected?.Invoke(client.ID, Clients.Count);
         }
