@@ -111,6 +111,15 @@ namespace Fenrilio.Tests
         }
 
         [Fact]
+        public void AQuickPassWithoutADeviceLeavesTheClientPolling()
+        {
+            terminal.SendRequest(new TermRequestParametrized<QuickPassInfo> { RequestType = RequestType.QuickPass, Argument = new QuickPassInfo { Name = "No device" } });
+            client.WaitFor(() => client.Service.Contains("Error: Device client data received deserialize process."), 10, "the client to refuse the quick pass");
+            client.Read("1,12350,36.5,24.0");
+            hub.WaitForRegisters("12350", 1);
+        }
+
+        [Fact]
         public void TempThresHoldSyncThroughTheHubUpdatesTheHubsDevice()
         {
             Assert.True(hub.ThresholdChange("30.00", "38.00"));

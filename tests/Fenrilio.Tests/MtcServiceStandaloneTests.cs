@@ -116,6 +116,15 @@ namespace Fenrilio.Tests
         }
 
         [Fact]
+        public void AQuickPassWithoutADeviceLeavesTheServicePolling()
+        {
+            terminal.SendRequest(new TermRequestParametrized<QuickPassInfo> { RequestType = RequestType.QuickPass, Argument = new QuickPassInfo { Name = "No device" } });
+            rig.WaitFor(() => System.IO.File.ReadAllText(rig.LogFile).Contains("NullReferenceException"), 10, "the quick pass's error in the log");
+            rig.Read("1,12352,36.5,24.0");
+            rig.WaitForRegisters("12352", 1);
+        }
+
+        [Fact]
         public void TempThresHoldSyncWritesTheLimitsAndUpdatesTheDevice()
         {
             Assert.True(rig.ThresholdChange("30.00", "38.00"));

@@ -854,6 +854,12 @@ namespace fenrilio.mtc.core.service.client
             {
                 Log.WriteIfExists("Error: MtcClient. ClientController_DataReceived. ", ex);
                 ConsoleWrite("Error: Device client data received deserialize process.", ConsoleColor.Red);
+                if (haltRequest)
+                {
+                    haltRequest = false;
+                    MtcMasterRequestTimer.Start();
+                }
+                DeviceBusy(false);
             }
         }
 
@@ -1090,56 +1096,69 @@ namespace fenrilio.mtc.core.service.client
         /// <param name="requestType">The RequestType type.</param>
         protected void TerminalServer_LocalRequestSent(RequestType requestType)
         {
-            if (requestType.Equals(RequestType.StaffSync))
+            try
             {
-                if (haltRequest) return;
-
-                haltRequest = true;
-                deviceBusIsBusy = true;
-
-                DataController dataController = new DataController();
-
-                var userList = dataController.GetUserList();
-                List<long> cards = new List<long>();
-
-                userList.ForEach(u =>
+                if (requestType.Equals(RequestType.StaffSync))
                 {
-                    cards.Add(u.Id);
-                });
+                    if (haltRequest) return;
 
-                List<Device> devices = new List<Device>();
-                if (firstLoop)
-                {
-                    devices.AddRange(RegDevices);
-                }
-                else
-                {
-                    devices.AddRange(localDevices);
-                }
+                    haltRequest = true;
+                    deviceBusIsBusy = true;
 
-                foreach (Device device in devices)
-                {
-                    StaffSyncArg staffSyncArg = new StaffSyncArg
+                    DataController dataController = new DataController();
+
+                    var userList = dataController.GetUserList();
+                    List<long> cards = new List<long>();
+
+                    userList.ForEach(u =>
                     {
-                        ComPort = ComPort,
-                        Cards = cards,
-                        Device = device
-                    };
-                    staffController.Execute(staffSyncArg);
-                }
-                haltRequest = false;
-                deviceBusIsBusy = false;
-                MtcMasterRequestTimer.Start();
-            }
+                        cards.Add(u.Id);
+                    });
 
-            if (requestType.Equals(RequestType.DeviceSync))
+                    List<Device> devices = new List<Device>();
+                    if (firstLoop)
+                    {
+                        devices.AddRange(RegDevices);
+                    }
+                    else
+                    {
+                        devices.AddRange(localDevices);
+                    }
+
+                    foreach (Device device in devices)
+                    {
+                        StaffSyncArg staffSyncArg = new StaffSyncArg
+                        {
+                            ComPort = ComPort,
+                            Cards = cards,
+                            Device = device
+                        };
+                        staffController.Execute(staffSyncArg);
+                    }
+                    haltRequest = false;
+                    deviceBusIsBusy = false;
+                    MtcMasterRequestTimer.Start();
+                }
+
+                if (requestType.Equals(RequestType.DeviceSync))
+                {
+                    DeviceBusy(true);
+                    localDevices.Clear();
+                    RegDevices.Clear();
+                    var devices = dataController.GetDeviceList();
+                    RegDevices.AddRange(devices);        
+                    firstLoop = true;
+                    DeviceBusy(false);
+                }
+            }
+            catch (Exception ex)
             {
-                DeviceBusy(true);
-                localDevices.Clear();
-                RegDevices.Clear();
-                var devices = dataController.GetDeviceList();
-                RegDevices.AddRange(devices);        
-                firstLoop = true;
+                Log.WriteIfExists("Error: MtcClientBase. TerminalServer_LocalRequestSent. ", ex);
+                if (haltRequest)
+                {
+                    haltRequest = false;
+                    MtcMasterRequestTimer.Start();
+                }
                 DeviceBusy(false);
             }
         }
@@ -1166,180 +1185,188 @@ namespace fenrilio.mtc.core.service.client
         /// <param name="argument">The object argument.</param>
         protected void TerminalServer_ParamatrizedLocalRequestSent(RequestType requestType, object argument)
         {
-            if (requestType.Equals(RequestType.QuickPass))
+            try
             {
-                DeviceBusy(true);
-                var info = (QuickPassInfo)argument;
-
-                List<Device> devices = new List<Device>();
-                if (firstLoop)
+                if (requestType.Equals(RequestType.QuickPass))
                 {
-                    devices.AddRange(RegDevices);
-                }
-                else
-                {
-                    devices.AddRange(localDevices);
-                }
+                    DeviceBusy(true);
+                    var info = (QuickPassInfo)argument;
 
-                int address = info.Device.SerialNumber;
-                Device device = devices.FirstOrDefault(d => d.SerialNumber.Equals(address));
-                if (device != null)
-                {
-                    QuickPassProcessExecuted = false;
-                    QuickPassProcessTimeOut = false;
-                    MtcQuickPassTimeOut.Interval = 17000;
-                    MtcQuickPassTimeOut.Start();
-
-                    FreePass.Info = info;
-                    FreePass.Write(ComPort, address);
-
-                    while (!QuickPassProcessExecuted)
+                    List<Device> devices = new List<Device>();
+                    if (firstLoop)
                     {
-                        Thread.Sleep(100);
-                    }
-                    if (!QuickPassProcessTimeOut)
-                    {
-                        DeviceState devState = FreePass.DevState;
-                        
-                        if (!devState.Equals(DeviceState.OperOK))
-                        {
-                            ConsoleWrite(string.Format("Device operation error reported. State: {0} Desc: {1}.", 
-                                (int)devState, Utils.GetEnumDescription(devState)), ConsoleColor.Red);
-                        }
-                        
-                        if (devState == DeviceState.OperOK)
-                        {
-                            Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
-                            info = FreePass.Info;
-                            var cardTagId = "0";
-                            var cardName = info.Name;
-                            var visDocument = info.Document;
-                            var visReason = info.VisitReason;
-                            var receivedTemp = info.Temperature.Replace(".", ",");
-                            var envTemperature = info.EnvTemperature.Replace(".", ",");
-                            var condType = GetCondType(receivedTemp, info.Device.TempMax);
-
-                            Person person = new Person()
-                            {
-                                Id = cardTagId,
-                                Name = string.IsNullOrEmpty(info.Name) ? "-" : info.Name,
-                                Date = Convert.ToDateTime(info.Date),
-                                RegType = (int)RegisterType.NoCard,
-                                Temperature = receivedTemp,
-                                EnvTemperature = envTemperature,
-                                CondType = (int)condType,
-                                Document = visDocument,
-                                VisitReason = visReason
-                            };
-                            var dataController = new DataController();
-                            var regAdded = dataController.AddRegister(person);
-                            if (regAdded)
-                            {
-                                ConsoleWrite(string.Format("New Register Added. TagId: {0}, Name: {1}, Document: {2}, Visit Reason: {3}, Type: {4}, Temp: {5}, EnvTemp: {6}, Condition: {7}",
-                                    cardTagId, 
-                                    cardName,
-                                    visDocument,
-                                    visReason,
-                                    "Ingreso sin Tarjeta o Visita", 
-                                    receivedTemp,
-                                    envTemperature,
-                                    Utils.GetEnumDescription(condType)), ConsoleColor.Cyan);
-                            }
-                            SendQuickPassResponse(info, regAdded);
-                        }
-                        else
-                        {
-                            SendQuickPassResponse(info, false);
-                        }
+                        devices.AddRange(RegDevices);
                     }
                     else
                     {
-                        info.TimeOut = true;
-                        ConsoleWrite("Quick Pass process time out.", ConsoleColor.Red);
-                        SendQuickPassResponse(info, false);
+                        devices.AddRange(localDevices);
                     }
-                }
-                DeviceBusy(false);
-            }
-            if (requestType.Equals(RequestType.TempThresHoldSync))
-            {
-                DeviceBusy(true);
-                List<Device> devices = new List<Device>();
-                var info = (ThresholdInfo)argument;
-                if (firstLoop)
-                {
-                    devices.AddRange(RegDevices);
-                }
-                else
-                {
-                    devices.AddRange(localDevices);
-                }
 
-                var toChange = info.Device;
-                Device device = devices.FirstOrDefault(d => d.SerialNumber.Equals(toChange.SerialNumber));
-                if (device != null)
-                {
-                    string ownDevTempMin = toChange.TempMin;
-                    string ownDevTempMax = toChange.TempMax;
-
-                    TempThresHoldSyncExecuted = false;
-                    ThresHoldSyncTimeOut = false;
-
-                    MtcTempThresHoldSyncTimeOut.Interval = 4000;
-                    MtcTempThresHoldSyncTimeOut.Start();
-                    TempLimitS1WR.Write(ComPort, toChange.SerialNumber, toChange.TempMin, toChange.TempMax);
-                    while (!TempThresHoldSyncExecuted)
+                    int address = info.Device.SerialNumber;
+                    Device device = devices.FirstOrDefault(d => d.SerialNumber.Equals(address));
+                    if (device != null)
                     {
-                        Thread.Sleep(100);
+                        QuickPassProcessExecuted = false;
+                        QuickPassProcessTimeOut = false;
+                        MtcQuickPassTimeOut.Interval = 17000;
+                        MtcQuickPassTimeOut.Start();
+
+                        FreePass.Info = info;
+                        FreePass.Write(ComPort, address);
+
+                        while (!QuickPassProcessExecuted)
+                        {
+                            Thread.Sleep(100);
+                        }
+                        if (!QuickPassProcessTimeOut)
+                        {
+                            DeviceState devState = FreePass.DevState;
+                        
+                            if (!devState.Equals(DeviceState.OperOK))
+                            {
+                                ConsoleWrite(string.Format("Device operation error reported. State: {0} Desc: {1}.", 
+                                    (int)devState, Utils.GetEnumDescription(devState)), ConsoleColor.Red);
+                            }
+                        
+                            if (devState == DeviceState.OperOK)
+                            {
+                                Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
+                                info = FreePass.Info;
+                                var cardTagId = "0";
+                                var cardName = info.Name;
+                                var visDocument = info.Document;
+                                var visReason = info.VisitReason;
+                                var receivedTemp = info.Temperature.Replace(".", ",");
+                                var envTemperature = info.EnvTemperature.Replace(".", ",");
+                                var condType = GetCondType(receivedTemp, info.Device.TempMax);
+
+                                Person person = new Person()
+                                {
+                                    Id = cardTagId,
+                                    Name = string.IsNullOrEmpty(info.Name) ? "-" : info.Name,
+                                    Date = Convert.ToDateTime(info.Date),
+                                    RegType = (int)RegisterType.NoCard,
+                                    Temperature = receivedTemp,
+                                    EnvTemperature = envTemperature,
+                                    CondType = (int)condType,
+                                    Document = visDocument,
+                                    VisitReason = visReason
+                                };
+                                var dataController = new DataController();
+                                var regAdded = dataController.AddRegister(person);
+                                if (regAdded)
+                                {
+                                    ConsoleWrite(string.Format("New Register Added. TagId: {0}, Name: {1}, Document: {2}, Visit Reason: {3}, Type: {4}, Temp: {5}, EnvTemp: {6}, Condition: {7}",
+                                        cardTagId, 
+                                        cardName,
+                                        visDocument,
+                                        visReason,
+                                        "Ingreso sin Tarjeta o Visita", 
+                                        receivedTemp,
+                                        envTemperature,
+                                        Utils.GetEnumDescription(condType)), ConsoleColor.Cyan);
+                                }
+                                SendQuickPassResponse(info, regAdded);
+                            }
+                            else
+                            {
+                                SendQuickPassResponse(info, false);
+                            }
+                        }
+                        else
+                        {
+                            info.TimeOut = true;
+                            ConsoleWrite("Quick Pass process time out.", ConsoleColor.Red);
+                            SendQuickPassResponse(info, false);
+                        }
                     }
-                    if (!ThresHoldSyncTimeOut)
+                    DeviceBusy(false);
+                }
+                if (requestType.Equals(RequestType.TempThresHoldSync))
+                {
+                    DeviceBusy(true);
+                    List<Device> devices = new List<Device>();
+                    var info = (ThresholdInfo)argument;
+                    if (firstLoop)
                     {
-                        Thread.Sleep(200);
+                        devices.AddRange(RegDevices);
+                    }
+                    else
+                    {
+                        devices.AddRange(localDevices);
+                    }
+
+                    var toChange = info.Device;
+                    Device device = devices.FirstOrDefault(d => d.SerialNumber.Equals(toChange.SerialNumber));
+                    if (device != null)
+                    {
+                        string ownDevTempMin = toChange.TempMin;
+                        string ownDevTempMax = toChange.TempMax;
+
                         TempThresHoldSyncExecuted = false;
                         ThresHoldSyncTimeOut = false;
 
                         MtcTempThresHoldSyncTimeOut.Interval = 4000;
                         MtcTempThresHoldSyncTimeOut.Start();
-                        TempLimitS1RD.Write(ComPort, toChange.SerialNumber);
+                        TempLimitS1WR.Write(ComPort, toChange.SerialNumber, toChange.TempMin, toChange.TempMax);
                         while (!TempThresHoldSyncExecuted)
                         {
                             Thread.Sleep(100);
                         }
                         if (!ThresHoldSyncTimeOut)
                         {
-                            var match = false;
-                            try
+                            Thread.Sleep(200);
+                            TempThresHoldSyncExecuted = false;
+                            ThresHoldSyncTimeOut = false;
+
+                            MtcTempThresHoldSyncTimeOut.Interval = 4000;
+                            MtcTempThresHoldSyncTimeOut.Start();
+                            TempLimitS1RD.Write(ComPort, toChange.SerialNumber);
+                            while (!TempThresHoldSyncExecuted)
                             {
-                                Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
-
-                                decimal rtcDevTempMin = Convert.ToDecimal(TempLimitS1RD.TempMin.Replace(".", ","));
-                                decimal rtcDevTempMax = Convert.ToDecimal(TempLimitS1RD.TempMax.Replace(".", ","));
-
-                                decimal locDevTempMin = Convert.ToDecimal(ownDevTempMin.Replace(".", ","));
-                                decimal locDevTempMax = Convert.ToDecimal(ownDevTempMax.Replace(".", ","));
-
-                                match = (locDevTempMin.Equals(rtcDevTempMin)) && (locDevTempMax.Equals(rtcDevTempMax));
+                                Thread.Sleep(100);
                             }
-                            catch (Exception ex)
+                            if (!ThresHoldSyncTimeOut)
                             {
-                                Log.WriteIfExists("Error: MtcClientBase. Command_TempTrhresHold_ResponseReceived", ex);
-                            }
-                            TempThresHoldChange?.Invoke(toChange.SerialNumber, match);
-
-                            var dataChanged = false;
-                            if (match)
-                            {
-                                var devAddress = toChange.SerialNumber;
-                                var tempMin = TempLimitS1RD.TempMin;
-                                var tempMax = TempLimitS1RD.TempMax;
-                                var dataController = new DataController();
-                                dataChanged = dataController.UpdateDevice(devAddress, tempMin, tempMax);
-                                if (dataChanged)
+                                var match = false;
+                                try
                                 {
-                                    ConsoleWrite(string.Format("Device temperature limits update. Serial Number: {0}, TempMin: {1}, TempMax: {2} ", devAddress, tempMin, tempMax), ConsoleColor.Cyan);
+                                    Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
+
+                                    decimal rtcDevTempMin = Convert.ToDecimal(TempLimitS1RD.TempMin.Replace(".", ","));
+                                    decimal rtcDevTempMax = Convert.ToDecimal(TempLimitS1RD.TempMax.Replace(".", ","));
+
+                                    decimal locDevTempMin = Convert.ToDecimal(ownDevTempMin.Replace(".", ","));
+                                    decimal locDevTempMax = Convert.ToDecimal(ownDevTempMax.Replace(".", ","));
+
+                                    match = (locDevTempMin.Equals(rtcDevTempMin)) && (locDevTempMax.Equals(rtcDevTempMax));
                                 }
+                                catch (Exception ex)
+                                {
+                                    Log.WriteIfExists("Error: MtcClientBase. Command_TempTrhresHold_ResponseReceived", ex);
+                                }
+                                TempThresHoldChange?.Invoke(toChange.SerialNumber, match);
+
+                                var dataChanged = false;
+                                if (match)
+                                {
+                                    var devAddress = toChange.SerialNumber;
+                                    var tempMin = TempLimitS1RD.TempMin;
+                                    var tempMax = TempLimitS1RD.TempMax;
+                                    var dataController = new DataController();
+                                    dataChanged = dataController.UpdateDevice(devAddress, tempMin, tempMax);
+                                    if (dataChanged)
+                                    {
+                                        ConsoleWrite(string.Format("Device temperature limits update. Serial Number: {0}, TempMin: {1}, TempMax: {2} ", devAddress, tempMin, tempMax), ConsoleColor.Cyan);
+                                    }
+                                }
+                                SendThresholdChangeResponse(info, dataChanged);
                             }
-                            SendThresholdChangeResponse(info, dataChanged);
+                            else
+                            {
+                                ConsoleWrite("Temperature Threshold change process time out.", ConsoleColor.Red);
+                                SendThresholdChangeResponse(info, false);
+                            }
                         }
                         else
                         {
@@ -1347,12 +1374,12 @@ namespace fenrilio.mtc.core.service.client
                             SendThresholdChangeResponse(info, false);
                         }
                     }
-                    else
-                    {
-                        ConsoleWrite("Temperature Threshold change process time out.", ConsoleColor.Red);
-                        SendThresholdChangeResponse(info, false);
-                    }
+                    DeviceBusy(false);
                 }
+            }
+            catch (Exception ex)
+            {
+                Log.WriteIfExists("Error: MtcClientBase. TerminalServer_ParamatrizedLocalRequestSent. ", ex);
                 DeviceBusy(false);
             }
         }
@@ -1481,10 +1508,12 @@ namespace fenrilio.mtc.core.service.client
             catch (InvalidOperationException ex)
             {
                 Log.WriteIfExists("Error: MtcClientBase. SynchronizeRtc", ex);
+                DeviceBusy(false);
             }
             catch (Exception ex)
             {
                 Log.WriteIfExists("Error: MtcClientBase. SynchronizeRtc", ex);
+                DeviceBusy(false);
             }
         }
 
