@@ -1016,6 +1016,11 @@ namespace fenrilio.mtc.core.service.client
                         num = dataController.Count();
                         ConsoleWrite(string.Format("Buffered response sent. Total in buffer: {0}", num), ConsoleColor.Green);
                     }
+                    else
+                    {
+                        // The rest stays in the buffer for the next connection.
+                        return;
+                    }
 
                     Thread.Sleep(1000);
                 }
