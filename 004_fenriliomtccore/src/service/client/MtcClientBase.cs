@@ -187,7 +187,7 @@ namespace fenrilio.mtc.core.service.client
                     {
                         try
                         {
-                            foreach (Device device in RegDevices)
+                            foreach (Device device in RegDevices.ToList())
                             {
                                 Thread.Sleep(RequestInterval);
                                 if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
@@ -234,7 +234,7 @@ namespace fenrilio.mtc.core.service.client
                     {
                         try
                         {
-                            foreach (Device device in localDevices)
+                            foreach (Device device in localDevices.ToList())
                             {
                                 Thread.Sleep(RequestInterval);
                                 if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
@@ -1047,7 +1047,7 @@ namespace fenrilio.mtc.core.service.client
         {
             try
             {
-                foreach (var t in terminalServer.Clients)
+                foreach (var t in terminalServer.Clients.ToList())
                 {
                     var id = t.ID.ToString();
                     if (info.ClientId.Equals(id))
@@ -1073,7 +1073,7 @@ namespace fenrilio.mtc.core.service.client
         {
             try
             {
-                foreach (var t in terminalServer.Clients)
+                foreach (var t in terminalServer.Clients.ToList())
                 {
                     var id = t.ID.ToString();
                     if (info.ClientId.Equals(id))
@@ -1492,7 +1492,7 @@ namespace fenrilio.mtc.core.service.client
                 {
                     rtcSynchronized = true;
                     DeviceBusy(true);
-                    foreach (Device device in localDevices)
+                    foreach (Device device in localDevices.ToList())
                     {
                         var devAddress = device.SerialNumber;
                         var rtcTime = CurRtcDate.ToString("HH:mm:ss");

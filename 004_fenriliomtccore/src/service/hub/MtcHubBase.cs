@@ -161,7 +161,7 @@ namespace fenrilio.mtc.core.service.hub
                 users.ForEach(u => { cardList.Add(u.Id); });
                 List<long> cardListAsc = cardList.OrderBy(c => c).ToList();
 
-                foreach (Client client in ClientDevices)
+                foreach (Client client in ClientDevices.ToList())
                 {
                     TermResponse<long> response = new TermResponse<long>()
                     {
@@ -177,7 +177,7 @@ namespace fenrilio.mtc.core.service.hub
             }
             if (requestType.Equals(RequestType.RtcSync))
             {
-                foreach (Client client in ClientDevices)
+                foreach (Client client in ClientDevices.ToList())
                 {
                     TermResponse<DateTime> response = new TermResponse<DateTime>()
                     {
@@ -192,7 +192,7 @@ namespace fenrilio.mtc.core.service.hub
             }
             if (requestType.Equals(RequestType.DeviceSync))
             {
-                foreach (Client client in ClientDevices)
+                foreach (Client client in ClientDevices.ToList())
                 {
                     TermResponse<string> response = new TermResponse<string>()
                     {
@@ -212,7 +212,7 @@ namespace fenrilio.mtc.core.service.hub
             if (requestType.Equals(RequestType.QuickPass))
             {
                 QuickPassInfo result = (QuickPassInfo)argument;
-                foreach (Client client in ClientDevices)
+                foreach (Client client in ClientDevices.ToList())
                 {
                     TermResponse<QuickPassInfo> response = new TermResponse<QuickPassInfo>()
                     {
@@ -228,7 +228,7 @@ namespace fenrilio.mtc.core.service.hub
             if (requestType.Equals(RequestType.TempThresHoldSync))
             {
                 ThresholdInfo result = (ThresholdInfo)argument;
-                foreach (Client client in ClientDevices)
+                foreach (Client client in ClientDevices.ToList())
                 {
                     TermResponse<ThresholdInfo> response = new TermResponse<ThresholdInfo>()
                     {
@@ -259,7 +259,7 @@ namespace fenrilio.mtc.core.service.hub
                         RequestType = RequestType.DeviceList,
                         ResultList = new List<Device>(list)
                     };
-                    foreach (Client c in ClientDevices)
+                    foreach (Client c in ClientDevices.ToList())
                     {
                         if (c.ID.ToString().Equals(clReq.ClienId))
                         {
@@ -379,7 +379,7 @@ namespace fenrilio.mtc.core.service.hub
         {
             try
             {
-                foreach (Client client in terminalServer.Clients)
+                foreach (Client client in terminalServer.Clients.ToList())
                 {
                     string clientId = client.ID.ToString();
                     if (info.ClientId.Equals(clientId))
@@ -408,7 +408,7 @@ namespace fenrilio.mtc.core.service.hub
         {
             try
             {
-                foreach (Client client in terminalServer.Clients)
+                foreach (Client client in terminalServer.Clients.ToList())
                 {
                     string clientId = client.ID.ToString();
                     if (info.ClientId.Equals(clientId))
@@ -671,7 +671,7 @@ namespace fenrilio.mtc.core.service.hub
                 if (!rtcSynchronized)
                 {
                     rtcSynchronized = true;
-                    foreach (Client client in ClientDevices)
+                    foreach (Client client in ClientDevices.ToList())
                     {
                         TermResponse<DateTime> response = new TermResponse<DateTime>()
                         {
