@@ -1418,7 +1418,7 @@ namespace fenrilio.mtc.core.service.client
                             dateTime = Convert.ToDateTime(dateStr);
                             tagId = Convert.ToInt64(arrResponse[3]);
                             regType = GetRegType(tagId);
-                            condType = GetCondType(tfTemp, curDevice.TempMax);
+                            condType = GetCondType(tfTemp, curDevice?.TempMax);
                             personName = GetPersonName(tagId);
                         }
                         catch

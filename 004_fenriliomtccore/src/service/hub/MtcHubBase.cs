@@ -468,7 +468,7 @@ namespace fenrilio.mtc.core.service.hub
                         date = Convert.ToDateTime(time);
                         tagId = Convert.ToInt64(args[3]);
                         regType = GetRegType(tagId);
-                        condType = GetCondType(temp, device.TempMax);
+                        condType = GetCondType(temp, device?.TempMax);
                         personName = GetPersonName(tagId);
                     }
                     catch (Exception e)
