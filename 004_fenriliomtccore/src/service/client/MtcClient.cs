@@ -74,10 +74,14 @@ namespace fenrilio.mtc.core.service.client
                 // conecta con el hub
                 ClientController = ClientController.Instance;
 
-                // eventos
+                // eventos (removed first, so an Initialize after Stop does not attach them twice)
+                ClientController.DataSent -= ClientController_DataSent;
                 ClientController.DataSent += ClientController_DataSent;
+                ClientController.DataReceived -= ClientController_DataReceived;
                 ClientController.DataReceived += ClientController_DataReceived;
+                ClientController.Connected -= ClientController_Connected;
                 ClientController.Connected += ClientController_Connected;
+                ClientController.Disconnected -= ClientController_Disconnected;
                 ClientController.Disconnected += ClientController_Disconnected;
 
                 // Events are wired before ClientController.Initialize, but the actual connection
@@ -139,9 +143,11 @@ namespace fenrilio.mtc.core.service.client
             }
             else
             {
-                // In any mode other than 2, the stored device list is appended to RegDevices
-                // instead of connecting to a hub.
+                // In any mode other than 2, RegDevices is loaded from the stored device list
+                // instead of connecting to a hub; a Start after Stop loads it afresh.
                 List<Device> DevicesList = dataController.GetDeviceList();
+                localDevices.Clear();
+                RegDevices.Clear();
                 RegDevices.AddRange(DevicesList);
                 firstLoop = true;
             }
