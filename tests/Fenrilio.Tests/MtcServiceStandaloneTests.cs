@@ -3,12 +3,15 @@
  * reads, the terminal server's answers, staff, quick pass, temperature limits and local status.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using fenrilio.mtc.core.controllers.data.model;
 using fenrilio.mtc.core.controllers.tcp.enums;
 using fenrilio.mtc.core.controllers.tcp.server.model;
 using fenrilio.mtc.core.controllers.terminal;
+using fenrilio.mtc.core.controllers.terminal.model;
 using Xunit;
 
 namespace Fenrilio.Tests
@@ -140,6 +143,42 @@ namespace Fenrilio.Tests
             Assert.False(rig.ThresholdChange("39.00", "38.00")); // the device refuses a minimum over the maximum
             Assert.Contains("-> TEMPLIMITS1WR,NOK", rig.Device);
             Assert.Equal(before, rig.Query("select TempMin, TempMax from Device where SerialNum = 1")[0]);
+        }
+
+        [Fact]
+        public void ATerminalViewShowsTheFirstRegisterOfTheDay()
+        {
+            rig.Execute("delete from Register"); // the start of a day: no registers yet
+            var shown = new BlockingCollection<Person>();
+            var loaded = new BlockingCollection<List<Person>>();
+            var view = new RemoteTerminal();
+            view.AddLastRegister += shown.Add;
+            view.LoadRegisterList += loaded.Add;
+            view.Initialize();
+            try
+            {
+                view.ClientController.Configuration.TerminalConfig.TcpPort = rig.TerminalPort; // its reconnection timer connects here
+                rig.WaitFor(() => view.ClientController.Connected, 10, "the terminal view to connect");
+                view.LoadTodayRegisters();
+                Assert.True(loaded.TryTake(out var list, 10000) && list.Count == 0);
+
+                // The first register reaches the view with a poll; a second comes before the next poll.
+                var first = new ManualResetEventSlim();
+                view.ClientController.LastRegisterArrived += p => { if (p.Id == "12350") { view.TerminalBusy = true; first.Set(); } };
+                rig.Read("1,12350,36.5,24.0");
+                Assert.True(first.Wait(20000));
+                rig.Read("1,12351,36.6,24.0");
+                rig.WaitForRegisters("12351", 1);
+                view.TerminalBusy = false;
+                rig.WaitFor(() => shown.Any(p => p.Id == "12351"), 15, "the second register in the view");
+                Assert.Contains(shown, p => p.Id == "12350");
+            }
+            finally
+            {
+                view.TerminalBusy = true;
+                view.StopClientController();
+                rig.Terminal();
+            }
         }
 
         [Fact]

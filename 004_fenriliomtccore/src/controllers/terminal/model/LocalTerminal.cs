@@ -19,7 +19,7 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
 		protected override void MtcRegisterRequestTimer_Elapsed(Object sender, System.Timers.ElapsedEventArgs e) {
 			if (this.registersLoaded && !this.TerminalBusy) {
 				// A last register from an earlier day clears the view, and the next register
-				// fetched after that only seeds lastRegister.
+				// fetched after that is shown as the first of the day.
 				if ((this.lastRegister != null) && (this.lastRegister.Date < DateTime.Today)) {
 					//	reiniciar lastRegister antes de la llegada de un nuevo registro para evitar perder una reanudación de jornada en el cambio de dia (24hr).
 					this.lastRegister = null;
@@ -27,13 +27,14 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
 				} else {
 					Person newRegister = this.dataController.GetLastRegister();
 					if (newRegister != null) {
-						// The first register after a load or reset only sets the baseline; later
-						// ones are also shown through Add.
+						// Each register fetched replaces lastRegister and is shown through Add,
+						// the first after a load or reset too (the view skips one it holds).
 						if (this.lastRegister != null) {
 							this.lastRegister = newRegister;
 							this.Add(newRegister);
 						} else {
 							this.lastRegister = newRegister;
+							this.Add(newRegister);
 						}
 					}
 				}
@@ -47,7 +48,7 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
             Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
             this.Clear();
             // registersLoaded stays false while loading so the poll timer skips its ticks;
-            // lastRegister is not set here, so the first poll only seeds it.
+            // lastRegister is not set here.
             this.registersLoaded = false;
 
             var sessions = this.dataController.GetTodayRegisterList();

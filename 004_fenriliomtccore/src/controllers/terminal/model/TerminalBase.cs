@@ -2,8 +2,8 @@
  * Shared core of both terminals. Initialize reads the configuration, starts the poll and
  * local-status timers, and wires and starts the client controller, while the subclasses decide how
  * registers and devices are fetched. The flags registersLoaded, devicesLoaded, quickPassRequest
- * and TerminalBusy gate what the timer and arrival handlers do, and lastRegister decides whether a
- * new register is shown or only remembered. Results reach the view only through the events, and
+ * and TerminalBusy gate what the timer and arrival handlers do, and lastRegister holds the last
+ * register shown (null after a day change). Results reach the view only through the events, and
  * timer handlers run on thread-pool threads, alongside calls from the view.
  */
 using fenrilio.mtc.core.service.enums;
@@ -231,13 +231,14 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
 		/// <param name="person">Person.</param>
 		protected virtual void ClienController_LastRegisterArrived(Person person) {
             if (this.ClientController != null) {
-                // The first arrival only seeds lastRegister; from then on each arrival replaces it
-                // and is added to the view.
+                // Each arrival replaces lastRegister and is added to the view; the first one after
+                // an empty list or a day change is new to the view too.
                 if (this.lastRegister != null) {
                     this.lastRegister = person;
                     this.AddLastRegister?.Invoke(person);
                 } else {
                     this.lastRegister = person;
+                    this.AddLastRegister?.Invoke(person);
                 }
             }
 		}
