@@ -133,8 +133,10 @@ namespace fenrilio.mtc.core.controllers.terminal
         {
             ConsoleWrite($"Terminal client connected.", ConsoleColor.Yellow);
             // SendRequest checks Client, so replacing it here lets requests flow through the
-            // client the controller reports.
+            // client the controller reports; a reconnection made by the controller on its own
+            // marks the terminal connected again.
             Client = client;
+            Connected = true;
             ClientConnected?.Invoke();
         }
 
