@@ -60,15 +60,19 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
             //
             // VALIDACION DE ESTADO DEL PUERTO
             //
-            if(CurLocalStatus != null && CurLocalStatus.LocDevPortStatus == 0) {
-                string port = Configuration.DeviceConfig.DevicePort;
-                PortController portController = new PortController();
-                //
-                // SE VALIDA ID DEL PUERTO
-                //
-                if(portController.GetDeviceId(port) != "") {
-                    ExecuteStandUp(port);                    
+            try {
+                if(CurLocalStatus != null && CurLocalStatus.LocDevPortStatus == 0) {
+                    string port = Configuration.DeviceConfig.DevicePort;
+                    PortController portController = new PortController();
+                    //
+                    // SE VALIDA ID DEL PUERTO
+                    //
+                    if(portController.GetDeviceId(port) != "") {
+                        ExecuteStandUp(port);                    
+                    }
                 }
+            } catch(Exception ex) {
+                ConsoleWrite("Ocurrió un error en el proceso: " + ex.Message);
             }
             //
             // ESPERA DE REINTENTO
