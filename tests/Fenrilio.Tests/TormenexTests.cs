@@ -4,7 +4,9 @@ using Fenrilio.Virtual.TORMENEX.controllers.data.model;
 using Fenrilio.Virtual.TORMENEX.enums;
 using Fenrilio.Virtual.TORMENEX.tcp.enums;
 using Fenrilio.Virtual.TORMENEX.util;
+using Fenrilio.Virtual.TORMENEX.util.xml;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -75,6 +77,17 @@ namespace Fenrilio.Tests
                 service.Stop();
             }
             Assert.Equal(ServerState.Stopped, service.State);
+        }
+
+        [Fact]
+        public void SerializerOverwritesALongerFile()
+        {
+            string file = Path.GetTempFileName();
+            var serializer = new Serializer();
+            Assert.True(serializer.Serialize(new List<string> { new string('x', 200) }, file));
+            Assert.True(serializer.Serialize(new List<string> { "short" }, file));
+            Assert.Equal(new[] { "short" }, serializer.Deserialize<List<string>>(file));
+            File.Delete(file);
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace Fenrilio.Virtual.TORMENEX.util.xml
             try
             {
                 var xmlSerializer = new XmlSerializer(typeof(T));
-                using (FileStream fs = File.OpenWrite(fullPath))
+                using (FileStream fs = File.Create(fullPath))
                 {
                     xmlSerializer.Serialize(fs, toSerialize);
                 }
