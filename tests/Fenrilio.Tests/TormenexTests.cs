@@ -2,6 +2,7 @@ using Fenrilio.Virtual.TORMENEX;
 using Fenrilio.Virtual.TORMENEX.controllers.data;
 using Fenrilio.Virtual.TORMENEX.controllers.data.model;
 using Fenrilio.Virtual.TORMENEX.enums;
+using Fenrilio.Virtual.TORMENEX.tcp;
 using Fenrilio.Virtual.TORMENEX.tcp.enums;
 using Fenrilio.Virtual.TORMENEX.util;
 using Fenrilio.Virtual.TORMENEX.util.xml;
@@ -77,6 +78,44 @@ namespace Fenrilio.Tests
                 service.Stop();
             }
             Assert.Equal(ServerState.Stopped, service.State);
+        }
+
+        [Fact]
+        public void ServerKeepsTakingClientsAfterAResetPeerAndAfterARestart()
+        {
+            var server = new Server();
+            int connected = 0;
+            server.ClientConnected += client =>
+            {
+                // The first client's handler holds the processing thread while the next peer connects and resets.
+                if (Interlocked.Increment(ref connected) == 1)
+                    Thread.Sleep(500);
+            };
+            int port = FreePort();
+            server.Start(port, 0, 0);
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                {
+                    var reset = new TcpClient("127.0.0.1", port);
+                    reset.LingerState = new LingerOption(true, 0);
+                    reset.Close();
+                    using (new TcpClient("127.0.0.1", port))
+                        WaitFor(() => connected == 2);
+                }
+
+                // Started again after a Stop, the same server takes new clients.
+                server.Stop();
+                port = FreePort();
+                server.Start(port, 0, 0);
+                using (new TcpClient("127.0.0.1", port))
+                using (new TcpClient("127.0.0.1", port))
+                    WaitFor(() => connected == 4);
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
 
         [Fact]

@@ -116,9 +116,12 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// <returns></returns>
         public Client GetMasterClient()
         {
-            if (Clients != null && Clients.Count > 0)
+            lock (Clients)
             {
-                return Clients[0];
+                if (Clients != null && Clients.Count > 0)
+                {
+                    return Clients[0];
+                }
             }
 
             return null;
@@ -141,14 +144,16 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             // Si ya está iniciado, no hacer nada.
             if (this.State == ServerState.Started) return;
 
-            Clients.Clear();
+            lock (Clients)
+                Clients.Clear();
 
+            Socket serverSocket = null;
             try
             {
                 // Crear el punto de conexión de acceso.
-                Socket serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                serverSocket = new Socket(this.AddressBitFamily, SocketType.Stream, ProtocolType.Tcp);
                 // Indicar la dirección de escucha.
-                serverSocket.Bind(new IPEndPoint(IPAddress.Any, port));
+                serverSocket.Bind(new IPEndPoint(this.AddressBitFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, port));
                 // Indicar la máxima de número de conexiones, conectados a este servidor.
                 serverSocket.Listen(this.nMaxConnections);
                 // Punto de conexión
@@ -178,6 +183,9 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             }
             catch (Exception ex)
             {
+                // Un punto de acceso que no llegó a escuchar (p. ej. puerto ocupado) se cierra.
+                if (this.ServerStatus != ServerState.Started)
+                    serverSocket?.Close();
                 RaiseServerError(ex.Message);
             }
         }
@@ -218,8 +226,17 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             this.InactiveTimeOut = 0;
             this.RequestTimeOut = 0;
 
+            // Cerrar las conexiones aceptadas que aún esperan en la cola.
+            PrivateMutex.WaitOne();
+            while (ProcessingQueue.Count > 0)
+                ProcessingQueue.Dequeue().Close();
+            PrivateMutex.ReleaseMutex();
+
             // Procesar todas las conexiones de forma aislada, con un hilo designado. 
-            foreach (Client sckClient in new List<Client>(this.Clients))
+            List<Client> clients;
+            lock (this.Clients)
+                clients = new List<Client>(this.Clients);
+            foreach (Client sckClient in clients)
             {
                 ((IClient)sckClient).Disconnect();
             }
@@ -242,10 +259,16 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                         KeepServing = false;
                         // Warranty Access                    
                         this.MutexListen.WaitOne();
-                        // Recibir nuevas peticiones de conexiones de Clientes (enviará un evento, a la siguiente recepción).
-                        SocketHost?.BeginAccept(new AsyncCallback(AsyncAcceptConnection), SocketHost);
-                        // Release Mutex
-                        this.MutexListen.ReleaseMutex();
+                        try
+                        {
+                            // Recibir nuevas peticiones de conexiones de Clientes (enviará un evento, a la siguiente recepción).
+                            SocketHost?.BeginAccept(new AsyncCallback(AsyncAcceptConnection), SocketHost);
+                        }
+                        finally
+                        {
+                            // Release Mutex (también si Stop ya cerró el socket)
+                            this.MutexListen.ReleaseMutex();
+                        }
                     }
 
                     // Suspender brevemente el thread el sistema operativo, para que siga escuchando nuevas conexiones.
@@ -271,10 +294,10 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         {
             try
             {
+                // Obtiene la condición de conexión del socket, sobre la conexión especificada (falla, sin tomar el Núcleo, si Stop cerró el socket).
+                Socket newClientSocket = ((Socket)resultData.AsyncState).EndAccept(resultData);
                 // Adquirir el Núcleo
                 PrivateMutex.WaitOne();
-                // Obtiene la condición de conexión del socket, sobre la conexión especificada.                
-                Socket newClientSocket = ((Socket)resultData.AsyncState).EndAccept(resultData);
                 // Llenar el recordset de nuevas conexiones de clientes.
                 ProcessingQueue.Enqueue(newClientSocket);
                 // Liberar el Núcleo
@@ -292,16 +315,20 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// </summary>
         private void DoProcessClients()
         {
-            try
+            do
             {
-                do
+                try
                 {
+                    // Tomar el siguiente socket en espera, con el Núcleo que también protege la cola al llenarla.
+                    PrivateMutex.WaitOne();
+                    Socket queuedSocket = ProcessingQueue.Count > 0 ? ProcessingQueue.Dequeue() : null;
+                    PrivateMutex.ReleaseMutex();
                     // Éste evento activa contadores en cada conexión, para probar el funcionamiento de conexión TCP/IP (Timeout, Métodos,...).
-                    if (ProcessingQueue.Count > 0)
+                    if (queuedSocket != null)
                     {
                         KeepServing = true;
                         // Crear un nuevo cliente sobre el socket en espera. 
-                        Client sckNewClient = new Client(ProcessingQueue.Dequeue(), this.RequestTimeOut, this.InactiveTimeOut);
+                        Client sckNewClient = new Client(queuedSocket, this.RequestTimeOut, this.InactiveTimeOut);
                         // Este evento emula la recuperación de los datos de un cliente, desde su socket en la cola. 
                         sckNewClient.Disconnected += this.OnClientDisconnected;
                         sckNewClient.DataReceived += this.OnClientDataReceived;
@@ -314,22 +341,24 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                             Trace(" ***** Begin Connection " + sckNewClient.IP.Replace(".","") + sckNewClient.Port + " *****");
 
                         // Agregar el cliente a la (lista) colección de clientes.
-                        Clients.Add(sckNewClient);
+                        lock (Clients)
+                            Clients.Add(sckNewClient);
                         // Llamar el evento que muestra la conexión de un cliente, en la aplicación que lo use.
                         ClientConnected?.Invoke(sckNewClient);
                         // Detener brevemente el thread
                         Thread.Sleep(HOME_ADDRESS_ID);
                     }
+                }
+                catch
+                {
+                    // Una conexión que falla (p. ej. cerrada por el otro extremo nada más conectar) no detiene el procesamiento de las demás.
+                    Console.WriteLine("Process socket client fail!");
+                    Trace("Process socket client fail!");
+                }
 
-                    // Detener brevemente el thread
-                    Thread.Sleep(1);
-                } while (this.State == ServerState.Started);
-            }
-            catch
-            {
-                Console.WriteLine("Process socket client fail!");
-                Trace("Process socket client fail!");
-            }
+                // Detener brevemente el thread
+                Thread.Sleep(1);
+            } while (this.State == ServerState.Started);
         }
 
         // Estos eventos engloban las posibles acciones de los clientes conectados.
@@ -379,26 +408,30 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         {
             // Convertir el parámetro tipo objeto en un socket, para tratarlo como tal.
             Client newSocket = (Client)sckClient;
-            // Contar los clientes conectados.
-            int count = Clients.Count;
-            int pos = -1;
-            // Recorrer la colección de clientes, para buscar el que desea eliminar.
-            for (int i = 0; i < count; i++)
+            // La colección cambia desde varios hilos: buscar y eliminar con ella bloqueada.
+            lock (Clients)
             {
-                if (Clients[i].IP == newSocket.IP && Clients[i].Port == newSocket.Port)
+                // Contar los clientes conectados.
+                int count = Clients.Count;
+                int pos = -1;
+                // Recorrer la colección de clientes, para buscar el que desea eliminar.
+                for (int i = 0; i < count; i++)
                 {
-                    pos = i;
-                    break;
+                    if (Clients[i].IP == newSocket.IP && Clients[i].Port == newSocket.Port)
+                    {
+                        pos = i;
+                        break;
+                    }
                 }
-            }
 
-            // Si encuentra el elemento a eliminar, eliminarlo de la colección.
-            if (pos != -1)
-            {
-                Console.WriteLine(" ***** End Connection " + newSocket.IP + " " + newSocket.Port + " *****");
-                if (newSocket.IP != "127.0.0.1")
-                    Trace(" ***** End Connection " + newSocket.IP.Replace(".", "") + newSocket.Port + " *****");
-                Clients.RemoveAt(pos);
+                // Si encuentra el elemento a eliminar, eliminarlo de la colección.
+                if (pos != -1)
+                {
+                    Console.WriteLine(" ***** End Connection " + newSocket.IP + " " + newSocket.Port + " *****");
+                    if (newSocket.IP != "127.0.0.1")
+                        Trace(" ***** End Connection " + newSocket.IP.Replace(".", "") + newSocket.Port + " *****");
+                    Clients.RemoveAt(pos);
+                }
             }
 
             // Llamar el evento que muestra la desconexión de un cliente, en la aplicación que lo use.
