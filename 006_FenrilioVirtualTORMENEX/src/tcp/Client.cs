@@ -4,8 +4,8 @@
  * request timer and an inactivity timer in 10 ms steps. SendData arms the request timer, and any
  * received byte disarms it and refills the inactivity timer. An inactivity timeout or a peer close
  * leads to Disconnect, which closes the socket once and raises Disconnected. The counters and the
- * closed flag are shared without locks between the receive thread, the timer thread and callers of
- * SendData.
+ * closed flag are shared between the receive thread, the timer thread and callers of SendData; their
+ * updates and the close check take one lock.
  */
 using System;
 using System.Collections.Generic;
@@ -19,6 +19,12 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
 {
     public class Client : ClientBase, IClient
     {
+        /// <summary>
+        /// Guards the counters, which the receive thread, the timer thread and SendData all change,
+        /// and the closed check in DisconnectInternal.
+        /// </summary>
+        private readonly object sync = new object();
+
         #region Events
         /// <summary>
         /// Backing delegate for Disconnected. The add and remove accessors update it with a
@@ -182,15 +188,20 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 // Poll with -1 blocks until the socket is readable. Readable with no bytes
                 // available means the peer closed its side, which triggers Disconnect. closed is
                 // checked again after the blocking Poll because another thread may have closed the
-                // client in the meantime.
-                if (closed == false && RemoteClient.Available > 0)
+                // client in the meantime; Poll or Available on a socket that another thread closed
+                // or cleared throws, and then the client is disconnected (once) instead.
+                try
                 {
-                    Thread thDataController = new Thread(DataController);
-                    thDataController.Start();
-                    thDataController.Join();
+                    if (closed == false && RemoteClient.Available > 0)
+                    {
+                        Thread thDataController = new Thread(DataController);
+                        thDataController.Start();
+                        thDataController.Join();
+                    }
+                    else if (closed == false && RemoteClient.Poll(-1, SelectMode.SelectRead) == true && closed == false && RemoteClient.Available == 0)
+                        Disconnect();
                 }
-                else if (closed == false && RemoteClient.Poll(-1, SelectMode.SelectRead) == true && closed == false && RemoteClient.Available == 0)
-                    Disconnect();
+                catch (Exception) { Disconnect(); }
 
                 // Whichever thread called Disconnect, leaving the loop here ends the receive
                 // thread.
@@ -221,22 +232,25 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                     // Any received byte cancels a pending request timeout by setting its counter
                     // to 0, and refills the inactivity countdown to its full length.
                     buffer.Add(bufferReceived[0]);
-                    //Initialize request time out when data has been received
-                    requestTimeOutCounter = 0;
-                    //Initialize inactive Time out controller
-                    inactiveTimeOutCounter = (Int32)inactiveTimeOut;
+                    lock (sync)
+                    {
+                        //Initialize request time out when data has been received
+                        requestTimeOutCounter = 0;
+                        //Initialize inactive Time out controller
+                        inactiveTimeOutCounter = (Int32)inactiveTimeOut;
+                    }
+
+                    // When the socket first runs dry, the loop waits WaitTimeForMoreData ms once so
+                    // that bytes of the same message still in transit join this burst. moreData limits
+                    // this to a single wait, so a second gap ends the loop. Example: 8 bytes, a 4 ms
+                    // gap, then 4 more bytes produce one 12-byte DataReceived.
+                    if (moreData == false && RemoteClient.Available == 0)
+                    {
+                        Thread.Sleep(WaitTimeForMoreData);
+                        moreData = true;
+                    }
                 }
                 catch { /* Avoid errors if the client disconnect the remote point while transfering data */ }
-
-                // When the socket first runs dry, the loop waits WaitTimeForMoreData ms once so
-                // that bytes of the same message still in transit join this burst. moreData limits
-                // this to a single wait, so a second gap ends the loop. Example: 8 bytes, a 4 ms
-                // gap, then 4 more bytes produce one 12-byte DataReceived.
-                if (moreData == false && RemoteClient.Available == 0)
-                {
-                    Thread.Sleep(WaitTimeForMoreData);
-                    moreData = true;
-                }
             }
             if (buffer.Count > 0)
             {
@@ -258,24 +272,27 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             {
                 #region Time out Counters
 
-                if (requestTimeOutCounter > 0)
+                lock (sync)
                 {
-                    requestTimeOutCounter -= 10;
+                    if (requestTimeOutCounter > 0)
+                    {
+                        requestTimeOutCounter -= 10;
 
-                    // A counter that lands exactly on 0 would look disarmed, so it is pushed to -1
-                    // to fire. For example 30 goes 20, 10, 0, then -1 in the same tick, while 25
-                    // goes 15, 5, -5 and is already negative.
-                    if (requestTimeOutCounter <= 0)
-                        requestTimeOutCounter--;
-                }
-                if (inactiveTimeOutCounter > 0)
-                {
-                    inactiveTimeOutCounter -= 10;
+                        // A counter that lands exactly on 0 would look disarmed, so it is pushed to -1
+                        // to fire. For example 30 goes 20, 10, 0, then -1 in the same tick, while 25
+                        // goes 15, 5, -5 and is already negative.
+                        if (requestTimeOutCounter <= 0)
+                            requestTimeOutCounter--;
+                    }
+                    if (inactiveTimeOutCounter > 0)
+                    {
+                        inactiveTimeOutCounter -= 10;
 
-                    // The inactivity counter only needs the exact-zero case, since minutes times
-                    // 60000 is always a multiple of 10.
-                    if (inactiveTimeOutCounter == 0)
-                        inactiveTimeOutCounter--;
+                        // The inactivity counter only needs the exact-zero case, since minutes times
+                        // 60000 is always a multiple of 10.
+                        if (inactiveTimeOutCounter == 0)
+                            inactiveTimeOutCounter--;
+                    }
                 }
                 #endregion
 
@@ -330,9 +347,14 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// </summary>
         private void DisconnectInternal()
         {
-            if (!closed)
+            bool wasClosed;
+            lock (sync)
             {
+                wasClosed = closed;
                 closed = true;
+            }
+            if (!wasClosed)
+            {
                 RemoteClient.Close();
                 //Notify the subscribers
                 if (eventDisconnected != null)
@@ -355,7 +377,8 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 {
                     RemoteClient.Send(data);
                     //Initialize request time out when data has been send
-                    requestTimeOutCounter = (Int32)requestTimeOut;
+                    lock (sync)
+                        requestTimeOutCounter = (Int32)requestTimeOut;
 
                     if (eventDataSent != null)
                         eventDataSent(this, data);
