@@ -269,11 +269,10 @@ namespace Fenrilio.Virtual.TORMENEX.controllers
             {
                 if (masterInactiveTimeCount > 0)
                 {
-                    masterInactiveTimeCount -= 10;
-
-                    if (masterInactiveTimeCount == 0)
+                    // Atomic, so a refill by a receive thread in between is not overwritten.
+                    if (Interlocked.Add(ref masterInactiveTimeCount, -10) == 0)
                     {
-                        masterInactiveTimeCount--;
+                        Interlocked.Decrement(ref masterInactiveTimeCount);
                     }
                 }
                 if (masterInactiveTimeCount < 0)

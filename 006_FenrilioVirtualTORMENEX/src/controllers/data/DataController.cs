@@ -657,7 +657,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
         {
             try
             {
-                if (GetSlaveConnections().Count == 0)
+                if (GetSlaveConnections(id).Count == 0)
                 {
                     throw new Exception("El histórico no existe en el sistema.");
                 }
