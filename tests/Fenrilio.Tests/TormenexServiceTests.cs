@@ -8,6 +8,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -79,6 +80,18 @@ namespace Fenrilio.Tests
             }
         }
 
+        /// <summary>GETs the operation as another client of this machine, from the address 127.0.0.2.</summary>
+        private static string GetFromOtherClient(string operation)
+        {
+            using (var client = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+            {
+                client.Connect(IPAddress.Loopback, 8000);
+                byte[] request = Encoding.ASCII.GetBytes("GET /" + operation + " HTTP/1.0\r\nHost: 127.0.0.1:8000\r\n\r\n");
+                client.GetStream().Write(request, 0, request.Length);
+                string response = new StreamReader(client.GetStream()).ReadToEnd();
+                return response.Substring(response.IndexOf("\r\n\r\n") + 4);
+            }
+        }
 
         [Fact]
         public void MadeUpKeyIsRefusedAndConfigurationStaysAsItWas()
@@ -115,6 +128,7 @@ namespace Fenrilio.Tests
         {
             Assert.Equal("true", Post("AddUser", "{'Name':'ana','Password':'pw','Role':2}"));
             Assert.Equal("false", Post("AddUser", "{'Name':'ana','Password':'other','Role':1}"));
+            Assert.NotEqual("pw", new DataController().GetUser("ana").Password);
             Assert.Contains("{\"Name\":\"ana\",\"Role\":\"Operator\"}", Get("GetUserList"));
             Assert.Equal("true", Post("UpdateUser", "{'Name':'ana','Role':'Administrator'}"));
             Assert.Contains("{\"Name\":\"ana\",\"Role\":\"Administrator\"}", Get("GetUserList"));
@@ -122,9 +136,12 @@ namespace Fenrilio.Tests
             // The update kept the password.
             Assert.Equal("{\"Authenticated\":true,\"Name\":\"ana\",\"Role\":1}", Post("Login", "{'Name':'ana','Password':'pw'}"));
             Assert.Equal("{\"Authenticated\":true,\"Name\":\"ana\",\"Role\":1}", Get("GetLoginUser"));
+            // Another client is not logged in by it.
+            Assert.Contains("\"Authenticated\":false", GetFromOtherClient("GetLoginUser"));
             Post("Logout");
             Assert.Contains("\"Authenticated\":false", Get("GetLoginUser"));
             Assert.Contains("\"Authenticated\":false", Post("Login", "{'Name':'ana','Password':'wrong'}"));
+            Assert.Equal("{\"Authenticated\":true,\"Name\":\"admin\",\"Role\":1}", Post("Login", "{'Name':'admin','Password':'admin'}"));
 
             Assert.Equal("true", Post("DeleteUser/ana"));
             Assert.Equal("[{\"Name\":\"admin\",\"Role\":\"Administrator\"}]", Get("GetUserList"));

@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Reflection;
 using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Threading;
 
 using Fenrilio.Virtual.TORMENEX;
@@ -22,7 +26,11 @@ namespace Virtual.TORMENEX.Service
   public class ServiceTORMENEX : IServiceTORMENEX
   {
     protected DataController datacontroller;
-    private static LoginUser loginUser = new LoginUser();
+    // Each client's login, by the client's IP address: a new instance serves each call, and the web API's callers
+    // (curl, browsers) send nothing else that stays the same from one call to the next.
+    private static Dictionary<string, LoginUser> loginUsers = new Dictionary<string, LoginUser>();
+    // PBKDF2 (SHA-256) iterations of a new password hash; each stored hash carries its own count.
+    private const int PASSWORD_ITERATIONS = 100000;
 
     public ServiceTORMENEX()
     {
@@ -233,7 +241,7 @@ namespace Virtual.TORMENEX.Service
       User user = JSONToObject<User>(json);
 
       //Guardar en la base de datos.
-      bool result = datacontroller.AddUser(user.Name, user.Password, (UserRole)user.Role);
+      bool result = datacontroller.AddUser(user.Name, HashPassword(user.Password ?? ""), (UserRole)user.Role);
 
       if(result)
       {
@@ -327,14 +335,15 @@ namespace Virtual.TORMENEX.Service
       //Consultar datos del usuario.
       Fenrilio.Virtual.TORMENEX.controllers.data.model.UserInfo user = datacontroller.GetUser(loginInfo.Name);
 
-      if(loginInfo.Name == user.UserName && loginInfo.Password == user.Password)
+      if(loginInfo.Name == user.UserName && VerifyPassword(loginInfo.Password, user.Password))
       {
         loginUserAuth.Name = user.UserName;
         loginUserAuth.Role = (int)user.Role;
         loginUserAuth.Authenticated = true;
       }
 
-      loginUser = loginUserAuth;
+      lock (loginUsers)
+        loginUsers[ClientAddress()] = loginUserAuth;
 
       return loginUserAuth;
 
@@ -342,12 +351,14 @@ namespace Virtual.TORMENEX.Service
 
     public void Logout()
     {
-      loginUser = new LoginUser();
+      lock (loginUsers)
+        loginUsers.Remove(ClientAddress());
     }
 
     public LoginUser GetLoginUser()
     {
-      return loginUser;
+      lock (loginUsers)
+        return loginUsers.TryGetValue(ClientAddress(), out LoginUser loginUser) ? loginUser : new LoginUser();
     }
 
     public List<TrafficResponse> GetLastTrafficList(string format)
@@ -559,6 +570,55 @@ namespace Virtual.TORMENEX.Service
       catch (Exception)
       {
         return false;
+      }
+    }
+
+    /// <summary>
+    /// The IP address of the client of the current call.
+    /// </summary>
+    private static string ClientAddress()
+    {
+      object endpoint;
+      if (OperationContext.Current.IncomingMessageProperties.TryGetValue(RemoteEndpointMessageProperty.Name, out endpoint))
+        return ((RemoteEndpointMessageProperty)endpoint).Address;
+
+      // Mono's WCF gives that property to POST and PUT requests alone; its request context (internal) holds the
+      // client's address of every request.
+      object info = OperationContext.Current.RequestContext;
+      foreach (string name in new[] { "Context", "Request", "ClientIPAddress" })
+        info = info?.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(info);
+      return info as string ?? "";
+    }
+
+    /// <summary>
+    /// A password as it is stored: "iterations:salt:hash", PBKDF2 with SHA-256 and a random salt (Base64).
+    /// </summary>
+    private static string HashPassword(string password)
+    {
+      byte[] salt = new byte[16];
+      using (RandomNumberGenerator random = RandomNumberGenerator.Create())
+        random.GetBytes(salt);
+      using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password, salt, PASSWORD_ITERATIONS, HashAlgorithmName.SHA256))
+        return PASSWORD_ITERATIONS + ":" + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(pbkdf2.GetBytes(32));
+    }
+
+    /// <summary>
+    /// Whether password gives the stored hash (false for a missing password or a stored value in another form).
+    /// </summary>
+    private static bool VerifyPassword(string password, string stored)
+    {
+      string[] parts = stored.Split(':');
+      if (password == null || parts.Length != 3)
+        return false;
+
+      byte[] hash = Convert.FromBase64String(parts[2]);
+      using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password, Convert.FromBase64String(parts[1]), Int32.Parse(parts[0]), HashAlgorithmName.SHA256))
+      {
+        byte[] given = pbkdf2.GetBytes(hash.Length);
+        int difference = 0;
+        for (int i = 0; i < hash.Length; i++)
+          difference |= given[i] ^ hash[i];
+        return difference == 0;
       }
     }
 
