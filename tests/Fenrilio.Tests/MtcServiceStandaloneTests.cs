@@ -6,6 +6,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using fenrilio.mtc.core.controllers.data.model;
 using fenrilio.mtc.core.controllers.tcp.enums;
@@ -125,6 +126,19 @@ namespace Fenrilio.Tests
             rig.WaitFor(() => System.IO.File.ReadAllText(rig.LogFile).Contains("NullReferenceException"), 10, "the quick pass's error in the log");
             rig.Read("1,12352,36.5,24.0");
             rig.WaitForRegisters("12352", 1);
+        }
+
+        [Fact]
+        public void TerminalServerTakesTerminalsAfterOneThatResetsAsItConnects()
+        {
+            // A second connection that resets before the server takes it (the server waits after taking the first).
+            using (new TcpClient("127.0.0.1", rig.TerminalPort))
+            using (new TcpClient("127.0.0.1", rig.TerminalPort) { LingerState = new LingerOption(true, 0) })
+            {
+            }
+            Thread.Sleep(1000);
+            rig.Terminal();
+            rig.Today();
         }
 
         [Fact]

@@ -60,7 +60,8 @@ namespace fenrilio.mtc.core.tcp
             if (this.state == core.enums.ServiceState.Started)
                 return;
 
-            this.clientList.Clear();
+            lock (clientList)
+                this.clientList.Clear();
 
             try
             {
@@ -112,7 +113,10 @@ namespace fenrilio.mtc.core.tcp
             this.port = 0;
             this.inactiveTimeOut = 0;
             this.requestTimeOut = 0;
-            foreach (Client client in new List<Client>(clientList))
+            List<Client> clients;
+            lock (clientList)
+                clients = new List<Client>(clientList);
+            foreach (Client client in clients)
             {
                 ((IClient)client).Disconnect();
             }
@@ -129,8 +133,15 @@ namespace fenrilio.mtc.core.tcp
                     {
                         lookForConnections = false;
                         mutex.WaitOne();
-                        server?.BeginAccept(new AsyncCallback(AsyncAcceptConnection), server);
-                        mutex.ReleaseMutex();
+                        try
+                        {
+                            server?.BeginAccept(new AsyncCallback(AsyncAcceptConnection), server);
+                        }
+                        finally
+                        {
+                            // also when Stop has already closed the socket
+                            mutex.ReleaseMutex();
+                        }
                     }
                     Thread.Sleep(1);
                 }
@@ -149,8 +160,9 @@ namespace fenrilio.mtc.core.tcp
         {
             try
             {
-                otro.WaitOne();
+                // An accept that ends with an error (Stop closed the socket) throws here, before the queue is taken.
                 Socket sck = ((Socket)ar.AsyncState).EndAccept(ar);
+                otro.WaitOne();
                 buffer.Enqueue(sck);
                 otro.ReleaseMutex();
             }
@@ -163,32 +175,37 @@ namespace fenrilio.mtc.core.tcp
 
         void ProcessConnections()
         {
-            try
+            do
             {
-                do
+                // One client that fails (a peer that resets as soon as it connects) does not end the processing of the others.
+                try
                 {
-                    if (buffer.Count > 0)
+                    otro.WaitOne();
+                    Socket queued = buffer.Count > 0 ? buffer.Dequeue() : null;
+                    otro.ReleaseMutex();
+                    if (queued != null)
                     {
                         lookForConnections = true;
-                        var client = new Client(this.buffer.Dequeue(), requestTimeOut, inactiveTimeOut);
+                        var client = new Client(queued, requestTimeOut, inactiveTimeOut);
                         client.Disconnected += Client_Disconnected;
                         client.DataReceived += Client_DataReceived;
                         client.DataSent += Client_DataSent;
                         client.RequestTimeOut += Client_RequestTimeOut;
                         client.InactiveTimeOut += Client_InactiveTimeOut;
-                        clientList.Add(client);
+                        lock (clientList)
+                            clientList.Add(client);
                         ClientConnected?.Invoke(client);
                         Thread.Sleep(DEFAULT_MAX_CONNECTIONS);
                     }
-                    Thread.Sleep(1);
-                } while (state == core.enums.ServiceState.Started);
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("Process socket client fail!" + ex.Message);
-                log.Log.WriteIfExists("Process socket client fail!", ex);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Process socket client fail!" + ex.Message);
+                    log.Log.WriteIfExists("Process socket client fail!", ex);
 
-            }
+                }
+                Thread.Sleep(1);
+            } while (state == core.enums.ServiceState.Started);
         }
 
         void Client_DataSent(Client client, byte[] data)
@@ -214,19 +231,22 @@ namespace fenrilio.mtc.core.tcp
                 {
                     if (clientList != null)
                     {
-                        int count = clientList.Count;
-                        int index = -1;
-                        for (int i = 0; i < count; i++)
+                        lock (clientList)
                         {
-                            if (clientList[i].IP == client.IP && clientList[i].Port == client.Port)
+                            int count = clientList.Count;
+                            int index = -1;
+                            for (int i = 0; i < count; i++)
                             {
-                                index = i;
-                                break;
+                                if (clientList[i].IP == client.IP && clientList[i].Port == client.Port)
+                                {
+                                    index = i;
+                                    break;
+                                }
                             }
-                        }
-                        if (index != -1)
-                        {
-                            clientList.RemoveAt(index);
+                            if (index != -1)
+                            {
+                                clientList.RemoveAt(index);
+                            }
                         }
 
                         ClientDisconnected?.Invoke(client);
