@@ -197,7 +197,7 @@ namespace Fenrilio.Tests
             frames = Device("STAFFCLR,NOK*7D");
             staff.Execute(new StaffSyncArg { ComPort = port, Device = new Device { SerialNumber = 6 }, Cards = new List<long> { 12345 } });
             Assert.Equal("STAFFCLR,6,1*1C", Assert.Single(await frames));
-            Assert.True(timedOut);
+            TestHelpers.WaitFor(() => timedOut); // executed is set just before the event is raised
             device.ReadTimeout = 500;
             Assert.Throws<TimeoutException>(() => device.ReadLine());
         }
