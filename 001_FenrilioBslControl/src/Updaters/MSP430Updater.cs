@@ -27,13 +27,13 @@ namespace Fenrilio.Bsl.Control.Updaters
 
         public List<PortDetected> GetPortList()
         {
-            List<PortDetected> pde = new List<PortDetected>();
+            List<PortDetected> ports = new List<PortDetected>();
 
-            var rs = this.Detect();
+            var detection = this.Detect();
 
-            if (!string.IsNullOrEmpty(rs.OutPutString))
+            if (!string.IsNullOrEmpty(detection.OutPutString))
             {
-                string str = rs.OutPutString.Replace(" ", "");
+                string str = detection.OutPutString.Replace(" ", "");
                 str = str.Replace(Environment.NewLine, "");
 
                 for (int i = 0; i < str.Length; i++)
@@ -45,24 +45,24 @@ namespace Fenrilio.Bsl.Control.Updaters
                         // Takes the five characters after the "@" as the port name. If the fifth
                         // is not a digit, int.Parse throws and the name is cut to four characters:
                         // "COM12" is kept whole, while "COM3U" becomes "COM3".
-                        string pdd = str.Substring(i + 1, 5);
+                        string portName = str.Substring(i + 1, 5);
 
                         try
                         {
-                            int.Parse(pdd.Substring(4, 1));
+                            int.Parse(portName.Substring(4, 1));
                         }
-                        catch { pdd = pdd.Substring(0, 4); }
+                        catch { portName = portName.Substring(0, 4); }
 
                         // The port is flagged only when "updateneeded" falls within the 22
                         // characters that start at the "@".
-                        bool ur = str.Substring(i, 22).Contains("updateneeded");
-                        pde.Add(new PortDetected() { Name = pdd, UpdateRequired = ur });
+                        bool updateRequired = str.Substring(i, 22).Contains("updateneeded");
+                        ports.Add(new PortDetected() { Name = portName, UpdateRequired = updateRequired });
                     }
 
                 }
             }
 
-            return pde;
+            return ports;
         }
 
         public TaskResult Execute(string com, string firmwarePath)
@@ -87,10 +87,10 @@ namespace Fenrilio.Bsl.Control.Updaters
                 str = str.Replace(Environment.NewLine, "");
                 // This marker means a normal close, not an error; success needs it together with
                 // an Unknown status and no Exit:59, which stays Unknown for a message not recognized.
-                bool driverErr = str.Contains("Driver:closed(Noerror)");
+                bool driverClosed = str.Contains("Driver:closed(Noerror)");
                 StatusError se = this.GetStatusError(str);
 
-                if (driverErr && se == StatusError.Unknown && !str.Contains("Exit:59"))
+                if (driverClosed && se == StatusError.Unknown && !str.Contains("Exit:59"))
                 {
                     ret = new TaskResult()
                     {

@@ -8,6 +8,6 @@ namespace Fenrilio.Bsl.Control.interfaces
     {
         IUpdateTool UpdateTool { get; }
         TaskResult TaskResult { get; }
-        TaskResult Execute(List<ToolArgument> arguments, bool expectOtput = false);
+        TaskResult Execute(List<ToolArgument> arguments, bool expectOutput = false);
     }
 }

@@ -32,8 +32,7 @@ namespace Fenrilio.Bsl.Control.Updaters.Tools
                     string ExecuteFileName = ResourceDependence.First(a => a.Type == DependenceType.Executable).FileName;
                     ToolPath = Path.Combine(TempFolder, ExecuteFileName);
 
-                    byte[] resource = TOOLS.BSLDEMO2;
-                    ExportResource(resource, ToolPath);
+                    ExportResource(TOOLS.BSLDEMO2, ToolPath);
                     return true;
                 }
                 else

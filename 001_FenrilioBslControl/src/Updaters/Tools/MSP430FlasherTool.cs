@@ -38,14 +38,12 @@ namespace Fenrilio.Bsl.Control.Updaters.Tools
                     string ExecuteFileName = ResourceDependence.First(a => a.Type == DependenceType.Executable).FileName;
                     ToolPath = Path.Combine(TempFolder,ExecuteFileName);
 
-                    byte[] resource = TOOLS.MSP430Flasher;
-                    ExportResource(resource, ToolPath);
+                    ExportResource(TOOLS.MSP430Flasher, ToolPath);
 
                     //Exporting library
                     string LibraryFileName = ResourceDependence.First(a => a.Type == DependenceType.Library).FileName;
                     string LibraryPath = Path.Combine(TempFolder, LibraryFileName);
-                    resource = TOOLS.MSP430;
-                    ExportResource(resource, LibraryPath);
+                    ExportResource(TOOLS.MSP430, LibraryPath);
                     return true;
                 }
                 else
