@@ -56,7 +56,7 @@ namespace Fenrilio.Mtc.Setup
 
         private static void Install(string path)
         {
-            GrantAccess(Path.Combine(path), FileSystemRights.ReadAndExecute);
+            GrantAccess(path, FileSystemRights.ReadAndExecute);
             GrantAccess(Path.Combine(path, "service"), FileSystemRights.ReadAndExecute);
             GrantAccess(ConfigurationPath(), FileSystemRights.Modify);
 
@@ -78,7 +78,7 @@ namespace Fenrilio.Mtc.Setup
             // SYSTEM y Administradores con los permisos por defecto; Everyone consulta, inicia y detiene (la app de administración lo reinicia):
             try
             {
-                RunProcess("sc", args: "sdset \"Fenrilio Mtc Service\" D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPWPLOCRRC;;;WD)S:(AU;FA;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;WD)");
+                RunProcess("sc", args: $"sdset \"{SERVICE_NAME}\" D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPWPLOCRRC;;;WD)S:(AU;FA;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;WD)");
             }
             catch (Exception ex)
             {
@@ -135,9 +135,9 @@ namespace Fenrilio.Mtc.Setup
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "FenrilioMtc\\Configuration\\");
         }
 
-        private static void GrantAccess(string file, FileSystemRights rights)
+        private static void GrantAccess(string folder, FileSystemRights rights)
         {
-            var info = new DirectoryInfo(file);
+            var info = new DirectoryInfo(folder);
             var access = info.GetAccessControl();
 
             access.AddAccessRule(
