@@ -60,7 +60,7 @@ namespace Fenrilio.Virtual.TORMENEX.Setup
                 webApp.ListenAddresses.Add(new ListenAddress(WEB_PORT));
                 
                 //register and start our new application
-                UWS.Configuration.Metabase.RegisterApplication(RuntimeVersion.DotNet_4, true, ProcessIdentity.Default, webApp);   
+                Metabase.RegisterApplication(RuntimeVersion.DotNet_4, true, ProcessIdentity.Default, webApp);   
             }
             catch(Exception ex)
             { throw new Exception("Error al instalar UltiDev Web Server: " + ex.Message); }
