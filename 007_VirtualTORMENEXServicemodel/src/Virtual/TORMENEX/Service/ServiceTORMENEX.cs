@@ -542,20 +542,20 @@ namespace Virtual.TORMENEX.Service
           //Crear las reglas para permitir las comunicaciones de los puertos TCP configurados
 
           //Puerto del Master
-          IFirewallRule masterPortRule = FirewallManager.Instance.CreatePortRule(
+          IFirewallRule portRule = FirewallManager.Instance.CreatePortRule(
               FirewallProfiles.Domain | FirewallProfiles.Private | FirewallProfiles.Public,
               "VRGI MASTER", FirewallAction.Allow, masterPort, FirewallProtocol.TCP);
-          FirewallManager.Instance.Rules.Add(masterPortRule);
+          FirewallManager.Instance.Rules.Add(portRule);
 
           rule = FirewallManager.Instance.Rules.SingleOrDefault(r => r.Name == "VRGI SLAVES");
           if (rule != null)
             FirewallManager.Instance.Rules.Remove(rule);
 
           //Puerto de los esclavos.
-          masterPortRule = FirewallManager.Instance.CreatePortRule(
+          portRule = FirewallManager.Instance.CreatePortRule(
               FirewallProfiles.Domain | FirewallProfiles.Private | FirewallProfiles.Public,
               "VRGI SLAVES", FirewallAction.Allow, slavePort, FirewallProtocol.TCP);
-          FirewallManager.Instance.Rules.Add(masterPortRule);
+          FirewallManager.Instance.Rules.Add(portRule);
         }
         return true;
       }
