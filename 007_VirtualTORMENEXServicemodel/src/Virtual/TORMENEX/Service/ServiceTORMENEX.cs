@@ -224,13 +224,13 @@ namespace Virtual.TORMENEX.Service
       List<model.SlaveInfo> slaveInfoList = new List<model.SlaveInfo>();
 
       //Obtener la lista de esclavos almacenada en la base de datos.
-      foreach (Fenrilio.Virtual.TORMENEX.controllers.data.model.SlaveInfo sl in datacontroller.GetSlaves())
+      foreach (Fenrilio.Virtual.TORMENEX.controllers.data.model.SlaveInfo slave in datacontroller.GetSlaves())
       {
-        model.SlaveInfo slv = new model.SlaveInfo();
-        slv.Number = sl.Number;
-        slv.Description = sl.Description;
-        slv.Active = sl.Active;
-        slaveInfoList.Add(slv);
+        model.SlaveInfo slaveInfo = new model.SlaveInfo();
+        slaveInfo.Number = slave.Number;
+        slaveInfo.Description = slave.Description;
+        slaveInfo.Active = slave.Active;
+        slaveInfoList.Add(slaveInfo);
       }
 
       return slaveInfoList;
