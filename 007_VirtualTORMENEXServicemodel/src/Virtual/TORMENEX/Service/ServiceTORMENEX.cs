@@ -411,7 +411,7 @@ namespace Virtual.TORMENEX.Service
       {
         ComInfo comInfo = new ComInfo();
         comInfo.PortName = COMPorts[i];
-        comInfo.Master = comInfo.PortName.Equals(masterCom) ? true : false;
+        comInfo.Master = comInfo.PortName.Equals(masterCom);
 
         if(!comInfo.PortName.Equals("COMM"))
         {
@@ -432,7 +432,7 @@ namespace Virtual.TORMENEX.Service
         tormenexService.Start();
       }
 
-      return tormenexService.State == ServerState.Started ? true : false;
+      return tormenexService.State == ServerState.Started;
     }
 
     public void Stop()
