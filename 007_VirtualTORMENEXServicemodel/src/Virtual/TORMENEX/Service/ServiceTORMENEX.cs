@@ -375,9 +375,8 @@ namespace Virtual.TORMENEX.Service
           trafficFormat = TrafficFormat.Hexa;
           break;
       }
-      List<Traffic> list = tormenexService.GetLastTrafficList(trafficFormat);
 
-      return MapTrafficResponse(list, tormenexService);
+      return MapTrafficResponse(tormenexService.GetLastTrafficList(trafficFormat), tormenexService);
     }
 
     public StatisticResponse GetStatistics()
@@ -446,7 +445,7 @@ namespace Virtual.TORMENEX.Service
 
     private ServiceConfig MapServiceConfiguration(ServiceTORMENEXConfiguration configuration)
     {
-      ServiceConfig serviceConfig = new ServiceConfig()
+      return new ServiceConfig()
       {
         MasterConfig = new Fenrilio.Virtual.TORMENEX.controllers.data.model.MasterConfig()
         {
@@ -463,13 +462,11 @@ namespace Virtual.TORMENEX.Service
           MaxConn = configuration.SlaveConfig.MaxConn
         }
       };
-
-      return serviceConfig;
     }
 
     private ServiceTORMENEXConfiguration MapServiceConfiguration(ServiceConfig configuration)
     {
-      ServiceTORMENEXConfiguration serviceTORMENEXConfiguration = new ServiceTORMENEXConfiguration()
+      return new ServiceTORMENEXConfiguration()
       {
         MasterConfig = new model.MasterConfig()
         {
@@ -487,8 +484,6 @@ namespace Virtual.TORMENEX.Service
         },
         Configured = true
       };
-
-      return serviceTORMENEXConfiguration;
     }
 
     private List<TrafficResponse> MapTrafficResponse(List<Traffic> list, TORMENEXService service)
