@@ -1,5 +1,7 @@
 using System.Runtime.Serialization;
 
+using Fenrilio.Virtual.TORMENEX.enums;
+
 namespace Virtual.TORMENEX.Service.model
 {
   [DataContract]
@@ -18,7 +20,7 @@ namespace Virtual.TORMENEX.Service.model
     {
       Name = "";
       Password = "";
-      Role = -1; //NOT_DEFINED
+      Role = (int)UserRole.None;
     }
   }
 
@@ -48,7 +50,7 @@ namespace Virtual.TORMENEX.Service.model
     public LoginUser()
     {
       Name = "";
-      Role = -1; //NOT_DEFINED
+      Role = (int)UserRole.None;
       Authenticated = false;
     }
   }
