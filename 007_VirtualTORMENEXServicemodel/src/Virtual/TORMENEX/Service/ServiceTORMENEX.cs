@@ -224,13 +224,13 @@ namespace Virtual.TORMENEX.Service
       List<model.SlaveInfo> slaveInfoList = new List<model.SlaveInfo>();
 
       //Obtener la lista de esclavos almacenada en la base de datos.
-      foreach (Fenrilio.Virtual.TORMENEX.controllers.data.model.SlaveInfo sl in datacontroller.GetSlaves())
+      foreach (Fenrilio.Virtual.TORMENEX.controllers.data.model.SlaveInfo slave in datacontroller.GetSlaves())
       {
-        model.SlaveInfo slv = new model.SlaveInfo();
-        slv.Number = sl.Number;
-        slv.Description = sl.Description;
-        slv.Active = sl.Active;
-        slaveInfoList.Add(slv);
+        model.SlaveInfo slaveInfo = new model.SlaveInfo();
+        slaveInfo.Number = slave.Number;
+        slaveInfo.Description = slave.Description;
+        slaveInfo.Active = slave.Active;
+        slaveInfoList.Add(slaveInfo);
       }
 
       return slaveInfoList;
@@ -375,9 +375,8 @@ namespace Virtual.TORMENEX.Service
           trafficFormat = TrafficFormat.Hexa;
           break;
       }
-      List<Traffic> list = tormenexService.GetLastTrafficList(trafficFormat);
 
-      return MapTrafficResponse(list, tormenexService);
+      return MapTrafficResponse(tormenexService.GetLastTrafficList(trafficFormat), tormenexService);
     }
 
     public StatisticResponse GetStatistics()
@@ -411,7 +410,7 @@ namespace Virtual.TORMENEX.Service
       {
         ComInfo comInfo = new ComInfo();
         comInfo.PortName = COMPorts[i];
-        comInfo.Master = comInfo.PortName.Equals(masterCom) ? true : false;
+        comInfo.Master = comInfo.PortName.Equals(masterCom);
 
         if(!comInfo.PortName.Equals("COMM"))
         {
@@ -432,7 +431,7 @@ namespace Virtual.TORMENEX.Service
         tormenexService.Start();
       }
 
-      return tormenexService.State == ServerState.Started ? true : false;
+      return tormenexService.State == ServerState.Started;
     }
 
     public void Stop()
@@ -446,7 +445,7 @@ namespace Virtual.TORMENEX.Service
 
     private ServiceConfig MapServiceConfiguration(ServiceTORMENEXConfiguration configuration)
     {
-      ServiceConfig serviceConfig = new ServiceConfig()
+      return new ServiceConfig()
       {
         MasterConfig = new Fenrilio.Virtual.TORMENEX.controllers.data.model.MasterConfig()
         {
@@ -463,13 +462,11 @@ namespace Virtual.TORMENEX.Service
           MaxConn = configuration.SlaveConfig.MaxConn
         }
       };
-
-      return serviceConfig;
     }
 
     private ServiceTORMENEXConfiguration MapServiceConfiguration(ServiceConfig configuration)
     {
-      ServiceTORMENEXConfiguration serviceTORMENEXConfiguration = new ServiceTORMENEXConfiguration()
+      return new ServiceTORMENEXConfiguration()
       {
         MasterConfig = new model.MasterConfig()
         {
@@ -487,8 +484,6 @@ namespace Virtual.TORMENEX.Service
         },
         Configured = true
       };
-
-      return serviceTORMENEXConfiguration;
     }
 
     private List<TrafficResponse> MapTrafficResponse(List<Traffic> list, TORMENEXService service)
@@ -542,20 +537,20 @@ namespace Virtual.TORMENEX.Service
           //Crear las reglas para permitir las comunicaciones de los puertos TCP configurados
 
           //Puerto del Master
-          IFirewallRule masterPortRule = FirewallManager.Instance.CreatePortRule(
+          IFirewallRule portRule = FirewallManager.Instance.CreatePortRule(
               FirewallProfiles.Domain | FirewallProfiles.Private | FirewallProfiles.Public,
               "VRGI MASTER", FirewallAction.Allow, masterPort, FirewallProtocol.TCP);
-          FirewallManager.Instance.Rules.Add(masterPortRule);
+          FirewallManager.Instance.Rules.Add(portRule);
 
           rule = FirewallManager.Instance.Rules.SingleOrDefault(r => r.Name == "VRGI SLAVES");
           if (rule != null)
             FirewallManager.Instance.Rules.Remove(rule);
 
           //Puerto de los esclavos.
-          masterPortRule = FirewallManager.Instance.CreatePortRule(
+          portRule = FirewallManager.Instance.CreatePortRule(
               FirewallProfiles.Domain | FirewallProfiles.Private | FirewallProfiles.Public,
               "VRGI SLAVES", FirewallAction.Allow, slavePort, FirewallProtocol.TCP);
-          FirewallManager.Instance.Rules.Add(masterPortRule);
+          FirewallManager.Instance.Rules.Add(portRule);
         }
         return true;
       }
