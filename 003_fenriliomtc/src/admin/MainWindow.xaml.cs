@@ -101,8 +101,8 @@ namespace fenrilio.mtc.admin
                 SetControlVisibility(TerminalStateIconConnected, Visibility.Visible);
                 SetTextBlock(TerminalStateText, TerminalSt.connected.GetEnumDescription());
 
-                EtensionMethods.Refresh(TerminalStateIconConnected);
-                EtensionMethods.Refresh(TerminalStateText);
+                ExtensionMethods.Refresh(TerminalStateIconConnected);
+                ExtensionMethods.Refresh(TerminalStateText);
             }
             else
             {
@@ -110,8 +110,8 @@ namespace fenrilio.mtc.admin
                 SetControlVisibility(TerminalStateIconDisconnected, Visibility.Visible);
                 SetTextBlock(TerminalStateText, TerminalSt.disconnected.GetEnumDescription());
 
-                EtensionMethods.Refresh(TerminalStateIconDisconnected);
-                EtensionMethods.Refresh(TerminalStateText);
+                ExtensionMethods.Refresh(TerminalStateIconDisconnected);
+                ExtensionMethods.Refresh(TerminalStateText);
             }
         }
 
@@ -124,24 +124,24 @@ namespace fenrilio.mtc.admin
                     SetControlVisibility(LocalServiceStateIconDisconnected, Visibility.Visible);
                     SetTextBlock(LocalServiceStateText, LocServSt.stopped.GetEnumDescription());
 
-                    EtensionMethods.Refresh(LocalServiceStateIconDisconnected);
-                    EtensionMethods.Refresh(LocalServiceStateText);
+                    ExtensionMethods.Refresh(LocalServiceStateIconDisconnected);
+                    ExtensionMethods.Refresh(LocalServiceStateText);
                     break;
                 case LocServSt.connected:
                     SetControlVisibility(LocalServiceStateIconDisconnected, Visibility.Hidden);
                     SetControlVisibility(LocalServiceStateIconConnected, Visibility.Visible);
                     SetTextBlock(LocalServiceStateText, LocServSt.connected.GetEnumDescription());
 
-                    EtensionMethods.Refresh(LocalServiceStateIconConnected);
-                    EtensionMethods.Refresh(LocalServiceStateText);
+                    ExtensionMethods.Refresh(LocalServiceStateIconConnected);
+                    ExtensionMethods.Refresh(LocalServiceStateText);
                     break;
                 case LocServSt.disconnected:
                     SetControlVisibility(LocalServiceStateIconConnected, Visibility.Hidden);
                     SetControlVisibility(LocalServiceStateIconDisconnected, Visibility.Visible);
                     SetTextBlock(LocalServiceStateText, LocServSt.disconnected.GetEnumDescription());
 
-                    EtensionMethods.Refresh(LocalServiceStateIconDisconnected);
-                    EtensionMethods.Refresh(LocalServiceStateText);
+                    ExtensionMethods.Refresh(LocalServiceStateIconDisconnected);
+                    ExtensionMethods.Refresh(LocalServiceStateText);
                     break;
             }
         }
@@ -156,8 +156,8 @@ namespace fenrilio.mtc.admin
                     SetControlVisibility(LocDevPortStateIconDisconnected, Visibility.Visible);
                     SetTextBlock(LocDevPortStateText, LocDevPortSt.disconnected.GetEnumDescription());
 
-                    EtensionMethods.Refresh(LocDevPortStateIconDisconnected);
-                    EtensionMethods.Refresh(LocDevPortStateText);
+                    ExtensionMethods.Refresh(LocDevPortStateIconDisconnected);
+                    ExtensionMethods.Refresh(LocDevPortStateText);
                     break;
                 case LocDevPortSt.transmitting:
                     SetControlVisibility(LocDevPortStateIconDisconnected, Visibility.Hidden);
@@ -165,8 +165,8 @@ namespace fenrilio.mtc.admin
                     SetControlVisibility(LocDevPortStateIconTransmitting, Visibility.Visible);
                     SetTextBlock(LocDevPortStateText, LocDevPortSt.transmitting.GetEnumDescription());
 
-                    EtensionMethods.Refresh(LocDevPortStateIconTransmitting);
-                    EtensionMethods.Refresh(LocDevPortStateText);
+                    ExtensionMethods.Refresh(LocDevPortStateIconTransmitting);
+                    ExtensionMethods.Refresh(LocDevPortStateText);
                     break;
                 case LocDevPortSt.withoutTransmitting:
                     SetControlVisibility(LocDevPortStateIconDisconnected, Visibility.Hidden);
@@ -174,8 +174,8 @@ namespace fenrilio.mtc.admin
                     SetControlVisibility(LocDevPortStateIconNotTransmitting, Visibility.Visible);
                     SetTextBlock(LocDevPortStateText, LocDevPortSt.withoutTransmitting.GetEnumDescription());
 
-                    EtensionMethods.Refresh(LocDevPortStateIconNotTransmitting);
-                    EtensionMethods.Refresh(LocDevPortStateText);
+                    ExtensionMethods.Refresh(LocDevPortStateIconNotTransmitting);
+                    ExtensionMethods.Refresh(LocDevPortStateText);
                     break;
                 default:
                     break;
@@ -451,7 +451,7 @@ namespace fenrilio.mtc.admin
             datagrid.ItemsSource = arg;
             CollectionViewSource.GetDefaultView(DataGrid.ItemsSource).Refresh();
 
-            EtensionMethods.Refresh(datagrid);
+            ExtensionMethods.Refresh(datagrid);
         }
 
         private void AppMinimize_MouseDown(object sender, MouseButtonEventArgs e)

@@ -9,7 +9,7 @@ namespace fenrilio.mtc.admin
     /// <summary>
     /// Clase métodos extendidos para la clase System.Windows.UIElement
     /// </summary>
-    public static class EtensionMethods
+    public static class ExtensionMethods
     {
         /// <summary>
         /// Este método actualiza el control UIElement pasado como parámetro.
