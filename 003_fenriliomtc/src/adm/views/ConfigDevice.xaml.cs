@@ -3,6 +3,7 @@ using fenrilio.mtc.adm.views.custom;
 using fenrilio.mtc.core;
 using fenrilio.mtc.core.configuration;
 using fenrilio.mtc.core.log;
+using fenrilio.mtc.core.service.enums;
 using System;
 using System.IO;
 using System.IO.Ports;
@@ -47,7 +48,7 @@ namespace fenrilio.mtc.adm.views
         private void Initialize()
         {
             Configuration c = Configuration.Read();
-            if (c.ServiceMode == 3)
+            if (c.ServiceMode == (int)ConnectionMode.Standalone)
             {
                 SetControlVisibility(spHub, Visibility.Hidden);
                 SetControlVisibility(spTerminal, Visibility.Hidden);
@@ -106,7 +107,7 @@ namespace fenrilio.mtc.adm.views
                     c.ServerConfig.TcpPort = newHostPort;
                     //  
                     int newTermPort = 0;
-                    if (c.ServiceMode == 3)
+                    if (c.ServiceMode == (int)ConnectionMode.Standalone)
                     {
                         newTermPort = Convert.ToInt32(txtTermPortLocal.Text);
                     }
@@ -166,7 +167,7 @@ namespace fenrilio.mtc.adm.views
             }
             // Puerto debe cumplir patrón "^\d+$", no vació, y estar dentro de los registrados (1024 a 49151)
             Configuration c = Configuration.Read();
-            if (c.ServiceMode == 3)
+            if (c.ServiceMode == (int)ConnectionMode.Standalone)
             {
                 int ports_1 = c.ServerConfig.TcpPort;
                 int.TryParse(txtTermPortLocal.Text, out int ports_2);

@@ -112,12 +112,12 @@ namespace fenrilio.mtc.admin.view
                 string report = "";
                 if (ReportType == ReportType.WithoutCard)
                 {
-                    people = people.Where(p => p.RegType == 2).ToList();
+                    people = people.Where(p => p.RegType == (int)RegisterType.NoCard).ToList();
                     report = reportPathNoCard;
                 }
                 else
                 {
-                    people = people.Where(p => !(p.RegType == 2)).ToList();
+                    people = people.Where(p => !(p.RegType == (int)RegisterType.NoCard)).ToList();
                     report = reportPath;
                 }
 
