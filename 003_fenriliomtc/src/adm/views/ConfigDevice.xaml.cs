@@ -169,16 +169,16 @@ namespace fenrilio.mtc.adm.views
             Configuration c = Configuration.Read();
             if (c.ServiceMode == (int)ConnectionMode.Standalone)
             {
-                int ports_1 = c.ServerConfig.TcpPort;
-                int.TryParse(txtTermPortLocal.Text, out int ports_2);
+                int serverPort = c.ServerConfig.TcpPort;
+                int.TryParse(txtTermPortLocal.Text, out int terminalPort);
                 if (!Regex.IsMatch(txtTermPortLocal.Text, pattern) || (Convert.ToInt32(txtTermPortLocal.Text) < 1024 || Convert.ToInt32(txtTermPortLocal.Text) > 49151))
                 {
                     MtcMessageBox.Show("El puerto ingresado no es válido (1024 a 49151)", MsgType.Error);
                     res = false;
                 }
-                else if (ports_1 == ports_2)
+                else if (serverPort == terminalPort)
                 {
-                    MtcMessageBox.Show(string.Format("El puerto ingresado ({0}) no está disponible", ports_2), MsgType.Error);
+                    MtcMessageBox.Show(string.Format("El puerto ingresado ({0}) no está disponible", terminalPort), MsgType.Error);
                     res = false;
                 }
             } else
