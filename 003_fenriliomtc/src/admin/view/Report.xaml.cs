@@ -75,10 +75,10 @@ namespace fenrilio.mtc.admin.view
         private void loadDefaultValues()
         {
             DateTime now = DateTime.Now;
-            DateTime yesterday = new DateTime(now.Year, now.Month, now.Day);
-            dpDesde.SelectedDate = yesterday;
+            DateTime today = new DateTime(now.Year, now.Month, now.Day);
+            dpDesde.SelectedDate = today;
             dpHasta.SelectedDate = now;
-            loadReport(yesterday, now);
+            loadReport(today, now);
         }
 
         private void loadReport(DateTime dateFrom, DateTime dateTo)
