@@ -342,9 +342,9 @@ namespace fenrilio.mtc.admin
                 this.Dispatcher.Invoke(new Action<Person>(Terminal_AddLastRegister), person);
                 return;
             }
-            PersonItem pp = People.FirstOrDefault(p => p.Id.Equals(person.TagId) && p.Date.Equals(person.Date));
+            PersonItem existing = People.FirstOrDefault(p => p.Id.Equals(person.TagId) && p.Date.Equals(person.Date));
 
-            if (pp == null)
+            if (existing == null)
             {
                 People.Add(new PersonItem(person));
                 People = People.OrderByDescending(p => p.Date).ToList();
@@ -401,8 +401,8 @@ namespace fenrilio.mtc.admin
 
         private void SynchronizationRequired()
         {
-            Thread SynchronizationThread = new Thread(SyncDeviceTh);
-            SynchronizationThread.Start();
+            Thread synchronizationThread = new Thread(SyncDeviceTh);
+            synchronizationThread.Start();
         }
 
         private void SyncDeviceTh()
@@ -430,14 +430,14 @@ namespace fenrilio.mtc.admin
             control.Visibility = arg;
         }
 
-        private void SetTextBlock(TextBlock textBox, Object arg)
+        private void SetTextBlock(TextBlock textBlock, Object arg)
         {
             if (!this.Dispatcher.CheckAccess())
             {
-                this.Dispatcher.Invoke(new Action<TextBlock, Object>(SetTextBlock), textBox, arg);
+                this.Dispatcher.Invoke(new Action<TextBlock, Object>(SetTextBlock), textBlock, arg);
                 return;
             }
-            textBox.Text = arg.ToString();
+            textBlock.Text = arg.ToString();
         }
 
         private void SetDataGrid(DataGrid datagrid, IList<PersonItem> arg)
