@@ -123,10 +123,10 @@ namespace fenrilio.mtc.adm.views
             {
                 if (MtcMessageBox.Show("El proceso eliminará todos los usuarios del sistema, desea continuar?", MsgType.Question) == MsgRes.Ok)
                 {
-                    OpenFileDialog load = new OpenFileDialog();
-                    load.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    load.Filter = "Archivo CSV | *.csv";
-                    DialogResult res = load.ShowDialog();
+                    OpenFileDialog dialog = new OpenFileDialog();
+                    dialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    dialog.Filter = "Archivo CSV | *.csv";
+                    DialogResult res = dialog.ShowDialog();
 
                     DataController data = new DataController();
                     bool success = res != System.Windows.Forms.DialogResult.OK || data.ExecuteQuery("delete from Person");
@@ -138,7 +138,7 @@ namespace fenrilio.mtc.adm.views
                         {
                             hasChanged = true;
                             success = true;
-                            using (StreamReader streamReader = new StreamReader(load.FileName))
+                            using (StreamReader streamReader = new StreamReader(dialog.FileName))
                             {
                                 string strRead = "";
                                 do

@@ -4,15 +4,15 @@ namespace fenrilio.mtc.adm.views.custom
 {
     public class MtcMessageBox
     {
-        private static Message m = null;
+        private static Message dialog = null;
         private static MsgRes curResp = MsgRes.Cancel;
 
         public static MsgRes Show(string message, MsgType type = MsgType.None)
         {
             curResp = MsgRes.Cancel;
-            m = new Message(type, message);
-            m.Response += Message_Response;       
-            m.ShowDialog();
+            dialog = new Message(type, message);
+            dialog.Response += Message_Response;       
+            dialog.ShowDialog();
 
             return curResp;
         }           
@@ -20,7 +20,7 @@ namespace fenrilio.mtc.adm.views.custom
         private static void Message_Response(MsgRes resp)
         {
             curResp = resp;
-            m.Close();
+            dialog.Close();
         }
     }
 
