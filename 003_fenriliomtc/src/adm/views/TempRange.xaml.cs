@@ -130,8 +130,8 @@ namespace fenrilio.mtc.adm.views
                 if (DataGrid.SelectedIndex != -1)
                 {
                     txtSerialNum.Text = System.Convert.ToString(((fenrilio.mtc.core.controllers.data.model.Device)DataGrid.Items[DataGrid.SelectedIndex]).SerialNumber);
-                    string tempMin = System.Convert.ToString(((fenrilio.mtc.core.controllers.data.model.Device)DataGrid.Items[DataGrid.SelectedIndex]).TempMin);
-                    string tempMax = System.Convert.ToString(((fenrilio.mtc.core.controllers.data.model.Device)DataGrid.Items[DataGrid.SelectedIndex]).TempMax);
+                    string tempMin = ((fenrilio.mtc.core.controllers.data.model.Device)DataGrid.Items[DataGrid.SelectedIndex]).TempMin;
+                    string tempMax = ((fenrilio.mtc.core.controllers.data.model.Device)DataGrid.Items[DataGrid.SelectedIndex]).TempMax;
 
                     tempMin = tempMin.Replace(".", ",");
                     tempMax = tempMax.Replace(".", ",");
