@@ -180,8 +180,7 @@ namespace fenrilio.mtc.adm.views
                 return false;
             }
 
-            string regularExpresion = @"^\d+$"; //Cadena numérica
-            var reg = new Regex(regularExpresion);
+            var reg = new Regex(@"^\d+$"); //Cadena numérica
             if (!reg.IsMatch(txtDoc.Text))
             {
                 MtcMessageBox.Show("Debe ingresar un documento válido.", MsgType.Error);
