@@ -76,7 +76,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// Lista para almacenar y procesar peticiones de conexiones de clientes (masters).
         /// </summary>
         private Queue<Socket> ProcessingQueue;
-        private Mutex PrivateMutex = new Mutex();
+        private Mutex QueueMutex = new Mutex();
 
         /// <summary>
         /// Eventos privados
@@ -227,10 +227,10 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             this.RequestTimeOut = 0;
 
             // Cerrar las conexiones aceptadas que aún esperan en la cola.
-            PrivateMutex.WaitOne();
+            QueueMutex.WaitOne();
             while (ProcessingQueue.Count > 0)
                 ProcessingQueue.Dequeue().Close();
-            PrivateMutex.ReleaseMutex();
+            QueueMutex.ReleaseMutex();
 
             // Procesar todas las conexiones de forma aislada, con un hilo designado. 
             List<Client> clients;
@@ -294,14 +294,14 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         {
             try
             {
-                // Obtiene la condición de conexión del socket, sobre la conexión especificada (falla, sin tomar el Núcleo, si Stop cerró el socket).
+                // Obtiene la condición de conexión del socket, sobre la conexión especificada (falla, sin tomar el mutex de la cola, si Stop cerró el socket).
                 Socket newClientSocket = ((Socket)resultData.AsyncState).EndAccept(resultData);
-                // Adquirir el Núcleo
-                PrivateMutex.WaitOne();
+                // Adquirir el mutex de la cola
+                QueueMutex.WaitOne();
                 // Llenar el recordset de nuevas conexiones de clientes.
                 ProcessingQueue.Enqueue(newClientSocket);
-                // Liberar el Núcleo
-                PrivateMutex.ReleaseMutex();
+                // Liberar el mutex de la cola
+                QueueMutex.ReleaseMutex();
             }
             catch
             {
@@ -319,10 +319,10 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             {
                 try
                 {
-                    // Tomar el siguiente socket en espera, con el Núcleo que también protege la cola al llenarla.
-                    PrivateMutex.WaitOne();
+                    // Tomar el siguiente socket en espera, con el mutex que también protege la cola al llenarla.
+                    QueueMutex.WaitOne();
                     Socket queuedSocket = ProcessingQueue.Count > 0 ? ProcessingQueue.Dequeue() : null;
-                    PrivateMutex.ReleaseMutex();
+                    QueueMutex.ReleaseMutex();
                     // Éste evento activa contadores en cada conexión, para probar el funcionamiento de conexión TCP/IP (Timeout, Métodos,...).
                     if (queuedSocket != null)
                     {
