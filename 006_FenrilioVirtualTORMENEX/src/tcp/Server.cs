@@ -55,9 +55,9 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// </summary>
         private ServerState ServerStatus;
         /// <summary>
-        /// Variable para detener el servidor.
+        /// Permite iniciar la aceptación de la siguiente conexión.
         /// </summary>
-        private bool KeepServing;
+        private bool AcceptNext;
         /// <summary>
         /// Hilo principal de escucha del Listened de Conexiones de Clientes.
         /// </summary>
@@ -102,8 +102,8 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             this.MutexListen = new Mutex();
             // Lista para procesar conexiones concurrentes.
             this.ProcessingQueue = new Queue<Socket>();
-            // Asignar el estado de detención al servidor.
-            this.KeepServing = true;
+            // Permitir aceptar la siguiente conexión.
+            this.AcceptNext = true;
             this.InactiveTimeOut = 0;
             this.RequestTimeOut = 0;
             this.nMaxConnections = maxConnections;
@@ -162,8 +162,8 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 this.m_nPort = port;
                 // Indicar si el servidor está iniciado.
                 this.ServerStatus = ServerState.Started;
-                // Asignar el estado de detención al servidor.
-                this.KeepServing = true;
+                // Permitir aceptar la siguiente conexión.
+                this.AcceptNext = true;
                 // Tiempos de espera de los clientes
                 this.InactiveTimeOut = clientInactiveTimeOut;
                 this.RequestTimeOut = clientRequestTimeOut;
@@ -254,9 +254,9 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 // Mientas el servidor esté iniciado, para que siga escuchando nuevas peticiones de conexiones de clientes.
                 while (this.State == ServerState.Started)
                 {
-                    if (KeepServing)
+                    if (AcceptNext)
                     {
-                        KeepServing = false;
+                        AcceptNext = false;
                         // Warranty Access                    
                         this.MutexListen.WaitOne();
                         try
@@ -326,7 +326,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                     // Éste evento activa contadores en cada conexión, para probar el funcionamiento de conexión TCP/IP (Timeout, Métodos,...).
                     if (queuedSocket != null)
                     {
-                        KeepServing = true;
+                        AcceptNext = true;
                         // Crear un nuevo cliente sobre el socket en espera. 
                         Client sckNewClient = new Client(queuedSocket, this.RequestTimeOut, this.InactiveTimeOut);
                         // Este evento emula la recuperación de los datos de un cliente, desde su socket en la cola. 
