@@ -11,7 +11,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
     public class Server : IServer
     {
         // Constantes
-        private const int HOME_ADDRESS_ID = 100;
+        private const int DEFAULT_MAX_CONNECTIONS = 100;
         // Eventos
         public event Action<ServerState> StateChanged;
         public event Action<string> ServerError;
@@ -91,7 +91,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// </summary>
         /// <param name="addressFamily">Familia de direcciones IP (B, A, C, D, Multicast)</param>
         /// <param name="maxConnections">Maxima cantidad de conexiones</param>
-        public Server(AddressFamily addressFamily = AddressFamily.InterNetwork, int maxConnections = HOME_ADDRESS_ID)
+        public Server(AddressFamily addressFamily = AddressFamily.InterNetwork, int maxConnections = DEFAULT_MAX_CONNECTIONS)
         {
             // Cantidad de conexiones iniciales.
             this.ActiveConnections = 0;
@@ -346,7 +346,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                         // Llamar el evento que muestra la conexión de un cliente, en la aplicación que lo use.
                         ClientConnected?.Invoke(sckNewClient);
                         // Detener brevemente el thread
-                        Thread.Sleep(HOME_ADDRESS_ID);
+                        Thread.Sleep(100);
                     }
                 }
                 catch
