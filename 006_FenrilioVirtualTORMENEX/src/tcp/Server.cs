@@ -175,9 +175,8 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 this.ProcessClients.Start();
 
                 // Otra versión para escuchar:
-                var listenSocket = serverSocket;
                 // Mediante delegado definido y el navegante (indicado por parámetro), retomamos la secuencia. 
-                listenSocket?.BeginAccept(new AsyncCallback(AsyncAcceptConnection), listenSocket);
+                serverSocket.BeginAccept(new AsyncCallback(AsyncAcceptConnection), serverSocket);
                 // Al reiniciar el servidor, refrescar los eventos.
                 StateChanged?.Invoke(this.State);
             }
@@ -238,7 +237,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 clients = new List<Client>(this.Clients);
             foreach (Client sckClient in clients)
             {
-                ((IClient)sckClient).Disconnect();
+                sckClient.Disconnect();
             }
             // Detener el último punto de acceso.
             SocketHost?.Close();
@@ -407,7 +406,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         private void DoDisconnectClient(object sckClient)
         {
             // Convertir el parámetro tipo objeto en un socket, para tratarlo como tal.
-            Client newSocket = (Client)sckClient;
+            Client client = (Client)sckClient;
             // La colección cambia desde varios hilos: buscar y eliminar con ella bloqueada.
             lock (Clients)
             {
@@ -417,7 +416,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 // Recorrer la colección de clientes, para buscar el que desea eliminar.
                 for (int i = 0; i < count; i++)
                 {
-                    if (Clients[i].IP == newSocket.IP && Clients[i].Port == newSocket.Port)
+                    if (Clients[i].IP == client.IP && Clients[i].Port == client.Port)
                     {
                         pos = i;
                         break;
@@ -427,15 +426,15 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 // Si encuentra el elemento a eliminar, eliminarlo de la colección.
                 if (pos != -1)
                 {
-                    Console.WriteLine(" ***** End Connection " + newSocket.IP + " " + newSocket.Port + " *****");
-                    if (newSocket.IP != "127.0.0.1")
-                        Trace(" ***** End Connection " + newSocket.IP.Replace(".", "") + newSocket.Port + " *****");
+                    Console.WriteLine(" ***** End Connection " + client.IP + " " + client.Port + " *****");
+                    if (client.IP != "127.0.0.1")
+                        Trace(" ***** End Connection " + client.IP.Replace(".", "") + client.Port + " *****");
                     Clients.RemoveAt(pos);
                 }
             }
 
             // Llamar el evento que muestra la desconexión de un cliente, en la aplicación que lo use.
-            ClientDisconnected?.Invoke(newSocket);
+            ClientDisconnected?.Invoke(client);
         }
 
         /// <summary>
