@@ -56,7 +56,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// Uses the same lock-free accessor pattern as the other events, and is raised each time
         /// the request countdown runs out.
         /// </summary>
-        private Action<Client> eventRequesTimeOut;
+        private Action<Client> eventRequestTimeOut;
         public event Action<Client> RequestTimeOut
         {
             add
@@ -64,16 +64,16 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 Action<Client> snapshot;
                 do
                 {
-                    snapshot = eventRequesTimeOut;
-                } while (System.Threading.Interlocked.CompareExchange(ref eventRequesTimeOut, (Action<Client>)Delegate.Combine(snapshot, value), snapshot) != snapshot);
+                    snapshot = eventRequestTimeOut;
+                } while (System.Threading.Interlocked.CompareExchange(ref eventRequestTimeOut, (Action<Client>)Delegate.Combine(snapshot, value), snapshot) != snapshot);
             }
             remove
             {
                 Action<Client> snapshot;
                 do
                 {
-                    snapshot = eventRequesTimeOut;
-                } while (System.Threading.Interlocked.CompareExchange(ref eventRequesTimeOut, (Action<Client>)Delegate.Remove(snapshot, value), snapshot) != snapshot);
+                    snapshot = eventRequestTimeOut;
+                } while (System.Threading.Interlocked.CompareExchange(ref eventRequestTimeOut, (Action<Client>)Delegate.Remove(snapshot, value), snapshot) != snapshot);
             }
         }
 
@@ -237,7 +237,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                         //Initialize request time out when data has been received
                         requestTimeOutCounter = 0;
                         //Initialize inactive Time out controller
-                        inactiveTimeOutCounter = (Int32)inactiveTimeOut;
+                        inactiveTimeOutCounter = inactiveTimeOut;
                     }
 
                     // When the socket first runs dry, the loop waits WaitTimeForMoreData ms once so
@@ -304,8 +304,8 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 {
                     requestTimeOutCounter = 0;
                     //Notify the subscribers
-                    if (eventRequesTimeOut != null)
-                        eventRequesTimeOut(this);
+                    if (eventRequestTimeOut != null)
+                        eventRequestTimeOut(this);
                 }
                 // Inactivity ends the connection: the socket is closed and Disconnected is raised
                 // before InactiveTimeOut, and the loop then exits so this thread ends.
@@ -378,7 +378,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                     RemoteClient.Send(data);
                     //Initialize request time out when data has been send
                     lock (sync)
-                        requestTimeOutCounter = (Int32)requestTimeOut;
+                        requestTimeOutCounter = requestTimeOut;
 
                     if (eventDataSent != null)
                         eventDataSent(this, data);

@@ -63,7 +63,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             requestTimeOutCounter = 0;
             // This reads inactiveTimeOut, so a subclass must set that field first. If it is still
             // 0, the counter starts at 0 and no inactivity timeout ever fires.
-            inactiveTimeOutCounter = (Int32)inactiveTimeOut;
+            inactiveTimeOutCounter = inactiveTimeOut;
             // Without a socket the client starts closed and no threads run. The threads created
             // below are foreground threads, so they keep the process alive until their loops end.
             if (RemoteClient != null)
