@@ -56,11 +56,11 @@ namespace Fenrilio.Virtual.TORMENEX.controllers
         public void Start()
         {
             int port = serviceConfig.SlaveConfig.TcpPort;
-            int rto = serviceConfig.SlaveConfig.ResponseTimeOut;
-            int ito = serviceConfig.SlaveConfig.InactiveTimeOut;
+            int responseTimeOut = serviceConfig.SlaveConfig.ResponseTimeOut;
+            int inactiveTimeOut = serviceConfig.SlaveConfig.InactiveTimeOut;
             if (server != null)
             {
-                server.Start(port, rto, ito);
+                server.Start(port, responseTimeOut, inactiveTimeOut);
                 ShowMsg($"(Port:{port}) Listen...");
             }
         }
@@ -89,9 +89,8 @@ namespace Fenrilio.Virtual.TORMENEX.controllers
             ClientConnected?.Invoke(client.ID, Slaves.Count);
         }
 
-        private void Server_ClientDisconnected(tcp.Client obj)
+        private void Server_ClientDisconnected(tcp.Client tcpClient)
         {
-            tcp.Client tcpClient = obj;
             ShowMsg(string.Format("Slave client ({0}) disconnected.", tcpClient.ID));
             tcp.Client removeClient = Slaves.Find(c => c.ID.Equals(tcpClient.ID));
             Slaves.Remove(removeClient);
@@ -103,9 +102,8 @@ namespace Fenrilio.Virtual.TORMENEX.controllers
             ShowMsg(string.Format("Data received from Slave client ({0}) -> {1}", client.ID, Util.BytesToString(buffer)));
             DataReceived?.Invoke(buffer, client.ID, client.IP, client.Port);
         }
-        private void Server_ClientInactive(tcp.Client obj)
+        private void Server_ClientInactive(tcp.Client tcpClient)
         {
-            tcp.Client tcpClient = obj;
             ShowMsg(string.Format("Slave client ({0}) inactive time out.", tcpClient.ID));
             tcp.Client removeClient = Slaves.Find(c => c.ID.Equals(tcpClient.ID));
             Slaves.Remove(removeClient);
