@@ -98,15 +98,15 @@ namespace Fenrilio.Virtual.TORMENEX.controllers
         {
             Initialize();
 
-            int rto = serviceConfig.SlaveConfig.ResponseTimeOut;
-            int ito = serviceConfig.SlaveConfig.InactiveTimeOut;
+            int responseTimeOut = serviceConfig.SlaveConfig.ResponseTimeOut;
+            int inactiveTimeOut = serviceConfig.SlaveConfig.InactiveTimeOut;
 
             switch (ConnectionType)
             {
                 case MasterConnection.Tcp:
                     if (Activated)
                     {
-                        server?.Start(MasterTcpPort, rto, ito);
+                        server?.Start(MasterTcpPort, responseTimeOut, inactiveTimeOut);
                     }
                     break;
                 case MasterConnection.Serial:
@@ -159,8 +159,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers
                     server.GetMasterClient()?.SendData(data);
                     break;
                 case MasterConnection.Serial:
-                    string stringBuffer = util.Util.BytesToString(data);
-                    serialPort?.Write(stringBuffer);
+                    serialPort?.Write(util.Util.BytesToString(data));
                     break;
                 default:
                     break;
