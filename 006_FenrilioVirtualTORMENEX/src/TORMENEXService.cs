@@ -60,9 +60,9 @@ namespace Fenrilio.Virtual.TORMENEX
             slaveController.ClientDisconnected += Slave_ClientDisconnected;
             slaveController.Initialize();
 
-            // Only the exact, case-sensitive text "Serial" gives 1; any other text, including
-            // "serial", gives 0.
-            MasterConnectionType = (MasterConnection)(configuration.MasterConfig.MasterConnection.Equals("Serial") ? 1 : 0);
+            // Only the exact, case-sensitive text "Serial" gives Serial; any other text, including
+            // "serial", gives Tcp.
+            MasterConnectionType = configuration.MasterConfig.MasterConnection.Equals("Serial") ? MasterConnection.Serial : MasterConnection.Tcp;
             masterController = new MasterController(MasterConnectionType);
             masterController.DataReceived += Master_DataReceived;
             masterController.MasterConnected += Master_MasterConnected;
