@@ -84,7 +84,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
                                              Parameter("@comPortName", config.MasterConfig.ComPortName),
                                              Parameter("@masterConnection", config.MasterConfig.MasterConnection));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -99,11 +99,11 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
         {
             try
             {
-                string sql = string.Format("delete from ServiceConfiguration");
+                string sql = "delete from ServiceConfiguration";
 
                 return ExecuteQuery(sql);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (connection != null)
                 {
@@ -251,7 +251,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
                 return ExecuteParameterQuery(sql, Parameter("@name", userName), Parameter("@password", password));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -280,7 +280,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
                 return ExecuteParameterQuery(sql, Parameter("@password", password), Parameter("@name", userName));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -307,7 +307,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
                 return ExecuteParameterQuery(sql, Parameter("@name", userName));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -432,7 +432,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
                 return ExecuteParameterQuery(sql, Parameter("@description", description));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -454,7 +454,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
                 return ExecuteParameterQuery(sql, Parameter("@description", description));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -475,7 +475,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
                 return ExecuteQuery(sql);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -617,7 +617,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -628,7 +628,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
         {
             try
             {
-                bool exist = GetSlaveConnections().FirstOrDefault(s => s.SlaveId == slaveId) != null ? true : false;
+                bool exist = GetSlaveConnections().FirstOrDefault(s => s.SlaveId == slaveId) != null;
                 if (!exist)
                 {
                     throw new Exception("El histórico no existe en el sistema.");
@@ -646,7 +646,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
             {
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
@@ -666,7 +666,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data
 
                 return ExecuteQuery(sql);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 connection.Close();
                 return false;
