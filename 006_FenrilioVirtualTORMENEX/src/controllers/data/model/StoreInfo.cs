@@ -9,7 +9,7 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data.model
     public class StoreInfo
     {
         private Guid connectionId;
-        private String iPAddress;
+        private String ipAddress;
         private byte[] data;
 
         public Guid ConnectionId
@@ -20,8 +20,8 @@ namespace Fenrilio.Virtual.TORMENEX.controllers.data.model
 
         public String IPAddress
         {
-            get { return iPAddress; }
-            set { iPAddress = value; }
+            get { return ipAddress; }
+            set { ipAddress = value; }
         }
 
         public byte[] Data
