@@ -11,7 +11,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
     public class Server : IServer
     {
         // Constantes
-        private const int HOME_ADDRESS_ID = 100;
+        private const int DEFAULT_MAX_CONNECTIONS = 100;
         // Eventos
         public event Action<ServerState> StateChanged;
         public event Action<string> ServerError;
@@ -55,9 +55,9 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// </summary>
         private ServerState ServerStatus;
         /// <summary>
-        /// Variable para detener el servidor.
+        /// Permite iniciar la aceptación de la siguiente conexión.
         /// </summary>
-        private bool KeepServing;
+        private bool AcceptNext;
         /// <summary>
         /// Hilo principal de escucha del Listened de Conexiones de Clientes.
         /// </summary>
@@ -76,7 +76,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// Lista para almacenar y procesar peticiones de conexiones de clientes (masters).
         /// </summary>
         private Queue<Socket> ProcessingQueue;
-        private Mutex PrivateMutex = new Mutex();
+        private Mutex QueueMutex = new Mutex();
 
         /// <summary>
         /// Eventos privados
@@ -91,7 +91,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         /// </summary>
         /// <param name="addressFamily">Familia de direcciones IP (B, A, C, D, Multicast)</param>
         /// <param name="maxConnections">Maxima cantidad de conexiones</param>
-        public Server(AddressFamily addressFamily = AddressFamily.InterNetwork, int maxConnections = HOME_ADDRESS_ID)
+        public Server(AddressFamily addressFamily = AddressFamily.InterNetwork, int maxConnections = DEFAULT_MAX_CONNECTIONS)
         {
             // Cantidad de conexiones iniciales.
             this.ActiveConnections = 0;
@@ -102,8 +102,8 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             this.MutexListen = new Mutex();
             // Lista para procesar conexiones concurrentes.
             this.ProcessingQueue = new Queue<Socket>();
-            // Asignar el estado de detención al servidor.
-            this.KeepServing = true;
+            // Permitir aceptar la siguiente conexión.
+            this.AcceptNext = true;
             this.InactiveTimeOut = 0;
             this.RequestTimeOut = 0;
             this.nMaxConnections = maxConnections;
@@ -162,8 +162,8 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 this.m_nPort = port;
                 // Indicar si el servidor está iniciado.
                 this.ServerStatus = ServerState.Started;
-                // Asignar el estado de detención al servidor.
-                this.KeepServing = true;
+                // Permitir aceptar la siguiente conexión.
+                this.AcceptNext = true;
                 // Tiempos de espera de los clientes
                 this.InactiveTimeOut = clientInactiveTimeOut;
                 this.RequestTimeOut = clientRequestTimeOut;
@@ -175,9 +175,8 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 this.ProcessClients.Start();
 
                 // Otra versión para escuchar:
-                var listenSocket = serverSocket;
                 // Mediante delegado definido y el navegante (indicado por parámetro), retomamos la secuencia. 
-                listenSocket?.BeginAccept(new AsyncCallback(AsyncAcceptConnection), listenSocket);
+                serverSocket.BeginAccept(new AsyncCallback(AsyncAcceptConnection), serverSocket);
                 // Al reiniciar el servidor, refrescar los eventos.
                 StateChanged?.Invoke(this.State);
             }
@@ -227,10 +226,10 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             this.RequestTimeOut = 0;
 
             // Cerrar las conexiones aceptadas que aún esperan en la cola.
-            PrivateMutex.WaitOne();
+            QueueMutex.WaitOne();
             while (ProcessingQueue.Count > 0)
                 ProcessingQueue.Dequeue().Close();
-            PrivateMutex.ReleaseMutex();
+            QueueMutex.ReleaseMutex();
 
             // Procesar todas las conexiones de forma aislada, con un hilo designado. 
             List<Client> clients;
@@ -238,7 +237,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 clients = new List<Client>(this.Clients);
             foreach (Client sckClient in clients)
             {
-                ((IClient)sckClient).Disconnect();
+                sckClient.Disconnect();
             }
             // Detener el último punto de acceso.
             SocketHost?.Close();
@@ -254,9 +253,9 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 // Mientas el servidor esté iniciado, para que siga escuchando nuevas peticiones de conexiones de clientes.
                 while (this.State == ServerState.Started)
                 {
-                    if (KeepServing)
+                    if (AcceptNext)
                     {
-                        KeepServing = false;
+                        AcceptNext = false;
                         // Warranty Access                    
                         this.MutexListen.WaitOne();
                         try
@@ -294,14 +293,14 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         {
             try
             {
-                // Obtiene la condición de conexión del socket, sobre la conexión especificada (falla, sin tomar el Núcleo, si Stop cerró el socket).
+                // Obtiene la condición de conexión del socket, sobre la conexión especificada (falla, sin tomar el mutex de la cola, si Stop cerró el socket).
                 Socket newClientSocket = ((Socket)resultData.AsyncState).EndAccept(resultData);
-                // Adquirir el Núcleo
-                PrivateMutex.WaitOne();
+                // Adquirir el mutex de la cola
+                QueueMutex.WaitOne();
                 // Llenar el recordset de nuevas conexiones de clientes.
                 ProcessingQueue.Enqueue(newClientSocket);
-                // Liberar el Núcleo
-                PrivateMutex.ReleaseMutex();
+                // Liberar el mutex de la cola
+                QueueMutex.ReleaseMutex();
             }
             catch
             {
@@ -319,14 +318,14 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
             {
                 try
                 {
-                    // Tomar el siguiente socket en espera, con el Núcleo que también protege la cola al llenarla.
-                    PrivateMutex.WaitOne();
+                    // Tomar el siguiente socket en espera, con el mutex que también protege la cola al llenarla.
+                    QueueMutex.WaitOne();
                     Socket queuedSocket = ProcessingQueue.Count > 0 ? ProcessingQueue.Dequeue() : null;
-                    PrivateMutex.ReleaseMutex();
+                    QueueMutex.ReleaseMutex();
                     // Éste evento activa contadores en cada conexión, para probar el funcionamiento de conexión TCP/IP (Timeout, Métodos,...).
                     if (queuedSocket != null)
                     {
-                        KeepServing = true;
+                        AcceptNext = true;
                         // Crear un nuevo cliente sobre el socket en espera. 
                         Client sckNewClient = new Client(queuedSocket, this.RequestTimeOut, this.InactiveTimeOut);
                         // Este evento emula la recuperación de los datos de un cliente, desde su socket en la cola. 
@@ -346,7 +345,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                         // Llamar el evento que muestra la conexión de un cliente, en la aplicación que lo use.
                         ClientConnected?.Invoke(sckNewClient);
                         // Detener brevemente el thread
-                        Thread.Sleep(HOME_ADDRESS_ID);
+                        Thread.Sleep(100);
                     }
                 }
                 catch
@@ -407,7 +406,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
         private void DoDisconnectClient(object sckClient)
         {
             // Convertir el parámetro tipo objeto en un socket, para tratarlo como tal.
-            Client newSocket = (Client)sckClient;
+            Client client = (Client)sckClient;
             // La colección cambia desde varios hilos: buscar y eliminar con ella bloqueada.
             lock (Clients)
             {
@@ -417,7 +416,7 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 // Recorrer la colección de clientes, para buscar el que desea eliminar.
                 for (int i = 0; i < count; i++)
                 {
-                    if (Clients[i].IP == newSocket.IP && Clients[i].Port == newSocket.Port)
+                    if (Clients[i].IP == client.IP && Clients[i].Port == client.Port)
                     {
                         pos = i;
                         break;
@@ -427,15 +426,15 @@ namespace Fenrilio.Virtual.TORMENEX.tcp
                 // Si encuentra el elemento a eliminar, eliminarlo de la colección.
                 if (pos != -1)
                 {
-                    Console.WriteLine(" ***** End Connection " + newSocket.IP + " " + newSocket.Port + " *****");
-                    if (newSocket.IP != "127.0.0.1")
-                        Trace(" ***** End Connection " + newSocket.IP.Replace(".", "") + newSocket.Port + " *****");
+                    Console.WriteLine(" ***** End Connection " + client.IP + " " + client.Port + " *****");
+                    if (client.IP != "127.0.0.1")
+                        Trace(" ***** End Connection " + client.IP.Replace(".", "") + client.Port + " *****");
                     Clients.RemoveAt(pos);
                 }
             }
 
             // Llamar el evento que muestra la desconexión de un cliente, en la aplicación que lo use.
-            ClientDisconnected?.Invoke(newSocket);
+            ClientDisconnected?.Invoke(client);
         }
 
         /// <summary>
