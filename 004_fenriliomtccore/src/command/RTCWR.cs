@@ -26,10 +26,10 @@ namespace fenrilio.mtc.core.command
             {
                 this.address = address;
                 arguments = args;
-                var sDate = Convert.ToString(args[0]);
-                var sTime = Convert.ToString(args[1]);
+                var sTime = Convert.ToString(args[0]);
+                var sDate = Convert.ToString(args[1]);
 
-                String data = String.Format("{0},{1},{2},{3}", Name, address, sDate, sTime);
+                String data = String.Format("{0},{1},{2},{3}", Name, address, sTime, sDate);
                 data = data + String.Format("*{0}{1}", Utils.AsciiChecksum(data), CRLF);
 
                 WritePort(data);

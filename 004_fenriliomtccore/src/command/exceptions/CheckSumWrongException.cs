@@ -7,6 +7,6 @@ namespace fenrilio.mtc.core.command.exceptions
 {
     public class CheckSumWrongException : Exception
     {
-        public CheckSumWrongException(String messge): base(messge) { } 
+        public CheckSumWrongException(String message): base(message) { } 
     }
 }
