@@ -58,10 +58,10 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand("select PersonId, PersonName, RegDate, RegType, Temperature, EnvTemperature, CondType, Document, VisitReason from Register", connection))
+                    using (SQLiteCommand command = new SQLiteCommand("select PersonId, PersonName, RegDate, RegType, Temperature, EnvTemperature, CondType, Document, VisitReason from Register", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -150,10 +150,10 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand("select PersonId, RegDate, CondType from Register", connection))
+                    using (SQLiteCommand command = new SQLiteCommand("select PersonId, RegDate, CondType from Register", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt64(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -221,10 +221,10 @@ namespace fenrilio.mtc.core.controllers.data
                 if (connection != null)
                 {
                     string today = DateTime.Today.ToString("dd-MM-yyyy");
-                    using (SQLiteCommand command2 = new SQLiteCommand($"select PersonId, PersonName, RegDate, RegType, Temperature, EnvTemperature, CondType, Document, VisitReason from Register where RegDate LIKE '%{today}%'", connection))
+                    using (SQLiteCommand command = new SQLiteCommand($"select PersonId, PersonName, RegDate, RegType, Temperature, EnvTemperature, CondType, Document, VisitReason from Register where RegDate LIKE '%{today}%'", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -324,10 +324,10 @@ namespace fenrilio.mtc.core.controllers.data
                 if (connection != null)
                 {
                     string today = DateTime.Today.ToString("dd-MM-yyyy");
-                    using (SQLiteCommand command2 = new SQLiteCommand($"select PersonId, PersonName, RegDate, RegType, Temperature, EnvTemperature, CondType, RegId from Register where RegDate LIKE '%{today}%' order by RegId desc LIMIT 1", connection))
+                    using (SQLiteCommand command = new SQLiteCommand($"select PersonId, PersonName, RegDate, RegType, Temperature, EnvTemperature, CondType, RegId from Register where RegDate LIKE '%{today}%' order by RegId desc LIMIT 1", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -443,10 +443,10 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand($"select Rfid, Name from Person", connection))
+                    using (SQLiteCommand command = new SQLiteCommand($"select Rfid, Name from Person", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt64(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -556,10 +556,10 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand($"select EmpId from Person where Rfid={person.TagId}", connection))
+                    using (SQLiteCommand command = new SQLiteCommand($"select EmpId from Person where Rfid={person.TagId}", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -596,10 +596,10 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand($"select SerialNum, Description, TempMin, TempMax from Device", connection))
+                    using (SQLiteCommand command = new SQLiteCommand($"select SerialNum, Description, TempMin, TempMax from Device", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -733,10 +733,10 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand($"select count(*) from Buffer", connection))
+                    using (SQLiteCommand command = new SQLiteCommand($"select count(*) from Buffer", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -842,10 +842,10 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand($"select BufferId, RequestType, Name, Address, State, Body, CRC, StateCrc, Frame from Buffer order by BufferId asc LIMIT 1", connection))
+                    using (SQLiteCommand command = new SQLiteCommand($"select BufferId, RequestType, Name, Address, State, Body, CRC, StateCrc, Frame from Buffer order by BufferId asc LIMIT 1", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -926,10 +926,10 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand($"select LocServSt, LocDevPortSt from LocalStatus order by LocStId desc LIMIT 1", connection))
+                    using (SQLiteCommand command = new SQLiteCommand($"select LocServSt, LocDevPortSt from LocalStatus order by LocStId desc LIMIT 1", connection))
                     {
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
@@ -1044,12 +1044,12 @@ namespace fenrilio.mtc.core.controllers.data
 
                 if (connection != null)
                 {
-                    using (SQLiteCommand command2 = new SQLiteCommand(
-                        $"select PersonId, PersonName, RegDate, RegType, Temperature, EnvTemperature, CondType, RegId from Register where regType = {0} and PersonId = {rfId} order by RegId desc", connection))
+                    using (SQLiteCommand command = new SQLiteCommand(
+                        $"select PersonId, PersonName, RegDate, RegType, Temperature, EnvTemperature, CondType, RegId from Register where regType = {(int)RegisterType.Incoming} and PersonId = {rfId} order by RegId desc", connection))
                     {
                         List<Person> list = new List<Person>();
 #pragma warning disable CA1416 // 'DbDataReader.GetInt32(int)' no es compatible con 'windows'
-                        using (SQLiteDataReader reader = command2.ExecuteReader())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
                             {
