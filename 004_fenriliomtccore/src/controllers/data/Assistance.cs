@@ -1,5 +1,5 @@
 /*
- * One attendance row as read by DataBase.GetAssistance or passed to AddAssitance, with hours kept
+ * One attendance row as read by DataBase.GetAssistance or passed to AddAssistance, with hours kept
  * as text and the date as a dd/MM/yyyy string; ToString prints every field.
  */
 using fenrilio.mtc.core.enums;

@@ -210,7 +210,7 @@ namespace fenrilio.mtc.core.controllers.data
         /// AssistanceDate, Observation or EntryHour values are sent as empty strings, and the mode
         /// goes as a byte, so SqlParameter types it as tinyint.
         /// </summary>
-        public bool AddAssitance(Assistance assistance)
+        public bool AddAssistance(Assistance assistance)
         {
             try
             {
@@ -220,14 +220,14 @@ namespace fenrilio.mtc.core.controllers.data
                 return ExecuteQuery(query,
                     new SqlParameter("@employeeId", assistance.EmployeeId),
                     new SqlParameter("@assistanceDate", (object)assistance.AssistanceDate ?? ""),
-                    new SqlParameter("@state", 1),
+                    new SqlParameter("@state", (int)AssistanceState.Presented),
                     new SqlParameter("@observation", (object)assistance.Observation ?? ""),
                     new SqlParameter("@entryHour", (object)assistance.EntryHour ?? ""),
-                    new SqlParameter("@mode", (byte)8));
+                    new SqlParameter("@mode", (byte)RegisterMode.RfidCard));
             }
             catch (Exception ex)
             {
-                Log.WriteIfExists("Error: AddAssitance", ex);
+                Log.WriteIfExists("Error: AddAssistance", ex);
                 connection.Close();
                 return false;
             }

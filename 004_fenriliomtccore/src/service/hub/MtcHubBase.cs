@@ -541,7 +541,7 @@ namespace fenrilio.mtc.core.service.hub
                                 }
                             }
 
-                            Assistance assObj = new Assistance()
+                            Assistance newAssistance = new Assistance()
                             {
                                 EmployeeId = empId.Value,
                                 AssistanceDate = assDate.ToString("yyyyMMdd"),
@@ -549,7 +549,7 @@ namespace fenrilio.mtc.core.service.hub
                                 EntryHour = assDate.ToString("HHmm")
                             };
 
-                            bool succeed = dataController.AddAssitance(assObj);
+                            bool succeed = dataController.AddAssistance(newAssistance);
 
                             if (succeed)
                             {
@@ -559,7 +559,7 @@ namespace fenrilio.mtc.core.service.hub
                         }
                         else if (lastIncoming == null)
                         {
-                            Assistance assObj = new Assistance()
+                            Assistance newAssistance = new Assistance()
                             {
                                 EmployeeId = empId.Value,
                                 AssistanceDate = assDate.ToString("yyyyMMdd"),
@@ -567,7 +567,7 @@ namespace fenrilio.mtc.core.service.hub
                                 EntryHour = "0"
                             };
 
-                            bool succeed = dataController.AddAssitance(assObj);
+                            bool succeed = dataController.AddAssistance(newAssistance);
 
                             if (succeed)
                             {
