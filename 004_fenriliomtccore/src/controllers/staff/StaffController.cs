@@ -61,7 +61,7 @@ namespace fenrilio.mtc.core.controllers.staff
         /// Start index of the batch being written; it advances by limitToSend after each OK and is
         /// passed straight to GetRange.
         /// </summary>
-        private int totalSended;
+        private int totalSent;
 
         /// <summary>
         /// Exit condition for the wait loop in Execute, set either by the count reply or by the
@@ -102,7 +102,7 @@ namespace fenrilio.mtc.core.controllers.staff
             MtcStaffClearTimeOut = new Timer();
             MtcStaffClearTimeOut.Interval = 2000;
             MtcStaffClearTimeOut.Elapsed += MtcStaffClearTimeOut_Elapsed;
-            CloseTimmers();
+            CloseTimers();
             //Staff
             StaffClear = new STAFFCLR();
             StaffAdd = new STAFFADD();
@@ -111,7 +111,7 @@ namespace fenrilio.mtc.core.controllers.staff
 
         public void Execute(StaffSyncArg args)
         {
-            CloseTimmers();
+            CloseTimers();
 
             // Removing each handler before adding it keeps exactly one subscription, so a second
             // Execute call does not make every reply run its handler twice.
@@ -153,7 +153,7 @@ namespace fenrilio.mtc.core.controllers.staff
         /// Execute calls this first, so a timer still running from an earlier run cannot fire into
         /// the new one.
         /// </summary>
-        public void CloseTimmers()
+        public void CloseTimers()
         {
             MtcStaffSyncTimeOut.Enabled = false;
             MtcStaffClearTimeOut.Enabled = false;
@@ -175,10 +175,10 @@ namespace fenrilio.mtc.core.controllers.staff
             MtcStaffSyncTimeOut.Start();
             if (StaffClear.Data.Split('*')[0].Split(',').Contains("OK"))
             {
-                totalSended = 0;
+                totalSent = 0;
                 totalToSend = Cards.Count;
                 staffCompleted = false;
-                var rest = totalToSend - totalSended;
+                var rest = totalToSend - totalSent;
                 CardsToSend.Clear();
                 // Example: with 20 cards, rest is 20, which is more than 9, so cards 0 to 8 go
                 // first. With 9 cards or fewer, the whole list goes in one batch and
@@ -186,11 +186,11 @@ namespace fenrilio.mtc.core.controllers.staff
                 // next OK leads straight to the count query.
                 if (rest > limitToSend)
                 {
-                    CardsToSend.AddRange(Cards.GetRange(totalSended, limitToSend));
+                    CardsToSend.AddRange(Cards.GetRange(totalSent, limitToSend));
                 }
                 else
                 {
-                    CardsToSend.AddRange(Cards.GetRange(totalSended, rest));
+                    CardsToSend.AddRange(Cards.GetRange(totalSent, rest));
                     staffCompleted = true;
                 }
                 // This first batch is addressed to StaffClear.Address, while later batches and the
@@ -215,19 +215,19 @@ namespace fenrilio.mtc.core.controllers.staff
                 }
                 else
                 {
-                    // Continuing the 20-card example: totalSended becomes 9 and rest 11 sends
-                    // cards 9 to 17. Next, totalSended becomes 18 and rest 2 sends cards 18 and 19
+                    // Continuing the 20-card example: totalSent becomes 9 and rest 11 sends
+                    // cards 9 to 17. Next, totalSent becomes 18 and rest 2 sends cards 18 and 19
                     // and marks completion.
-                    totalSended += limitToSend;
-                    var rest = totalToSend - totalSended;
+                    totalSent += limitToSend;
+                    var rest = totalToSend - totalSent;
                     CardsToSend = new List<long>();
                     if (rest > limitToSend)
                     {
-                        CardsToSend.AddRange(Cards.GetRange(totalSended, limitToSend));
+                        CardsToSend.AddRange(Cards.GetRange(totalSent, limitToSend));
                     }
                     else
                     {
-                        CardsToSend.AddRange(Cards.GetRange(totalSended, rest));
+                        CardsToSend.AddRange(Cards.GetRange(totalSent, rest));
                         staffCompleted = true;
                     }
                     StaffAdd.Write(ComPort, address, CardsToSend);
@@ -247,9 +247,9 @@ namespace fenrilio.mtc.core.controllers.staff
             if (response.State.Equals(RespState.OK))
             {
                 MtcStaffSyncTimeOut.Enabled = false;
-                var staffSended = Convert.ToInt32(response.Body.Split(',')[1]);
-                var sAready = Cards.Count.Equals(staffSended);
-                StaffChange.Invoke(address, sAready);
+                var staffCount = Convert.ToInt32(response.Body.Split(',')[1]);
+                var allLoaded = Cards.Count.Equals(staffCount);
+                StaffChange.Invoke(address, allLoaded);
                 executed = true;
             }
         }

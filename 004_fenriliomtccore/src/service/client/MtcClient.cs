@@ -195,7 +195,7 @@ namespace fenrilio.mtc.core.service.client
             ComPort?.Dispose();
             ComPort = null;
 
-            CloseTimmers();
+            CloseTimers();
             terminalServer?.Stop();
 
             State = ServiceState.Stopped;

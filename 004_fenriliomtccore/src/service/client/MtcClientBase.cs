@@ -167,9 +167,9 @@ namespace fenrilio.mtc.core.service.client
         {
         }
 
-        protected void CloseTimmers()
+        protected void CloseTimers()
         {
-            staffController.CloseTimmers();
+            staffController.CloseTimers();
             MtcMasterRequestTimer.Enabled = false;
             MtcRtcSyncTimeOut.Enabled = false;
             MtcTempThresHoldSyncTimeOut.Enabled = false;
