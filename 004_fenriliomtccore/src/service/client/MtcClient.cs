@@ -123,7 +123,7 @@ namespace fenrilio.mtc.core.service.client
 
                 terminalServer = new TerminalServerController(ComPort);
                 terminalServer.LocalRequestSent += TerminalServer_LocalRequestSent;
-                terminalServer.ParamatrizedLocalRequestSent += TerminalServer_ParamatrizedLocalRequestSent;
+                terminalServer.ParametrizedLocalRequestSent += TerminalServer_ParametrizedLocalRequestSent;
                 terminalServer.Initialize();
             }
 

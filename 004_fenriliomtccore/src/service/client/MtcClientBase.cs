@@ -1188,7 +1188,7 @@ namespace fenrilio.mtc.core.service.client
         /// </summary>
         /// <param name="requestType">The RequestType type.</param>
         /// <param name="argument">The object argument.</param>
-        protected void TerminalServer_ParamatrizedLocalRequestSent(RequestType requestType, object argument)
+        protected void TerminalServer_ParametrizedLocalRequestSent(RequestType requestType, object argument)
         {
             try
             {
@@ -1384,7 +1384,7 @@ namespace fenrilio.mtc.core.service.client
             }
             catch (Exception ex)
             {
-                Log.WriteIfExists("Error: MtcClientBase. TerminalServer_ParamatrizedLocalRequestSent. ", ex);
+                Log.WriteIfExists("Error: MtcClientBase. TerminalServer_ParametrizedLocalRequestSent. ", ex);
                 DeviceBusy(false);
             }
         }

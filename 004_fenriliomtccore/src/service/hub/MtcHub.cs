@@ -84,7 +84,7 @@ namespace fenrilio.mtc.core.service.hub
             // terminal server
             terminalServer = new TerminalServerController();
             terminalServer.RequestSent += TerminalServer_RequestSent;
-            terminalServer.ParamatrizedRequestSent += TerminalServer_ParamatrizedRequestSent;
+            terminalServer.ParametrizedRequestSent += TerminalServer_ParametrizedRequestSent;
             terminalServer.Initialize();
 
             // Local status is reset first and only then marked connected, so SetLocalStatus writes

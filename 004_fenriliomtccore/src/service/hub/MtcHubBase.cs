@@ -207,7 +207,7 @@ namespace fenrilio.mtc.core.service.hub
             }
         }
 
-        protected void TerminalServer_ParamatrizedRequestSent(RequestType requestType, Object argument)
+        protected void TerminalServer_ParametrizedRequestSent(RequestType requestType, Object argument)
         {
             if (requestType.Equals(RequestType.QuickPass))
             {

@@ -6,6 +6,7 @@ using fenrilio.mtc.core.controllers.tcp.model;
 using fenrilio.mtc.core.controllers.tcp.server.model;
 using fenrilio.mtc.core.enums;
 using fenrilio.mtc.core.interfaces;
+using fenrilio.mtc.core.service.enums;
 using fenrilio.mtc.core.tcp;
 using fenrilio.mtc.core.tcp.interfaces;
 using System;
@@ -29,8 +30,8 @@ namespace fenrilio.mtc.core.controllers.tcp.server
         public event Action<Guid, int> ClientDisconnected;
         public event Action<RequestType> RequestSent;
         public event Action<RequestType> LocalRequestSent;
-        public event Action<RequestType, object> ParamatrizedRequestSent;
-        public event Action<RequestType, object> ParamatrizedLocalRequestSent;
+        public event Action<RequestType, object> ParametrizedRequestSent;
+        public event Action<RequestType, object> ParametrizedLocalRequestSent;
         SerialPort ComPort = null;
         public ServiceState State { get; private set; }
         /// <summary>
@@ -127,34 +128,34 @@ namespace fenrilio.mtc.core.controllers.tcp.server
             {
                 string message = Utils.BytesToString(data);
 
-                HubSerialized hubSeriliazed = Utils.JSONToObject<HubSerialized>(message);
-                if (hubSeriliazed.RequestType == RequestType.QuickPass)
+                HubSerialized hubSerialized = Utils.JSONToObject<HubSerialized>(message);
+                if (hubSerialized.RequestType == RequestType.QuickPass)
                 {
                     TermRequestParametrized<QuickPassInfo> termRequestParametrized = Utils.JSONToObject<TermRequestParametrized<QuickPassInfo>>(message);
                     termRequestParametrized.Argument.ClientId = client.ID.ToString();
-                    if (configuration.ServiceMode.Equals(3))
+                    if (configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
                     {
-                        ParamatrizedLocalRequestSent?.Invoke(RequestType.QuickPass, termRequestParametrized.Argument);
+                        ParametrizedLocalRequestSent?.Invoke(RequestType.QuickPass, termRequestParametrized.Argument);
                     }
                     else
                     {
-                        ParamatrizedRequestSent?.Invoke(RequestType.QuickPass, termRequestParametrized.Argument);
+                        ParametrizedRequestSent?.Invoke(RequestType.QuickPass, termRequestParametrized.Argument);
                     }
 
                     mutex.ReleaseMutex();
                     return;
                 }
-                if (hubSeriliazed.RequestType == RequestType.TempThresHoldSync)
+                if (hubSerialized.RequestType == RequestType.TempThresHoldSync)
                 {
                     TermRequestParametrized<ThresholdInfo> termRequestParametrized = Utils.JSONToObject<TermRequestParametrized<ThresholdInfo>>(message);
                     termRequestParametrized.Argument.ClientId = client.ID.ToString();
-                    if (configuration.ServiceMode.Equals(3))
+                    if (configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
                     {
-                        ParamatrizedLocalRequestSent?.Invoke(RequestType.TempThresHoldSync, termRequestParametrized.Argument);
+                        ParametrizedLocalRequestSent?.Invoke(RequestType.TempThresHoldSync, termRequestParametrized.Argument);
                     }
                     else
                     {
-                        ParamatrizedRequestSent?.Invoke(RequestType.TempThresHoldSync, termRequestParametrized.Argument);
+                        ParametrizedRequestSent?.Invoke(RequestType.TempThresHoldSync, termRequestParametrized.Argument);
                     }
                     mutex.ReleaseMutex();
                     return;
@@ -220,7 +221,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                         thAnyWeekStat.Start(request);
                         break;
                     case RequestType.StaffSync:
-                        if (configuration.ServiceMode.Equals(3))
+                        if (configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
                         {
                             LocalRequestSent?.Invoke(RequestType.StaffSync);
                         }
@@ -233,7 +234,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                         RequestSent?.Invoke(RequestType.RtcSync);
                         break;
                     case RequestType.DeviceSync:
-                        if (configuration.ServiceMode.Equals(3))
+                        if (configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
                         {
                             LocalRequestSent?.Invoke(RequestType.DeviceSync);
                         }
@@ -259,9 +260,9 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
                 DataController dc = new DataController();
                 var args = request.Arguments;
-                DateTime dtb = Convert.ToDateTime(args[0].ToString());
-                DateTime dtf = Convert.ToDateTime(args[1].ToString());
-                List<Person> regList = dc.GetRegisterList(dtb, dtf);
+                DateTime dateFrom = Convert.ToDateTime(args[0].ToString());
+                DateTime dateTo = Convert.ToDateTime(args[1].ToString());
+                List<Person> regList = dc.GetRegisterList(dateFrom, dateTo);
                 TermResponse<Person> termRes = new TermResponse<Person>() { RequestType = RequestType.ReportRegisterList, ResultList = new List<Person>(regList) };
                 foreach (Tcp.Client client in Clients)
                 {
@@ -289,9 +290,9 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
                 DataController dc = new DataController();
                 var args = request.Arguments;
-                DateTime dtb = Convert.ToDateTime(args[0].ToString());
-                DateTime dtf = Convert.ToDateTime(args[1].ToString());
-                List<Person> regList = dc.GetRegisterList(dtb, dtf);
+                DateTime dateFrom = Convert.ToDateTime(args[0].ToString());
+                DateTime dateTo = Convert.ToDateTime(args[1].ToString());
+                List<Person> regList = dc.GetRegisterList(dateFrom, dateTo);
                 TermResponse<Person> termRes = new TermResponse<Person>() { RequestType = RequestType.RegisterList, ResultList = new List<Person>(regList) };
                 foreach (Tcp.Client client in Clients)
                 {
