@@ -37,7 +37,7 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
 		/// </summary>
 		public override void LoadTodayRegisters() {
 			this.Clear();
-			// registersLoaded stays false until ClienController_RegisterListArrived or the list
+			// registersLoaded stays false until ClientController_RegisterListArrived or the list
 			// timeout sets it, so polling waits for the list.
 			this.registersLoaded = false;
 

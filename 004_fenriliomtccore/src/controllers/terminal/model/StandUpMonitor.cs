@@ -1,6 +1,7 @@
 using fenrilio.mtc.core.configuration;
 using fenrilio.mtc.core.controllers.data;
 using fenrilio.mtc.core.controllers.data.model;
+using fenrilio.mtc.core.controllers.data.model.enums;
 using fenrilio.mtc.core.controllers.usb;
 using fenrilio.mtc.core.log;
 using System;
@@ -61,7 +62,7 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
             // VALIDACION DE ESTADO DEL PUERTO
             //
             try {
-                if(CurLocalStatus != null && CurLocalStatus.LocDevPortStatus == 0) {
+                if(CurLocalStatus != null && CurLocalStatus.LocDevPortStatus == LocDevPortSt.disconnected) {
                     string port = Configuration.DeviceConfig.DevicePort;
                     PortController portController = new PortController();
                     //

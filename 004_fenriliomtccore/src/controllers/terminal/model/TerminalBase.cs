@@ -166,8 +166,8 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
 			this.ClientController.ClientConnected += this.ClientController_ClientConnected;
 			this.ClientController.ClientDisconnected += this.ClientController_ClientDisconnected;
 			if (!this.serviceMode.Equals(ConnectionMode.ServerHub)) {
-				this.ClientController.LastRegisterArrived += this.ClienController_LastRegisterArrived;
-				this.ClientController.RegisterListArrived += this.ClienController_RegisterListArrived;
+				this.ClientController.LastRegisterArrived += this.ClientController_LastRegisterArrived;
+				this.ClientController.RegisterListArrived += this.ClientController_RegisterListArrived;
                 this.ClientController.RegisterDevicesListArrived += this.ClientController_RegisterDevicesListArrived;
 			}
 			this.ClientController.Initialize();
@@ -193,7 +193,7 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
 		/// Handles MTC client controller register list arrived.
 		/// </summary>
 		/// <param name="list">List.</param>
-		protected virtual void ClienController_RegisterListArrived(List<Person> list) {
+		protected virtual void ClientController_RegisterListArrived(List<Person> list) {
             // Quick-pass path: stops the timeout and hands the list over unsorted, leaving
             // lastRegister as it was.
             if (this.quickPassRequest) {
@@ -229,7 +229,7 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
 		/// Handles MTC client controller last register arrived.
 		/// </summary>
 		/// <param name="person">Person.</param>
-		protected virtual void ClienController_LastRegisterArrived(Person person) {
+		protected virtual void ClientController_LastRegisterArrived(Person person) {
             if (this.ClientController != null) {
                 // Each arrival replaces lastRegister and is added to the view; the first one after
                 // an empty list or a day change is new to the view too.
@@ -287,9 +287,9 @@ namespace fenrilio.mtc.core.controllers.terminal.model {
 			if (Utils.CheckLocalServiceStatus().Equals(ServiceControllerStatus.Running)) {
 				// Join blocks the timer thread until the query ends; with AutoReset left on, a
 				// query longer than 2 s lets the next tick start alongside it.
-				var s = new Thread(this.GetLocalStatusTh);
-				s.Start();
-				s.Join();
+				var thread = new Thread(this.GetLocalStatusTh);
+				thread.Start();
+				thread.Join();
 			} else {
 				// no está andando informar al display
 				this.LocalStatusChange?.Invoke(LocServSt.stopped, LocDevPortSt.disconnected);
