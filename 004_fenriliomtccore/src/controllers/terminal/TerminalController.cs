@@ -171,14 +171,14 @@ namespace fenrilio.mtc.core.controllers.terminal
                 switch (requestType)
                 {
                     case RequestType.ReportRegisterList:
-                        var serializeRequestList = Utils.JSONToObject<TermResponse<Person>>(result);
-                        var regList = serializeRequestList.ResultList;
+                        var serializeRequestReportList = Utils.JSONToObject<TermResponse<Person>>(result);
+                        var regList = serializeRequestReportList.ResultList;
                         ReportRegisterListArrived?.Invoke(regList);
                         break;
 
                     case RequestType.RegisterList:
-                        var serializeRequestReportList = Utils.JSONToObject<TermResponse<Person>>(result);
-                        var resultList = serializeRequestReportList.ResultList;
+                        var serializeRequestList = Utils.JSONToObject<TermResponse<Person>>(result);
+                        var resultList = serializeRequestList.ResultList;
                         RegisterListArrived?.Invoke(resultList);
                         break;
 
