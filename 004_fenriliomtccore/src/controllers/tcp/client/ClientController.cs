@@ -137,10 +137,9 @@ namespace fenrilio.mtc.core.controllers.tcp.client
             {
                 if (initialized)
                 {
-                    var server = host;
                     var requestTimeOut = this.configuration.ServerConfig.RequestTimeOut;
                     var inactiveTimeOut = this.configuration.ServerConfig.InactiveTimeOut;
-                    var socket = ConnectSocket(server, port);
+                    var socket = ConnectSocket(host, port);
                     if (socket != null)
                     {
                         var oldClient = this.client;
