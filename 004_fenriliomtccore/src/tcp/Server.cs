@@ -24,9 +24,9 @@ namespace fenrilio.mtc.core.tcp
         Thread AcceptConnectionTh;
         Thread thProcessConnections;
         List<Client> clientList;
-        Mutex mutex;
+        Mutex acceptMutex;
         Queue<Socket> buffer;
-        Mutex otro = new Mutex();
+        Mutex queueMutex = new Mutex();
 
         public event Action<core.enums.ServiceState> StateChanged;
         public event Action<string> ServerError;
@@ -46,7 +46,7 @@ namespace fenrilio.mtc.core.tcp
         {
             this.clientList = new List<Client>();
             this.state = core.enums.ServiceState.Stopped;
-            this.mutex = new Mutex();
+            this.acceptMutex = new Mutex();
             this.buffer = new Queue<Socket>();
             this.lookForConnections = true;
             this.inactiveTimeOut = 0;
@@ -82,8 +82,7 @@ namespace fenrilio.mtc.core.tcp
                 this.thProcessConnections = new Thread(ProcessConnections);
                 this.thProcessConnections.Start();
 
-                Socket s = newSocket;
-                s?.BeginAccept(AsyncAcceptConnection, s);
+                newSocket.BeginAccept(AsyncAcceptConnection, newSocket);
 
                 StateChanged?.Invoke(this.state);
             }
@@ -132,7 +131,7 @@ namespace fenrilio.mtc.core.tcp
                     if (lookForConnections)
                     {
                         lookForConnections = false;
-                        mutex.WaitOne();
+                        acceptMutex.WaitOne();
                         try
                         {
                             server?.BeginAccept(new AsyncCallback(AsyncAcceptConnection), server);
@@ -140,7 +139,7 @@ namespace fenrilio.mtc.core.tcp
                         finally
                         {
                             // also when Stop has already closed the socket
-                            mutex.ReleaseMutex();
+                            acceptMutex.ReleaseMutex();
                         }
                     }
                     Thread.Sleep(1);
@@ -162,9 +161,9 @@ namespace fenrilio.mtc.core.tcp
             {
                 // An accept that ends with an error (Stop closed the socket) throws here, before the queue is taken.
                 Socket sck = ((Socket)ar.AsyncState).EndAccept(ar);
-                otro.WaitOne();
+                queueMutex.WaitOne();
                 buffer.Enqueue(sck);
-                otro.ReleaseMutex();
+                queueMutex.ReleaseMutex();
             }
             catch (Exception ex)
             {
@@ -180,9 +179,9 @@ namespace fenrilio.mtc.core.tcp
                 // One client that fails (a peer that resets as soon as it connects) does not end the processing of the others.
                 try
                 {
-                    otro.WaitOne();
+                    queueMutex.WaitOne();
                     Socket queued = buffer.Count > 0 ? buffer.Dequeue() : null;
-                    otro.ReleaseMutex();
+                    queueMutex.ReleaseMutex();
                     if (queued != null)
                     {
                         lookForConnections = true;
@@ -195,7 +194,7 @@ namespace fenrilio.mtc.core.tcp
                         lock (clientList)
                             clientList.Add(client);
                         ClientConnected?.Invoke(client);
-                        Thread.Sleep(DEFAULT_MAX_CONNECTIONS);
+                        Thread.Sleep(100);
                     }
                 }
                 catch (Exception ex)
