@@ -243,7 +243,7 @@ namespace fenrilio.mtc.core.service.hub
             }
         }
 
-        static Mutex mutex3 = new Mutex();
+        static Mutex quickPassMutex = new Mutex();
 
         private void ProcessClientRequestTh(object reqObj)
         {
@@ -278,11 +278,11 @@ namespace fenrilio.mtc.core.service.hub
             }
         }
 
-        static Mutex mutex4 = new Mutex();
+        static Mutex thresholdMutex = new Mutex();
 
         private void ProcessQuickPassResponseTh(object respObj)
         {
-            mutex3.WaitOne();
+            quickPassMutex.WaitOne();
             try
             {
                 QuickPassInfo info = (QuickPassInfo)respObj;
@@ -335,12 +335,12 @@ namespace fenrilio.mtc.core.service.hub
                 Log.WriteIfExists("Error: ProcessQuickPassResponseTh.", e);
                 ConsoleWrite("Process Response Error" + e.Message, ConsoleColor.Red);
             }
-            mutex3.ReleaseMutex();
+            quickPassMutex.ReleaseMutex();
         }
 
         private void ProcessThresholdChangeResponseTh(object respObj)
         {
-            mutex4.WaitOne();
+            thresholdMutex.WaitOne();
             try
             {
                 ThresholdInfo info = (ThresholdInfo)respObj;
@@ -372,7 +372,7 @@ namespace fenrilio.mtc.core.service.hub
                 Log.WriteIfExists("Error: ProcessQuickPassResponseTh.", e);
                 ConsoleWrite("Process Response Error" + e.Message, ConsoleColor.Red);
             }
-            mutex4.ReleaseMutex();
+            thresholdMutex.ReleaseMutex();
         }
 
         private void SendQuickPassResponse(QuickPassInfo info, bool succeed)
@@ -433,11 +433,11 @@ namespace fenrilio.mtc.core.service.hub
             }
         }
 
-        static Mutex mutex2 = new Mutex();
+        static Mutex responseMutex = new Mutex();
 
         private void ProcessResponseTh(object respObj)
         {
-            mutex2.WaitOne();
+            responseMutex.WaitOne();
             Response response = (Response)respObj;
             if (response.State.Equals(RespState.OK) &&
                 response.Name.Equals(Utils.GetEnumDescription(CommandName.EntryGet)))
@@ -511,7 +511,7 @@ namespace fenrilio.mtc.core.service.hub
 
                 checkDeviceDate();
             }
-            mutex2.ReleaseMutex();
+            responseMutex.ReleaseMutex();
         }
 
         private void AddAssistance(Person person)
@@ -529,7 +529,7 @@ namespace fenrilio.mtc.core.service.hub
 
                     if (assistance == null)
                     {
-                        if (person.RegType == 0)
+                        if (person.RegType == (int)RegisterType.Incoming)
                         {
                             if (lastIncoming != null)
                             {
@@ -605,12 +605,12 @@ namespace fenrilio.mtc.core.service.hub
                             ConsoleWrite(string.Format("New Assistance Updated. TagId: {0}, PersonalId: {1}, Name: {2}, Type: {3}",
                                 person.TagId, empId, person.Name, Utils.GetEnumDescription(RegisterType.Incoming)), ConsoleColor.Cyan);
 
-                            int time2 = 0;
+                            int exitHour = 0;
                             succeed = dataController.UpdateOutgoingAssistance(
                                 assistance.Id,
                                 AssistanceState.Presented,
                                 RegisterMode.RfidCard,
-                                time2
+                                exitHour
                             );
 
                             if (succeed)
@@ -759,8 +759,8 @@ namespace fenrilio.mtc.core.service.hub
                     if (logList.Count > 0)
                     {
                         DateTime last = logList.Max(p => p.Date);
-                        int type = (int)(logList.FirstOrDefault(p => p.Date.Equals(last)).RegType);
-                        regType = (type.Equals(0)) ? RegisterType.Outgoing : RegisterType.Incoming;
+                        int type = logList.FirstOrDefault(p => p.Date.Equals(last)).RegType;
+                        regType = (type.Equals((int)RegisterType.Incoming)) ? RegisterType.Outgoing : RegisterType.Incoming;
                     }
                 }
             }
