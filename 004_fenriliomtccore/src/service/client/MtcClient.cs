@@ -17,6 +17,7 @@ using fenrilio.mtc.core.controllers.tcp.server;
 using fenrilio.mtc.core.enums;
 using fenrilio.mtc.core.interfaces;
 using fenrilio.mtc.core.log;
+using fenrilio.mtc.core.service.enums;
 using fenrilio.mtc.core.tcp;
 using System;
 using System.Collections.Generic;
@@ -69,7 +70,7 @@ namespace fenrilio.mtc.core.service.client
             LastRegister = new Person();
 
             // si modo de operación es switch
-            if (Configuration.ServiceMode.Equals(2))
+            if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
             {
                 // conecta con el hub
                 ClientController = ClientController.Instance;
@@ -93,7 +94,7 @@ namespace fenrilio.mtc.core.service.client
             // connected before SetLocalStatus writes it.
             dataController.ResetLocalStatus();
             // set connected mode on loc_serv table
-            if (Configuration.ServiceMode.Equals(3))
+            if (Configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
             {
                 CurLocalStatus.LocServStatus = LocServSt.connected;
             }
@@ -117,7 +118,7 @@ namespace fenrilio.mtc.core.service.client
             }
 
             // verifica el modo de operación
-            if (Configuration.ServiceMode.Equals(3))
+            if (Configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
             {
                 // inicializa el servidor para las petiones LOCALES (health chck - local registers request)
 
@@ -132,7 +133,7 @@ namespace fenrilio.mtc.core.service.client
 
         public void Start()
         {
-            if (Configuration.ServiceMode.Equals(2))
+            if (Configuration.ServiceMode.Equals((int)ConnectionMode.Client))
             {
                 client = ClientController?.Connect();
                 // No hub yet: keep trying, as after a lost connection.
