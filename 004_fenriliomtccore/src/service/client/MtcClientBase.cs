@@ -312,8 +312,8 @@ namespace fenrilio.mtc.core.service.client
                         {
                             RequestType = RequestType.DeviceList
                         };
-                        var clientRrequestSer = Utils.ObjectToJSON(clientRequest);
-                        byte[] data = Utils.StringToBytes(clientRrequestSer);
+                        var clientRequestSer = Utils.ObjectToJSON(clientRequest);
+                        byte[] data = Utils.StringToBytes(clientRequestSer);
                         ClientController?.SendData(data);
                     }
                     firstLoop = true;
@@ -592,13 +592,13 @@ namespace fenrilio.mtc.core.service.client
                                     {
                                         Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
 
-                                        decimal rtcDevTempMin = Convert.ToDecimal(TempLimitS1RD.TempMin.Replace(".", ","));
-                                        decimal rtcDevTempMax = Convert.ToDecimal(TempLimitS1RD.TempMax.Replace(".", ","));
+                                        decimal readDevTempMin = Convert.ToDecimal(TempLimitS1RD.TempMin.Replace(".", ","));
+                                        decimal readDevTempMax = Convert.ToDecimal(TempLimitS1RD.TempMax.Replace(".", ","));
 
                                         decimal locDevTempMin = Convert.ToDecimal(ownDevTempMin.Replace(".", ","));
                                         decimal locDevTempMax = Convert.ToDecimal(ownDevTempMax.Replace(".", ","));
 
-                                        match = (locDevTempMin.Equals(rtcDevTempMin)) && (locDevTempMax.Equals(rtcDevTempMax));
+                                        match = (locDevTempMin.Equals(readDevTempMin)) && (locDevTempMax.Equals(readDevTempMax));
                                     }
                                     catch (Exception ex)
                                     {
@@ -877,9 +877,9 @@ namespace fenrilio.mtc.core.service.client
 
                 if (response.Name.Equals(Utils.GetEnumDescription(CommandName.RtcRd)))
                 {
-                    var arrDtz = response.Body.Split(',');
-                    var dtz_tf = Convert.ToDateTime($"{arrDtz[2]} {arrDtz[1]}");
-                    var match = (CurRtcDate.AddMinutes(-1) <= dtz_tf) && (dtz_tf <= CurRtcDate.AddMinutes(1));
+                    var fields = response.Body.Split(',');
+                    var deviceDate = Convert.ToDateTime($"{fields[2]} {fields[1]}");
+                    var match = (CurRtcDate.AddMinutes(-1) <= deviceDate) && (deviceDate <= CurRtcDate.AddMinutes(1));
                     RtcChange?.Invoke(response.Address, match);
                 }
                 else
@@ -1338,13 +1338,13 @@ namespace fenrilio.mtc.core.service.client
                                 {
                                     Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
 
-                                    decimal rtcDevTempMin = Convert.ToDecimal(TempLimitS1RD.TempMin.Replace(".", ","));
-                                    decimal rtcDevTempMax = Convert.ToDecimal(TempLimitS1RD.TempMax.Replace(".", ","));
+                                    decimal readDevTempMin = Convert.ToDecimal(TempLimitS1RD.TempMin.Replace(".", ","));
+                                    decimal readDevTempMax = Convert.ToDecimal(TempLimitS1RD.TempMax.Replace(".", ","));
 
                                     decimal locDevTempMin = Convert.ToDecimal(ownDevTempMin.Replace(".", ","));
                                     decimal locDevTempMax = Convert.ToDecimal(ownDevTempMax.Replace(".", ","));
 
-                                    match = (locDevTempMin.Equals(rtcDevTempMin)) && (locDevTempMax.Equals(rtcDevTempMax));
+                                    match = (locDevTempMin.Equals(readDevTempMin)) && (locDevTempMax.Equals(readDevTempMax));
                                 }
                                 catch (Exception ex)
                                 {
@@ -1402,8 +1402,8 @@ namespace fenrilio.mtc.core.service.client
 
                     var dateTime = DateTime.Now;
                     long tagId = 0;
-                    var tfTemp = arrResponse[4].Replace(".", ",");
-                    var eTemp = arrResponse[5].Replace(".", ",");
+                    var temp = arrResponse[4].Replace(".", ",");
+                    var envTemp = arrResponse[5].Replace(".", ",");
                     var devState = (DeviceState)(arrResponse.Length > 6
                         ? int.Parse(arrResponse[6]).Equals(0) ? 0 : int.Parse(arrResponse[6])
                         : 0);
@@ -1418,7 +1418,7 @@ namespace fenrilio.mtc.core.service.client
                             dateTime = Convert.ToDateTime(dateStr);
                             tagId = Convert.ToInt64(arrResponse[3]);
                             regType = GetRegType(tagId);
-                            condType = GetCondType(tfTemp, curDevice?.TempMax);
+                            condType = GetCondType(temp, curDevice?.TempMax);
                             personName = GetPersonName(tagId);
                         }
                         catch
@@ -1434,8 +1434,8 @@ namespace fenrilio.mtc.core.service.client
                                 Name = personName,
                                 Date = dateTime,
                                 RegType = (int)regType,
-                                Temperature = tfTemp,
-                                EnvTemperature = eTemp,
+                                Temperature = temp,
+                                EnvTemperature = envTemp,
                                 CondType = (int)condType,
                                 Document = "",
                                 VisitReason = ""
@@ -1446,7 +1446,7 @@ namespace fenrilio.mtc.core.service.client
                             if (regAdded)
                             {
                                 ConsoleWrite(string.Format("New Register Added. TagId: {0}, Name: {1}, Type: {2}, Temp: {3}, EnvTemp: {4}, Condition: {5}",
-                                    tagId, personName, Utils.GetEnumDescription(regType), tfTemp, eTemp, Utils.GetEnumDescription(condType)), ConsoleColor.Cyan);
+                                    tagId, personName, Utils.GetEnumDescription(regType), temp, envTemp, Utils.GetEnumDescription(condType)), ConsoleColor.Cyan);
                             }
                         }
                     }
@@ -1560,15 +1560,15 @@ namespace fenrilio.mtc.core.service.client
             try
             {
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
-                decimal tempC = Convert.ToDecimal(temperature.Replace(".", ","));
-                decimal devTempM = Convert.ToDecimal(devTempMax.Replace(".", ","));
+                decimal temp = Convert.ToDecimal(temperature.Replace(".", ","));
+                decimal tempMax = Convert.ToDecimal(devTempMax.Replace(".", ","));
 
-                decimal tempE = new decimal(371, 0, 0, false, 1);
-                if (tempC >= tempE && tempC < devTempM)
+                decimal minElevated = 37.1M;
+                if (temp >= minElevated && temp < tempMax)
                 {
                     condType = TempCondition.elevated;
                 }
-                if (tempC >= devTempM)
+                if (temp >= tempMax)
                 {
                     condType = TempCondition.critical;
                 }
@@ -1596,7 +1596,7 @@ namespace fenrilio.mtc.core.service.client
                     if (resultList.Count > 0)
                     {
                         var lastDate = resultList.Max(p => p.Date);
-                        regType = resultList.FirstOrDefault(p => p.Date.Equals(lastDate)).RegType.Equals(0)
+                        regType = resultList.FirstOrDefault(p => p.Date.Equals(lastDate)).RegType.Equals((int)RegisterType.Incoming)
                             ? RegisterType.Outgoing
                             : RegisterType.Incoming;
                     }
