@@ -1,4 +1,5 @@
 using fenrilio.mtc.core.enums;
+using fenrilio.mtc.core.service.enums;
 using System;
 using System.Xml.Serialization;
 using System.IO;
@@ -30,7 +31,7 @@ namespace fenrilio.mtc.core.configuration
             if (!File.Exists(filePath))
             {
                 var config = new Configuration();
-                config.ServiceMode = 3;
+                config.ServiceMode = (int)ConnectionMode.Standalone;
                 config.DeviceConfig = new DeviceConfig()
                 {
                     DevicePort = "COM1",
