@@ -15,7 +15,7 @@ using System.Runtime.InteropServices;
 namespace fenrilio.mtc.core.controllers.usb {
 	public class PortController {
 		private readonly String Regpath = "System\\CurrentControlSet\\Services\\USBSTOR";
-		private readonly String ReadAndWriteRegPath2 = "System\\CurrentControlSet\\Control";
+		private readonly String ControlRegPath = "System\\CurrentControlSet\\Control";
 		private readonly String ReadAndWriteRegPath = "System\\CurrentControlSet\\Control\\StorageDevicePolicies";
 
 		/// <summary>
@@ -26,8 +26,8 @@ namespace fenrilio.mtc.core.controllers.usb {
 		private RegistryKey Regkey;
 		private RegistryKey RegKey2;
 
-		private Int32 rValue;
-		private Int32 rsvalue;
+		private Int32 startValue;
+		private Int32 writeProtectValue;
 
 		/// <summary>
 		/// Logical devices list
@@ -52,8 +52,8 @@ namespace fenrilio.mtc.core.controllers.usb {
 		/// </summary>
 		/// <param name="devId">Device id.</param>
 		public void Enable(String devId) {
-			this.rValue = 3;
-			this.rsvalue = 0;
+			this.startValue = 3;
+			this.writeProtectValue = 0;
 
 			this.SetValues();
 			this.EnableLogicalDevice(devId);
@@ -64,8 +64,8 @@ namespace fenrilio.mtc.core.controllers.usb {
 		/// </summary>
 		/// <param name="devId">Device id.</param>
 		public void EnableReadOnly(String devId) {
-			this.rValue = 3;
-			this.rsvalue = 1;
+			this.startValue = 3;
+			this.writeProtectValue = 1;
 
 			this.SetValues();
 			this.EnableLogicalDevice(devId);
@@ -77,8 +77,8 @@ namespace fenrilio.mtc.core.controllers.usb {
 		public void Disable(String devId) {
 			// Enable and EnableReadOnly both write Start 3 and differ only in WriteProtect, 0 or
 			// 1; Disable writes 4, which IsEnable reports as not enabled.
-			this.rValue = 4;
-			this.rsvalue = 0;
+			this.startValue = 4;
+			this.writeProtectValue = 0;
 
 			this.SetValues();
 			this.DisableLogicalDevice(devId);
@@ -117,16 +117,16 @@ namespace fenrilio.mtc.core.controllers.usb {
 			if (this.isAdmin) {
 				this.Regkey?.Close();
 				this.Regkey = Registry.LocalMachine.OpenSubKey(this.Regpath, true);
-				this.Regkey.SetValue("Start", this.rValue);
+				this.Regkey.SetValue("Start", this.startValue);
 				this.RegKey2?.Close();
-				this.RegKey2 = Registry.LocalMachine.OpenSubKey(this.ReadAndWriteRegPath2, true);
+				this.RegKey2 = Registry.LocalMachine.OpenSubKey(this.ControlRegPath, true);
 				// Creating StorageDevicePolicies first makes sure the OpenSubKey below finds it,
 				// since OpenSubKey returns null for a missing key.
 				this.RegKey2.CreateSubKey("StorageDevicePolicies").Close();
 
 				this.RegKey2.Close();
 				this.RegKey2 = Registry.LocalMachine.OpenSubKey(this.ReadAndWriteRegPath, true);
-				this.RegKey2.SetValue("WriteProtect", this.rsvalue);
+				this.RegKey2.SetValue("WriteProtect", this.writeProtectValue);
 			}
 		}
 
