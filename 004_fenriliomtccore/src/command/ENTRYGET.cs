@@ -74,8 +74,7 @@ namespace fenrilio.mtc.core.command
             {
                 String[] data = response.Body.Split(',');
                 Id = data[3];
-                String d = string.Format("{0} {1}", data[2], data[1]);
-                Date = Convert.ToDateTime(d);
+                Date = Convert.ToDateTime(string.Format("{0} {1}", data[2], data[1]));
 
                 Temperature = data[4];
                 EnvTemperature = data[5];

@@ -65,8 +65,7 @@ namespace fenrilio.mtc.core.command
             try
             {
                 String[] data = response.Body.Split(',');
-                String d = string.Format("{0} {1}", data[2], data[1]);
-                Date = Convert.ToDateTime(d);
+                Date = Convert.ToDateTime(string.Format("{0} {1}", data[2], data[1]));
 
                 Temperature = data[3];
                 EnvTemperature = data[4];

@@ -53,8 +53,7 @@ namespace fenrilio.mtc.core.command
             try
             {
                 String[] data = response.Body.Split(',');
-                String d = string.Format("{0} {1}", data[2], data[1]);
-                Date = Convert.ToDateTime(d);
+                Date = Convert.ToDateTime(string.Format("{0} {1}", data[2], data[1]));
             }
             catch (Exception ex)
             {
