@@ -450,7 +450,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
             {
                 TermRequest tReq = (TermRequest)reqObj;
                 int isoWeek = Utils.FirstWeekOfMonth(DateTime.Today.Year, DateTime.Today.Month, System.Globalization.CultureInfo.CurrentCulture);
-                List<RegTotal> monthWeekdStat = new List<RegTotal>();
+                List<RegTotal> weekStats = new List<RegTotal>();
                 DataController dc = new DataController();
                 for (int i = 0; i < 4; i++)
                 {
@@ -461,10 +461,10 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                         Elevated = weekAux.Sum(c => c.Elevated),
                         Normal = weekAux.Sum(c => c.Normal)
                     };
-                    monthWeekdStat.Add(regTot);
+                    weekStats.Add(regTot);
                     isoWeek++;
                 }
-                TermResponse<RegTotal> termRes = new TermResponse<RegTotal>() { RequestType = RequestType.AnyWeekStatMonth, ResultList = monthWeekdStat };
+                TermResponse<RegTotal> termRes = new TermResponse<RegTotal>() { RequestType = RequestType.AnyWeekStatMonth, ResultList = weekStats };
                 foreach (Tcp.Client client in Clients)
                 {
                     byte[] termResSerialized = Utils.StringToBytes(Utils.ObjectToJSON(termRes));
@@ -484,7 +484,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
             try
             {
                 TermRequest tReq = (TermRequest)reqObj;
-                List<RegTotal> monthWeekdStat = new List<RegTotal>();
+                List<RegTotal> monthStats = new List<RegTotal>();
                 DataController dc = new DataController();
                 DateTime dateHelper = new DateTime(DateTime.Today.Year, 1, 1);
                 int monthHelper = 1;
@@ -493,7 +493,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                 {
                     rtAux
                 };
-                while (monthWeekdStat.Count < 12)
+                while (monthStats.Count < 12)
                 {
                     dateHelper = dateHelper.AddDays(1);
                     if (dateHelper > DateTime.Today)
@@ -504,7 +504,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                             Elevated = rtList.Sum(c => c.Elevated),
                             Normal = rtList.Sum(c => c.Normal)
                         };
-                        monthWeekdStat.Add(new RegTotal() { Critical = regTot.Critical, Elevated = regTot.Elevated, Normal = regTot.Normal});
+                        monthStats.Add(new RegTotal() { Critical = regTot.Critical, Elevated = regTot.Elevated, Normal = regTot.Normal});
                         rtList.Clear();
                     }
                     else
@@ -523,13 +523,13 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                                 Elevated = rtList.Sum(c => c.Elevated),
                                 Normal = rtList.Sum(c => c.Normal)
                             };
-                            monthWeekdStat.Add(new RegTotal(){ Critical = regTot.Critical, Elevated = regTot.Elevated, Normal = regTot.Normal});
+                            monthStats.Add(new RegTotal(){ Critical = regTot.Critical, Elevated = regTot.Elevated, Normal = regTot.Normal});
                             rtList.Clear();
                             rtList.Add(rtAux);
                         }
                     }
                 }
-                TermResponse<RegTotal> termRes = new TermResponse<RegTotal>() { RequestType = RequestType.AnyWeekStatYear, ResultList = monthWeekdStat };
+                TermResponse<RegTotal> termRes = new TermResponse<RegTotal>() { RequestType = RequestType.AnyWeekStatYear, ResultList = monthStats };
                 foreach (Tcp.Client client in Clients)
                 {
                     byte[] termResSerialized = Utils.StringToBytes(Utils.ObjectToJSON(termRes));
