@@ -58,7 +58,7 @@ namespace fenrilio.mtc.core.controllers.tcp.client
 
         /// <summary>
         /// Copied onto every Client that is created; it is 100 by default and becomes 500 after
-        /// Initialize in agent mode.
+        /// Initialize in client mode.
         /// </summary>
         private int WaitTimeForMoreData = 100;
         public ClientController()
