@@ -58,7 +58,7 @@ namespace fenrilio.mtc.core.controllers.tcp.client
 
         /// <summary>
         /// Copied onto every Client that is created; it is 100 by default and becomes 500 after
-        /// Initialize in agent mode.
+        /// Initialize in client mode.
         /// </summary>
         private int WaitTimeForMoreData = 100;
         public ClientController()
@@ -137,10 +137,9 @@ namespace fenrilio.mtc.core.controllers.tcp.client
             {
                 if (initialized)
                 {
-                    var server = host;
                     var requestTimeOut = this.configuration.ServerConfig.RequestTimeOut;
                     var inactiveTimeOut = this.configuration.ServerConfig.InactiveTimeOut;
-                    var socket = ConnectSocket(server, port);
+                    var socket = ConnectSocket(host, port);
                     if (socket != null)
                     {
                         var oldClient = this.client;

@@ -6,6 +6,7 @@ using fenrilio.mtc.core.controllers.tcp.model;
 using fenrilio.mtc.core.controllers.tcp.server.model;
 using fenrilio.mtc.core.enums;
 using fenrilio.mtc.core.interfaces;
+using fenrilio.mtc.core.service.enums;
 using fenrilio.mtc.core.tcp;
 using fenrilio.mtc.core.tcp.interfaces;
 using System;
@@ -29,8 +30,8 @@ namespace fenrilio.mtc.core.controllers.tcp.server
         public event Action<Guid, int> ClientDisconnected;
         public event Action<RequestType> RequestSent;
         public event Action<RequestType> LocalRequestSent;
-        public event Action<RequestType, object> ParamatrizedRequestSent;
-        public event Action<RequestType, object> ParamatrizedLocalRequestSent;
+        public event Action<RequestType, object> ParametrizedRequestSent;
+        public event Action<RequestType, object> ParametrizedLocalRequestSent;
         SerialPort ComPort = null;
         public ServiceState State { get; private set; }
         /// <summary>
@@ -127,34 +128,34 @@ namespace fenrilio.mtc.core.controllers.tcp.server
             {
                 string message = Utils.BytesToString(data);
 
-                HubSerialized hubSeriliazed = Utils.JSONToObject<HubSerialized>(message);
-                if (hubSeriliazed.RequestType == RequestType.QuickPass)
+                HubSerialized hubSerialized = Utils.JSONToObject<HubSerialized>(message);
+                if (hubSerialized.RequestType == RequestType.QuickPass)
                 {
                     TermRequestParametrized<QuickPassInfo> termRequestParametrized = Utils.JSONToObject<TermRequestParametrized<QuickPassInfo>>(message);
                     termRequestParametrized.Argument.ClientId = client.ID.ToString();
-                    if (configuration.ServiceMode.Equals(3))
+                    if (configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
                     {
-                        ParamatrizedLocalRequestSent?.Invoke(RequestType.QuickPass, termRequestParametrized.Argument);
+                        ParametrizedLocalRequestSent?.Invoke(RequestType.QuickPass, termRequestParametrized.Argument);
                     }
                     else
                     {
-                        ParamatrizedRequestSent?.Invoke(RequestType.QuickPass, termRequestParametrized.Argument);
+                        ParametrizedRequestSent?.Invoke(RequestType.QuickPass, termRequestParametrized.Argument);
                     }
 
                     mutex.ReleaseMutex();
                     return;
                 }
-                if (hubSeriliazed.RequestType == RequestType.TempThresHoldSync)
+                if (hubSerialized.RequestType == RequestType.TempThresHoldSync)
                 {
                     TermRequestParametrized<ThresholdInfo> termRequestParametrized = Utils.JSONToObject<TermRequestParametrized<ThresholdInfo>>(message);
                     termRequestParametrized.Argument.ClientId = client.ID.ToString();
-                    if (configuration.ServiceMode.Equals(3))
+                    if (configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
                     {
-                        ParamatrizedLocalRequestSent?.Invoke(RequestType.TempThresHoldSync, termRequestParametrized.Argument);
+                        ParametrizedLocalRequestSent?.Invoke(RequestType.TempThresHoldSync, termRequestParametrized.Argument);
                     }
                     else
                     {
-                        ParamatrizedRequestSent?.Invoke(RequestType.TempThresHoldSync, termRequestParametrized.Argument);
+                        ParametrizedRequestSent?.Invoke(RequestType.TempThresHoldSync, termRequestParametrized.Argument);
                     }
                     mutex.ReleaseMutex();
                     return;
@@ -220,7 +221,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                         thAnyWeekStat.Start(request);
                         break;
                     case RequestType.StaffSync:
-                        if (configuration.ServiceMode.Equals(3))
+                        if (configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
                         {
                             LocalRequestSent?.Invoke(RequestType.StaffSync);
                         }
@@ -233,7 +234,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                         RequestSent?.Invoke(RequestType.RtcSync);
                         break;
                     case RequestType.DeviceSync:
-                        if (configuration.ServiceMode.Equals(3))
+                        if (configuration.ServiceMode.Equals((int)ConnectionMode.Standalone))
                         {
                             LocalRequestSent?.Invoke(RequestType.DeviceSync);
                         }
@@ -259,9 +260,9 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
                 DataController dc = new DataController();
                 var args = request.Arguments;
-                DateTime dtb = Convert.ToDateTime(args[0].ToString());
-                DateTime dtf = Convert.ToDateTime(args[1].ToString());
-                List<Person> regList = dc.GetRegisterList(dtb, dtf);
+                DateTime dateFrom = Convert.ToDateTime(args[0].ToString());
+                DateTime dateTo = Convert.ToDateTime(args[1].ToString());
+                List<Person> regList = dc.GetRegisterList(dateFrom, dateTo);
                 TermResponse<Person> termRes = new TermResponse<Person>() { RequestType = RequestType.ReportRegisterList, ResultList = new List<Person>(regList) };
                 foreach (Tcp.Client client in Clients)
                 {
@@ -289,9 +290,9 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("es-AR");
                 DataController dc = new DataController();
                 var args = request.Arguments;
-                DateTime dtb = Convert.ToDateTime(args[0].ToString());
-                DateTime dtf = Convert.ToDateTime(args[1].ToString());
-                List<Person> regList = dc.GetRegisterList(dtb, dtf);
+                DateTime dateFrom = Convert.ToDateTime(args[0].ToString());
+                DateTime dateTo = Convert.ToDateTime(args[1].ToString());
+                List<Person> regList = dc.GetRegisterList(dateFrom, dateTo);
                 TermResponse<Person> termRes = new TermResponse<Person>() { RequestType = RequestType.RegisterList, ResultList = new List<Person>(regList) };
                 foreach (Tcp.Client client in Clients)
                 {
@@ -449,7 +450,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
             {
                 TermRequest tReq = (TermRequest)reqObj;
                 int isoWeek = Utils.FirstWeekOfMonth(DateTime.Today.Year, DateTime.Today.Month, System.Globalization.CultureInfo.CurrentCulture);
-                List<RegTotal> monthWeekdStat = new List<RegTotal>();
+                List<RegTotal> weekStats = new List<RegTotal>();
                 DataController dc = new DataController();
                 for (int i = 0; i < 4; i++)
                 {
@@ -460,10 +461,10 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                         Elevated = weekAux.Sum(c => c.Elevated),
                         Normal = weekAux.Sum(c => c.Normal)
                     };
-                    monthWeekdStat.Add(regTot);
+                    weekStats.Add(regTot);
                     isoWeek++;
                 }
-                TermResponse<RegTotal> termRes = new TermResponse<RegTotal>() { RequestType = RequestType.AnyWeekStatMonth, ResultList = monthWeekdStat };
+                TermResponse<RegTotal> termRes = new TermResponse<RegTotal>() { RequestType = RequestType.AnyWeekStatMonth, ResultList = weekStats };
                 foreach (Tcp.Client client in Clients)
                 {
                     byte[] termResSerialized = Utils.StringToBytes(Utils.ObjectToJSON(termRes));
@@ -483,7 +484,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
             try
             {
                 TermRequest tReq = (TermRequest)reqObj;
-                List<RegTotal> monthWeekdStat = new List<RegTotal>();
+                List<RegTotal> monthStats = new List<RegTotal>();
                 DataController dc = new DataController();
                 DateTime dateHelper = new DateTime(DateTime.Today.Year, 1, 1);
                 int monthHelper = 1;
@@ -492,7 +493,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                 {
                     rtAux
                 };
-                while (monthWeekdStat.Count < 12)
+                while (monthStats.Count < 12)
                 {
                     dateHelper = dateHelper.AddDays(1);
                     if (dateHelper > DateTime.Today)
@@ -503,7 +504,7 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                             Elevated = rtList.Sum(c => c.Elevated),
                             Normal = rtList.Sum(c => c.Normal)
                         };
-                        monthWeekdStat.Add(new RegTotal() { Critical = regTot.Critical, Elevated = regTot.Elevated, Normal = regTot.Normal});
+                        monthStats.Add(new RegTotal() { Critical = regTot.Critical, Elevated = regTot.Elevated, Normal = regTot.Normal});
                         rtList.Clear();
                     }
                     else
@@ -522,13 +523,13 @@ namespace fenrilio.mtc.core.controllers.tcp.server
                                 Elevated = rtList.Sum(c => c.Elevated),
                                 Normal = rtList.Sum(c => c.Normal)
                             };
-                            monthWeekdStat.Add(new RegTotal(){ Critical = regTot.Critical, Elevated = regTot.Elevated, Normal = regTot.Normal});
+                            monthStats.Add(new RegTotal(){ Critical = regTot.Critical, Elevated = regTot.Elevated, Normal = regTot.Normal});
                             rtList.Clear();
                             rtList.Add(rtAux);
                         }
                     }
                 }
-                TermResponse<RegTotal> termRes = new TermResponse<RegTotal>() { RequestType = RequestType.AnyWeekStatYear, ResultList = monthWeekdStat };
+                TermResponse<RegTotal> termRes = new TermResponse<RegTotal>() { RequestType = RequestType.AnyWeekStatYear, ResultList = monthStats };
                 foreach (Tcp.Client client in Clients)
                 {
                     byte[] termResSerialized = Utils.StringToBytes(Utils.ObjectToJSON(termRes));
